@@ -12,7 +12,7 @@ namespace DungeonSizeLimiter
     /// reading .Value before that throws a NullReferenceException. Plugin.Awake calls Init in step
     /// 2, after the step-1 bundle and assembly patches are installed.
     /// </summary>
-    public static class Configuration
+    public static partial class Configuration
     {
         /// <summary>
         /// Upper end of the dungeon size range. MinDungeonSizeMultiplier is the lower end, so the
@@ -538,6 +538,8 @@ namespace DungeonSizeLimiter
                 "MoonEventTriggerChance",
                 0.65f, // 65% chance of an event on moon landing
                 "Chance (0.0 to 1.0) for a dynamic moon event to occur upon landing.");
+
+            BindGhostSystem(cfg);
         }
     }
 }

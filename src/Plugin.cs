@@ -10,6 +10,7 @@ using DungeonSizeLimiter.Patches;
 using DungeonSizeLimiter.Combat;
 using DungeonSizeLimiter.Radar;
 using DungeonSizeLimiter.Events;
+using DungeonSizeLimiter.Ghost;
 
 namespace DungeonSizeLimiter
 {
@@ -18,7 +19,7 @@ namespace DungeonSizeLimiter
     /// plugin's default config file and serves as the Harmony ID below.
     /// </summary>
     [BepInPlugin(PLUGIN_GUID, PLUGIN_NAME, PLUGIN_VERSION)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         public const string PLUGIN_GUID = "0_com.veltabex.dungeonsizelimiter";
         public const string PLUGIN_NAME = "DungeonSizeLimiter";
@@ -100,6 +101,7 @@ namespace DungeonSizeLimiter
                 typeof(LadderPatches),
                 typeof(RoundLifecyclePatch),
                 typeof(HUDScanPatch),
+                typeof(GhostPatches),
                 typeof(CombatPatches),
                 typeof(NetcodeQueueGuard),
                 typeof(ShipLayoutPatches),
@@ -172,6 +174,16 @@ namespace DungeonSizeLimiter
                 Log.LogError($"[EntranceFix] Failed to apply Tartarus teleporter patch: {ex}");
             }
 
+            // Execute Tartarus quicksand patch
+            try
+            {
+                QuicksandPatches.TryApplyTartarusPatch(HarmonyInstance);
+            }
+            catch (Exception ex)
+            {
+                Log.LogError($"[QuicksandRemover] Failed to apply Tartarus quicksand patch: {ex}");
+            }
+
             // Execute Rolling Giant Speed Hooks
             try
             {
@@ -212,6 +224,20 @@ namespace DungeonSizeLimiter
                 Log.LogError($"[Combat] Failed to initialize Unarmed Combat: {ex}");
             }
 
+            // Initialize PEAK Ghost System
+            try
+            {
+                if (Configuration.EnablePeakGhostSystem.Value)
+                {
+                    GhostManager.GetOrCreate();
+                    Log.LogInfo("PEAK Ghost System module initialized.");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.LogError($"[GhostSystem] Failed to initialize PEAK Ghost System: {ex}");
+            }
+
             // Initialize Moon Event Manager heartbeat
             try
             {
@@ -233,6 +259,7 @@ namespace DungeonSizeLimiter
             Log.LogInfo("  [+] CPR Field Revive (10s Hold [E], Monster Attraction, 20 HP, 1 Attempt/Orbit): ACTIVE");
             Log.LogInfo($"  [+] Two-Handed Ladder & HL1 Auto-Climbing: {(Configuration.EnableTwoHandedLadders.Value ? "ENABLED" : "DISABLED")}");
             Log.LogInfo($"  [+] Brutal Half-Life Melee & Kick (ALT to Brawl): {(Configuration.EnableUnarmedCombat.Value ? "ENABLED" : "DISABLED")}");
+            Log.LogInfo($"  [+] PEAK Ghost System (6DOF Flight, Badges & 3D Proximity Voice): {(Configuration.EnablePeakGhostSystem.Value ? "ENABLED" : "DISABLED")}");
             Log.LogInfo($"  [+] Dynamic Moon Events (32 Planetary Anomalies & Synced Mutators): {(Configuration.EnableDynamicMoonEvents.Value ? "ENABLED" : "DISABLED")}");
             Log.LogInfo("  [+] Moon Hazards (Fire-Lakes, Lava Pits, Tartarus Pits & Custom Hazards): PRESERVED ACTIVE");
             // Reads the alias, which is the same entry as BlockOutsideEnemiesBeforeAfternoon.

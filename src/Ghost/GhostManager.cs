@@ -42,7 +42,7 @@ namespace DungeonSizeLimiter.Ghost
         // Reflection caches
         private static readonly MethodInfo updatePlayerPositionRpcMethod = typeof(PlayerControllerB).GetMethod("UpdatePlayerPositionRpc", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         private static readonly MethodInfo spectateNextPlayerMethod = typeof(PlayerControllerB).GetMethod("SpectateNextPlayer", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo positionOfDeathField = typeof(PlayerControllerB).GetField("positionOfDeath", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo positionOfDeathField = typeof(PlayerControllerB).GetField("placeOfDeath", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
         // Pre-allocated array for syncing ghost position via UpdatePlayerPositionRpc
         // Signature: UpdatePlayerPositionRpc(Vector3 newPos, bool exhausted, bool sink, bool hauling, bool isInFactory)

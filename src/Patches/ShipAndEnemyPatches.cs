@@ -7,7 +7,7 @@ using GameNetcodeStuff;
 namespace DungeonSizeLimiter.Patches
 {
     [HarmonyPatch]
-    public static class ShipAndEnemyPatches
+    public static partial class ShipAndEnemyPatches
     {
         /// <summary>
         /// One-shot log flags. They are never reset, so each message appears once per process.

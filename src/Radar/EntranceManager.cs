@@ -6,7 +6,7 @@ namespace DungeonSizeLimiter.Radar
 {
     // ONE vanilla ScanNodeProperties object at the entrance world position; the vanilla game handles
     // scanning and display of the node.
-    public static class EntranceManager
+    public static partial class EntranceManager
     {
         /// <summary>
         /// Stays zero until a door is found and after Clear, so check HasValidEntrance before using

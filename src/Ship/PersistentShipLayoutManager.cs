@@ -163,7 +163,7 @@ namespace DungeonSizeLimiter.Ship
                 }
 
                 if (unlockable != null && unlockable.inStorage) continue;
-                if (unlockable != null && (!unlockable.spawnPrefab || unlockable.alreadyUnlocked || unlockable.hasBeenUnlockedByPlayer)) continue;
+                if (unlockable != null && (unlockable.spawnPrefab && !unlockable.alreadyUnlocked && !unlockable.hasBeenUnlockedByPlayer)) continue;
 
                 if (TryGetSavedLayout(placeableObject, out Vector3 pos, out Vector3 rot))
                 {

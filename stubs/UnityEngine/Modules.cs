@@ -1,0 +1,459 @@
+// Stand-in for Unity's modules: legacy Input, the Input System package, navigation (answers
+// plainly: a straight path, a sample at the given point), uGUI, TextMeshPro, scenes, audio mixer
+// and events. Input state is set by the caller (a test, or the example).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace UnityEngine
+{
+    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4 }
+
+    /// <summary>Legacy input. Press/Release/SetAxis are the stand-in's own setters for callers.</summary>
+    public static class Input
+    {
+        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
+        private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+
+        public static void Press(KeyCode key) { if (held.Add(key)) pendingDown.Add(key); }
+        public static void Release(KeyCode key) { if (held.Remove(key)) pendingUp.Add(key); }
+        public static void SetAxis(string name, float value) => axes[name] = value;
+        public static void ReleaseAll() { foreach (KeyCode k in held.ToArray()) Release(k); axes.Clear(); }
+
+        internal static void BeginFrame()
+        {
+            down.Clear(); up.Clear();
+            down.UnionWith(pendingDown); up.UnionWith(pendingUp);
+            pendingDown.Clear(); pendingUp.Clear();
+            InputSystem.InputControl.BeginFrame();
+        }
+        internal static void EndFrame() { }
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool anyKey => held.Count > 0;
+        public static bool anyKeyDown => down.Count > 0;
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public enum Key { None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
+        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock }
+
+    public class InputControl
+    {
+        internal static readonly List<ButtonControl> All = new List<ButtonControl>();
+        internal static void BeginFrame() { foreach (var b in All) b.Roll(); }
+    }
+
+    /// <summary>A button whose state a caller sets with Press/Release; "this frame" means the next stepped frame.</summary>
+    public class ButtonControl : InputControl
+    {
+        private bool pressed, pendingDown, pendingUp, downNow, upNow;
+        public ButtonControl() { All.Add(this); }
+        public bool isPressed => pressed;
+        public bool wasPressedThisFrame => downNow;
+        public bool wasReleasedThisFrame => upNow;
+        public float ReadValue() => pressed ? 1f : 0f;
+        public void Press() { if (!pressed) { pressed = true; pendingDown = true; } }
+        public void Release() { if (pressed) { pressed = false; pendingUp = true; } }
+        internal void Roll() { downNow = pendingDown; upNow = pendingUp; pendingDown = pendingUp = false; }
+    }
+    public class KeyControl : ButtonControl { }
+
+    public class Vector2Control : InputControl
+    {
+        public Vector2 Value { get; set; }
+        public Vector2 ReadValue() => Value;
+    }
+
+    public class InputDevice : InputControl { }
+
+    public class Keyboard : InputDevice
+    {
+        private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
+        public static Keyboard current { get; set; } = new Keyboard();
+        public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out KeyControl k)) keys[key] = k = new KeyControl(); return k; } }
+        public KeyControl aKey => this[Key.A];
+        public KeyControl cKey => this[Key.C];
+        public KeyControl dKey => this[Key.D];
+        public KeyControl eKey => this[Key.E];
+        public KeyControl qKey => this[Key.Q];
+        public KeyControl sKey => this[Key.S];
+        public KeyControl wKey => this[Key.W];
+        public KeyControl spaceKey => this[Key.Space];
+        public KeyControl escapeKey => this[Key.Escape];
+        public KeyControl leftShiftKey => this[Key.LeftShift];
+        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
+        public KeyControl leftAltKey => this[Key.LeftAlt];
+        public KeyControl rightAltKey => this[Key.RightAlt];
+        public KeyControl altKey => this[Key.LeftAlt];
+    }
+
+    public class Mouse : InputDevice
+    {
+        public static Mouse current { get; set; } = new Mouse();
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
+        public ButtonControl middleButton { get; } = new ButtonControl();
+        public Vector2Control delta { get; } = new Vector2Control();
+        public Vector2Control scroll { get; } = new Vector2Control();
+        public Vector2Control position { get; } = new Vector2Control();
+    }
+
+    public struct CallbackContext
+    {
+        public bool performed { get; set; }
+    }
+
+    public class InputAction
+    {
+        public InputAction(string name) { this.name = name; }
+        public string name { get; }
+        public ButtonControl Control { get; } = new ButtonControl();
+        public bool IsPressed() => Control.isPressed;
+        public bool WasPressedThisFrame() => Control.wasPressedThisFrame;
+        public bool WasReleasedThisFrame() => Control.wasReleasedThisFrame;
+        public T ReadValue<T>() where T : struct => (T)(object)Control.ReadValue();
+        public bool triggered => Control.wasPressedThisFrame;
+    }
+
+    public class InputActionAsset
+    {
+        private readonly Dictionary<string, InputAction> actions = new Dictionary<string, InputAction>();
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            if (!actions.TryGetValue(actionNameOrId, out InputAction a)) actions[actionNameOrId] = a = new InputAction(actionNameOrId);
+            return a;
+        }
+    }
+
+    public class PlayerInput : MonoBehaviour
+    {
+        public InputActionAsset actions { get; set; } = new InputActionAsset();
+    }
+}
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshObstacleShape { Capsule, Box }
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public bool hit { get; set; }
+        public int mask { get; set; }
+    }
+
+    public class NavMeshPath
+    {
+        internal Vector3[] points = new Vector3[0];
+        public Vector3[] corners => points;
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+        public int GetCornersNonAlloc(Vector3[] results) { Array.Copy(points, results, Math.Min(points.Length, results.Length)); return Math.Min(points.Length, results.Length); }
+        public void ClearCorners() => points = new Vector3[0];
+    }
+
+    /// <summary>No baked mesh: every point is on the mesh and every path is a straight line.</summary>
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, hit = true, mask = 1 };
+            return true;
+        }
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.points = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = targetPosition }; return false; }
+        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = sourcePosition, hit = true }; return true; }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        public Vector3 destination { get; set; }
+        public float speed { get; set; } = 3.5f;
+        public float acceleration { get; set; } = 8f;
+        public float angularSpeed { get; set; } = 120f;
+        public float stoppingDistance { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public float baseOffset { get; set; }
+        public float remainingDistance => Vector3.Distance(transform.position, destination);
+        public bool isStopped { get; set; }
+        public bool updatePosition { get; set; } = true;
+        public bool updateRotation { get; set; } = true;
+        public bool autoBraking { get; set; } = true;
+        public bool hasPath => path.corners.Length > 0;
+        public bool pathPending => false;
+        public bool isOnNavMesh { get; set; } = true;
+        public bool isOnOffMeshLink => false;
+        public int areaMask { get; set; } = -1;
+        public Vector3 velocity { get; set; }
+        public Vector3 nextPosition { get => transform.position; set { } }
+        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
+        public NavMeshPath path { get; set; } = new NavMeshPath();
+        public bool SetDestination(Vector3 target)
+        {
+            destination = target;
+            return CalculatePath(target, path);
+        }
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
+        public bool Warp(Vector3 newPosition) { transform.position = newPosition; return true; }
+        public void ResetPath() => path = new NavMeshPath();
+        public void Move(Vector3 offset) => transform.position += offset;
+        public bool SetPath(NavMeshPath p) { path = p; return true; }
+    }
+
+    public class NavMeshObstacle : Behaviour
+    {
+        public bool carving { get; set; }
+        public bool carveOnlyStationary { get; set; } = true;
+        public float carvingMoveThreshold { get; set; } = 0.1f;
+        public float carvingTimeToStationary { get; set; } = 0.5f;
+        public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
+        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 1f;
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public class UnityEventBase { }
+    public class UnityEvent : UnityEventBase
+    {
+        private readonly List<UnityAction> listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => listeners.Add(call);
+        public void RemoveListener(UnityAction call) => listeners.Remove(call);
+        public void RemoveAllListeners() => listeners.Clear();
+        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+    }
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
+        public void RemoveAllListeners() => listeners.Clear();
+        public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class BaseEventData { }
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) { }
+        public Vector2 scrollDelta { get; set; }
+        public Vector2 position { get; set; }
+    }
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+    }
+    public class UIBehaviour : MonoBehaviour { }
+    public interface IEventSystemHandler { }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.EventSystems;
+    using UnityEngine.Events;
+
+    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
+
+    public class Graphic : UIBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public Material material { get; set; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public void SetAllDirty() { }
+        public void SetVerticesDirty() { }
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
+    }
+    public class MaskableGraphic : Graphic { }
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public Sprite sprite { get; set; }
+        public Sprite overrideSprite { get; set; }
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; }
+        public float fillAmount { get; set; } = 1f;
+        public bool preserveAspect { get; set; }
+    }
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = "";
+        public int fontSize { get; set; } = 14;
+        public Font font { get; set; }
+        public TextAnchor alignment { get; set; }
+    }
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+    }
+    public class Toggle : Selectable
+    {
+        public bool isOn { get; set; }
+    }
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public Direction direction { get; set; }
+        public RectTransform handleRect { get; set; }
+        public float value { get; set; }
+        public float size { get; set; }
+        public int numberOfSteps { get; set; }
+    }
+    public class ScrollRect : UIBehaviour, IScrollHandler
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public bool inertia { get; set; } = true;
+        public float decelerationRate { get; set; } = 0.135f;
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
+        public float verticalNormalizedPosition { get; set; } = 1f;
+        public float horizontalNormalizedPosition { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public Vector2 normalizedPosition { get; set; }
+        /// <summary>Moves the view by the scroll delta times the sensitivity, as the game's UI would.</summary>
+        public virtual void OnScroll(PointerEventData data)
+        {
+            LastScrollAmount = data.scrollDelta.y * scrollSensitivity;
+        }
+        public float LastScrollAmount { get; private set; }
+        public void Rebuild(CanvasUpdate executing) { }
+    }
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
+    }
+    public class LayoutGroup : UIBehaviour { }
+    public class VerticalLayoutGroup : LayoutGroup { }
+    public class HorizontalLayoutGroup : LayoutGroup { }
+    public class ContentSizeFitter : UIBehaviour { }
+    public class LayoutElement : UIBehaviour { }
+    public class CanvasScaler : UIBehaviour { }
+    public class GraphicRaycaster : UIBehaviour { }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public struct Scene
+    {
+        public string name { get; set; }
+        public bool isLoaded => true;
+        public bool IsValid() => name != null;
+    }
+    public static class SceneManager
+    {
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static Scene GetActiveScene() => new Scene { name = "SampleSceneRelay" };
+        public static int sceneCount => 1;
+        public static void RaiseSceneLoaded(string name) => sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Additive);
+        public static void RaiseSceneUnloaded(string name) => sceneUnloaded?.Invoke(new Scene { name = name });
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : UnityEngine.Object
+    {
+        public bool SetFloat(string name, float value) => true;
+        public bool GetFloat(string name, out float value) { value = 0f; return true; }
+    }
+    public class AudioMixerGroup : UnityEngine.Object
+    {
+        public AudioMixer audioMixer { get; set; }
+    }
+}
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Center = 514, Left = 513, Right = 516, BottomRight = 1028, Bottom = 1026, BottomLeft = 1025 }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+
+    public class TMP_FontAsset : UnityEngine.Object { }
+    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        public virtual string text { get; set; } = "";
+        public float fontSize { get; set; } = 36f;
+        public TMP_FontAsset font { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public bool enableWordWrapping { get; set; }
+        public bool richText { get; set; } = true;
+        public TextOverflowModes overflowMode { get; set; }
+        public Color faceColor { get; set; }
+        public float outlineWidth { get; set; }
+        public Color outlineColor { get; set; }
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public bool enableAutoSizing { get; set; }
+        public void SetText(string sourceText) => text = sourceText;
+        public void ForceMeshUpdate() { }
+    }
+    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
+    public class TMP_InputField : UnityEngine.UI.Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; set; }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using DungeonSizeLimiter.Example;
+using Xunit;
+
+namespace DungeonSizeLimiter.Tests
+{
+    /// <summary>Starts Plugin once, the way the example does, and records every log line.</summary>
+    public sealed class PluginFixture : ILogListener
+    {
+        private readonly List<string> lines = new List<string>();
+
+        public PluginFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "dsl-tests-" + Guid.NewGuid().ToString("N"));
+            Logger.Listeners.Add(this);
+            Loader.LayOut(Root);
+            Plugin = Loader.Start();
+            StartLog = Lines.ToList();
+        }
+
+        public string Root { get; }
+        public Plugin Plugin { get; }
+        public List<string> StartLog { get; }
+
+        public List<string> Lines { get { lock (lines) return lines.ToList(); } }
+        public void ClearLog() { lock (lines) lines.Clear(); }
+        public bool Logged(string part) => Lines.Any(l => l.Contains(part));
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            lock (lines) lines.Add(eventArgs.ToString());
+        }
+    }
+
+    [CollectionDefinition("Plugin")]
+    public class PluginCollection : ICollectionFixture<PluginFixture> { }
+}
