@@ -26,15 +26,18 @@ namespace DungeonSizeLimiter.Example
         /// </summary>
         public static Plugin Start()
         {
+            // BepInEx keeps its plugins on one object that survives scene loads.
+            GameObject manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
             {
                 Assembly asm = Assembly.LoadFrom(dll);
                 foreach (Type t in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {
-                    new GameObject(t.FullName).AddComponent(t);
+                    manager.AddComponent(t);
                 }
             }
-            return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            return manager.AddComponent<Plugin>();
         }
     }
 

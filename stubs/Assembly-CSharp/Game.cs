@@ -31,7 +31,13 @@ public class RoundManager : NetworkBehaviour
     private void Awake() { Instance = this; }
     private void Update() { }
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel) { }
-    public void GenerateNewFloor() { }
+    /// <summary>The level's size times the map multiplier becomes the generator's length multiplier.</summary>
+    public void GenerateNewFloor()
+    {
+        if (dungeonGenerator == null) dungeonGenerator = new DunGen.DungeonGenerator();
+        dungeonGenerator.LengthMultiplier = currentLevel.factorySizeMultiplier * mapSizeMultiplier;
+        dungeonGenerator.Generate();
+    }
     public void GeneratedFloorPostProcessing() { }
     public void FinishGeneratingLevel() { }
     public void FinishGeneratingNewLevelClientRpc() { }
@@ -476,11 +482,19 @@ public class RagdollGrabbableObject : GrabbableObject
 }
 public class SpikeRoofTrap : NetworkBehaviour
 {
-    private bool GetNearEntrance() => false;
+    private EntranceTeleport[] entrancesInLevel;
+    private bool GetNearEntrance()
+    {
+        for (int i = 0; i < entrancesInLevel.Length; i++)
+            if (Vector3.Distance(entrancesInLevel[i].transform.position, transform.position) < 7f) return true;
+        return false;
+    }
 }
 public class ManualCameraRenderer : NetworkBehaviour
 {
-    private void LateUpdate() { }
+    public Camera cam;
+    public Transform targetedPlayer;
+    private void LateUpdate() { cam.transform.position = targetedPlayer.position + Vector3.up * 100f; }
 }
 public class UnlockableItem
 {

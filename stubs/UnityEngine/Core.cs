@@ -113,6 +113,8 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool activeSelfValue = true;
         internal bool keepOnLoad;
+        private bool destroying;
+        internal bool IsDestroying => destroying;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -165,7 +167,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
-        public static GameObject Find(string name) => All.FirstOrDefault(g => g != null && g.activeInHierarchy && g.name == name);
+        public static GameObject Find(string name)
+        {
+            string[] path = name.Split('/');
+            GameObject root = All.FirstOrDefault(g => g != null && g.activeInHierarchy && g.name == path[0] && (path.Length == 1 || g.transform.parent == null));
+            if (root == null || path.Length == 1) return root;
+            Transform found = root.transform.Find(string.Join("/", path.Skip(1)));
+            return found != null && found.gameObject.activeInHierarchy ? found.gameObject : null;
+        }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -199,10 +208,13 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in components.ToArray()) c.DestroyNow();
-            transform.SetParent(null);
+            if (destroyed || destroying) return;
+            destroying = true;
+            Transform t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.DestroyNow();
+            foreach (Component c in components.Skip(1).Reverse().ToArray()) c.DestroyNow();
+            t.SetParent(null);
+            t.destroyed = true;
             destroyed = true;
             All.Remove(this);
         }
@@ -245,7 +257,7 @@ namespace UnityEngine
             }
             destroyed = true;
             owner?.components.Remove(this);
-            if (this is Transform && owner != null && !owner.destroyed) owner.DestroyNow();
+            if (this is Transform && owner != null && !owner.destroyed && !owner.IsDestroying) owner.DestroyNow();
         }
     }
 
@@ -371,7 +383,17 @@ namespace UnityEngine
                 methods[key] = mi;
             }
             if (mi == null) return;
-            object result = mi.Invoke(b, null);
+            object result;
+            try
+            {
+                result = mi.Invoke(b, null);
+            }
+            catch (TargetInvocationException ex)
+            {
+                // As in the engine, an exception in a message is logged and the frame goes on.
+                Debug.LogException(ex.InnerException);
+                return;
+            }
             if (result is IEnumerator routine && b is MonoBehaviour mb) mb.StartCoroutine(routine);
         }
 

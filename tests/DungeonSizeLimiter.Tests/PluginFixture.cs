@@ -20,7 +20,10 @@ namespace DungeonSizeLimiter.Tests
             Loader.LayOut(Root);
             Plugin = Loader.Start();
             StartLog = Lines.ToList();
+            StartEngineLimits = (UnityEngine.QualitySettings.asyncUploadBufferSize, UnityEngine.QualitySettings.asyncUploadTimeSlice, UnityEngine.Application.backgroundLoadingPriority);
         }
+
+        public (int BufferSize, int TimeSlice, UnityEngine.ThreadPriority Priority) StartEngineLimits { get; }
 
         public string Root { get; }
         public Plugin Plugin { get; }
