@@ -1,14 +1,17 @@
 namespace DungeonSizeLimiter.Events
 {
     /// <summary>
-    /// The popup shown when a moon event starts, through the game's HUD tip box.
+    /// The popup shown when a moon event starts, as a global notification on the game's HUD. The
+    /// tip box is not used, because the entrance tip filter would hide events whose text mentions
+    /// an entrance.
     /// </summary>
     public static class MoonEventNotificationUI
     {
         public static void Show(string title, string body, bool isWarning)
         {
             if (HUDManager.Instance == null) return;
-            HUDManager.Instance.DisplayTip(title, body, isWarning);
+            string header = isWarning ? $"WARNING: {title.ToUpperInvariant()}" : title.ToUpperInvariant();
+            HUDManager.Instance.DisplayGlobalNotification($"{header}\n{body}");
         }
     }
 }

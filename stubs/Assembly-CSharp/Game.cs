@@ -43,7 +43,13 @@ public class RoundManager : NetworkBehaviour
     public void FinishGeneratingNewLevelClientRpc() { }
     private void Generator_OnGenerationStatusChanged(DunGen.DungeonGenerator generator, DunGen.GenerationStatus status) { }
     public void SetExitIDs(Vector3 mainEntrancePosition) { }
-    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false) => Vector3.zero;
+    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false)
+    {
+        foreach (EntranceTeleport t in FindObjectsOfType<EntranceTeleport>())
+            if (t.entranceId == 0 && t.isEntranceToBuilding == getOutsideEntrance)
+                return getTeleportPosition && t.entrancePoint != null ? t.entrancePoint.position : t.transform.position;
+        return Vector3.zero;
+    }
     public void SpawnScrapInLevel() { }
     public void RefreshEnemiesList() { }
     public void PlotOutEnemiesForNextHour() { }
@@ -160,12 +166,23 @@ public class HUDManager : NetworkBehaviour
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
     private void Awake() { Instance = this; }
     private void Start() { }
-    private void Update() { }
+    private void Update() { playerPingingScan -= Time.deltaTime; }
     public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "", int playerWhoSent = -1, bool dontRepeat = false) { }
     public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => AddChatMessage(chatMessage, "", playerId);
     private void AssignNewNodes(PlayerControllerB playerScript) { }
     private bool NodeIsNotVisible(ScanNodeProperties node, int elementIndex) => false;
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
+    public TextMeshProUGUI tipsPanelHeader;
+    public TextMeshProUGUI tipsPanelBody;
+    public TextMeshProUGUI globalNotificationText;
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        if (tipsPanelHeader != null) tipsPanelHeader.text = headerText;
+        if (tipsPanelBody != null) tipsPanelBody.text = bodyText;
+    }
+    public void DisplayGlobalNotification(string displayText)
+    {
+        if (globalNotificationText != null) globalNotificationText.text = displayText;
+    }
     public void SetSpectatingTextToPlayer(PlayerControllerB playerScript) { }
 }
 public class TimeOfDay : NetworkBehaviour
@@ -416,9 +433,27 @@ public class EntranceTeleport : NetworkBehaviour
     public EntranceTeleport exitScript;
     public Transform exitPoint;
     public Animator thisEntranceAnimator;
-    public bool FindExitPoint() => false;
-    public void TeleportPlayer() { }
-    public void PlayCreakSFX() { }
+    private bool exitPointDoesntExist = true;
+    private bool playingCreakAudio;
+    public bool FindExitPoint()
+    {
+        exitPointDoesntExist = exitScript == null;
+        return !exitPointDoesntExist;
+    }
+    /// <summary>Moves the local player to the paired door; a door with no pair goes nowhere.</summary>
+    public void TeleportPlayer()
+    {
+        if (exitScript == null) return;
+        PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
+        player.TeleportPlayer(exitScript.entrancePoint != null ? exitScript.entrancePoint.position : exitScript.transform.position);
+        player.isInsideFactory = isEntranceToBuilding;
+    }
+    /// <summary>Plays one of the three creak clips the game expects, whatever the list holds.</summary>
+    public void PlayCreakSFX()
+    {
+        entrancePointAudio.PlayOneShot(StartOfRound.Instance.creakOpenDoorMetal[UnityEngine.Random.Range(0, 3)]);
+        playingCreakAudio = true;
+    }
 }
 public class PlaceableShipObject : MonoBehaviour
 {

@@ -53,7 +53,9 @@ namespace DungeonSizeLimiter.Tests
             Assert.Contains("RandomInteriorChancePercentage = ", text);
 
             text = text.Replace("MaxDungeonSizeMultiplier = 1.35", "MaxDungeonSizeMultiplier = 2.5")
-                       .Replace("EnablePeakGhostSystem = true", "EnablePeakGhostSystem = false");
+                       .Replace("EnablePeakGhostSystem = true", "EnablePeakGhostSystem = false")
+                       .Replace("EnableEntranceRadar = true", "EnableEntranceRadar = false")
+                       .Replace("EnableUnarmedCombat = true", "EnableUnarmedCombat = false");
             text = System.Text.RegularExpressions.Regex.Replace(text, @"RandomInteriorChancePercentage = \S+", "RandomInteriorChancePercentage = 250");
             File.WriteAllText(cfg, text);
 
@@ -61,6 +63,8 @@ namespace DungeonSizeLimiter.Tests
             Assert.Contains("Dungeon Size Clamped to 2.50x", second);
             Assert.Contains("PEAK Ghost System (6DOF Flight, Badges & 3D Proximity Voice): DISABLED", second);
             Assert.DoesNotContain("PEAK Ghost System module initialized.", second);
+            Assert.DoesNotContain("Entrance Radar module initialized.", second);
+            Assert.DoesNotContain("Unarmed Combat module initialized.", second);
             Assert.Contains("RandomInteriorChancePercentage = 100", File.ReadAllText(cfg));
         }
 
