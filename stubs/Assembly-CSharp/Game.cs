@@ -416,9 +416,9 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
     public PlayerControllerB previousPlayerHeldBy;
     public bool isBeingUsed;
-    public virtual void EquipItem() { }
+    public virtual void EquipItem() { isPocketed = false; }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { isBeingUsed = used; }
-    public virtual void PocketItem() { }
+    public virtual void PocketItem() { isPocketed = true; }
 }
 public class FlashlightItem : GrabbableObject
 {
@@ -713,25 +713,111 @@ namespace GameNetcodeStuff
         public void ResetZAndXRotation() { }
         public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { gObject.isInShipRoom = droppedInShipRoom; gObject.isInElevator = droppedInElevator; }
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) { transform.position = pos; }
+        private float timeSinceSwitchingSlots = 1f;
+        private bool throwingObject;
         private void Awake() { }
-        private void Update() { }
+        private void Update() { timeSinceSwitchingSlots += Time.deltaTime; }
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default) { }
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) { }
         public void BeginGrabObject() { }
         public void DespawnHeldObject() { }
         private void DespawnHeldObjectOnClient() { }
-        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true) { }
-        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false, bool dropFromServer = false, bool onlyDropHeldItem = false, Vector3 syncedPlayerPosition = default, Vector3 syncedHeldObjectPosition = default, Vector3 syncedHeldObjectRotation = default, Vector3 syncedPlayerCamPosition = default, Vector3 syncedPlayerCamRotation = default) { }
+        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
+        {
+            if (currentlyHeldObjectServer == null) return;
+            SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, placeObject ? placePosition : transform.position, currentlyHeldObjectServer);
+        }
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false, bool dropFromServer = false, bool onlyDropHeldItem = false, Vector3 syncedPlayerPosition = default, Vector3 syncedHeldObjectPosition = default, Vector3 syncedHeldObjectRotation = default, Vector3 syncedPlayerCamPosition = default, Vector3 syncedPlayerCamRotation = default)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                if (ItemSlots[i] != null) DropHeldItem(ItemSlots[i], itemsFall, disconnecting, syncedPlayerPosition, syncedHeldObjectPosition, syncedHeldObjectRotation, syncedPlayerCamPosition, syncedPlayerCamRotation, false, false);
+                ItemSlots[i] = null;
+            }
+            if (ItemOnlySlot != null) DropHeldItem(ItemOnlySlot, itemsFall, disconnecting, syncedPlayerPosition, syncedHeldObjectPosition, syncedHeldObjectRotation, syncedPlayerCamPosition, syncedPlayerCamRotation, false, false);
+            ItemOnlySlot = null;
+            currentlyHeldObjectServer = null;
+            currentlyHeldObject = null;
+            isHoldingObject = false;
+            twoHanded = false;
+        }
+        private void DropHeldItem(GrabbableObject dropObject, bool itemsFall, bool disconnecting, Vector3 syncedPlayerPosition, Vector3 syncedHeldObjectPosition, Vector3 syncedHeldObjectRotation, Vector3 syncedPlayerCamPosition, Vector3 syncedPlayerCamRotation, bool a, bool b)
+        {
+            dropObject.isHeld = false;
+            dropObject.playerHeldBy = null;
+            dropObject.transform.position = transform.position;
+        }
+        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            if (!grabValidated || !grabbedObject.TryGet(out NetworkObject networkObject)) return;
+            GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
+            int slot = FirstEmptyItemSlot(item);
+            if (item == null || slot == -1) return;
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            SwitchToItemSlot(slot, item);
+        }
+        private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem) { if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Grab", setTrue); }
+        private void SwitchToSlotServerRpc(int slot) { }
         public int FirstEmptyItemSlot(GrabbableObject attemptingGrab = null) => -1;
-        private int NextItemSlot(bool forward) => 0;
+        private int NextItemSlot(bool forward) => forward ? (currentItemSlot + 1) % ItemSlots.Length : (currentItemSlot <= 0 ? ItemSlots.Length - 1 : currentItemSlot - 1);
         private void PlaceObjectClientRpc(NetworkObjectReference parentObjectReference, Vector3 placePositionOffset, bool matchRotationOfParent, NetworkObjectReference grabbedObject) { }
-        private void ScrollMouse_performed(UnityEngine.InputSystem.CallbackContext context) { }
+        /// <summary>The game's scroll waits 0.3 s after a switch before it switches again.</summary>
+        private void ScrollMouse_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
+        {
+            if (!IsOwner || timeSinceSwitchingSlots < 0.3f || isGrabbingObjectAnimation || context.ReadValue<float>() == 0f) return;
+            int slot = NextItemSlot(context.ReadValue<float>() > 0f);
+            SwitchToItemSlot(slot);
+            SwitchToSlotServerRpc(slot);
+        }
         public void SetAllItemsInElevator(bool inShipRoom, bool inElevator) { }
         private void SetHoverTipAndCurrentInteractTrigger() { }
-        private void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) { }
-        public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null) { }
-        private void UseUtilitySlot_performed(UnityEngine.InputSystem.CallbackContext context) { }
-        private void ActivateItem_performed(UnityEngine.InputSystem.CallbackContext context) { if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemActivate(true); }
+        private void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1)
+        {
+            if (currentItemSlot == 50 && ItemOnlySlot == dropObject) ItemOnlySlot = null;
+            else if (currentItemSlot >= 0 && currentItemSlot < ItemSlots.Length && ItemSlots[currentItemSlot] == dropObject) ItemSlots[currentItemSlot] = null;
+            dropObject.isHeld = false;
+            dropObject.playerHeldBy = null;
+            dropObject.transform.position = targetFloorPosition;
+            SetItemInElevator(droppedInShipRoom, droppedInElevator, dropObject);
+            if (currentlyHeldObjectServer == dropObject)
+            {
+                currentlyHeldObjectServer = null;
+                currentlyHeldObject = null;
+                isHoldingObject = false;
+                twoHanded = false;
+            }
+        }
+        /// <summary>Slot 50 is the utility slot; the others index ItemSlots.</summary>
+        public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            currentItemSlot = slot;
+            if (fillSlotWithItem != null)
+            {
+                if (slot == 50) ItemOnlySlot = fillSlotWithItem;
+                else ItemSlots[slot] = fillSlotWithItem;
+            }
+            GrabbableObject item = slot == 50 ? ItemOnlySlot : ItemSlots[slot];
+            if (currentlyHeldObjectServer != null && currentlyHeldObjectServer != item) currentlyHeldObjectServer.PocketItem();
+            currentlyHeldObjectServer = item;
+            currentlyHeldObject = item;
+            isHoldingObject = item != null;
+            twoHanded = item != null && item.itemProperties != null && item.itemProperties.twoHanded;
+            if (item != null)
+            {
+                item.playerHeldBy = this;
+                item.EquipItem();
+            }
+            timeSinceSwitchingSlots = 0f;
+        }
+        /// <summary>The game's utility key toggles between the utility slot and slot 0.</summary>
+        private void UseUtilitySlot_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
+        {
+            int slot = currentItemSlot == 50 ? 0 : 50;
+            SwitchToItemSlot(slot);
+            SwitchToSlotServerRpc(slot);
+        }
+        private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemActivate(true); }
         private void SpectateNextPlayer(bool getClosest = false) { }
         private void UpdatePlayerPositionRpc(Vector3 newPos, bool inElevator, bool isInShip, bool exhausted, bool isPlayerGrounded) { }
     }

@@ -121,13 +121,16 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; } = new Vector2Control();
     }
 
-    public struct CallbackContext
-    {
-        public bool performed { get; set; }
-    }
-
     public class InputAction
     {
+        /// <summary>What an action's callback receives; Value is set by the caller.</summary>
+        public struct CallbackContext
+        {
+            public float Value { get; set; }
+            public bool performed => true;
+            public T ReadValue<T>() where T : struct => (T)(object)Value;
+        }
+
         public InputAction(string name) { this.name = name; }
         public string name { get; }
         public ButtonControl Control { get; } = new ButtonControl();
