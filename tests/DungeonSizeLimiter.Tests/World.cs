@@ -37,6 +37,14 @@ namespace DungeonSizeLimiter.Tests
             Game.localPlayerController = Local;
         }
 
+        /// <summary>The ship is down on a moon and the day has started.</summary>
+        public void Land()
+        {
+            Round.inShipPhase = false;
+            Round.shipHasLanded = true;
+            Clock.currentDayTimeStarted = true;
+        }
+
         public static T Spawn<T>(string name) where T : Component
         {
             var go = new GameObject(name);
