@@ -26,7 +26,10 @@ public class RoundManager : NetworkBehaviour
     public List<ulong> playersFinishedGeneratingFloor = new List<ulong>();
     public DunGen.DungeonGenerator dungeonGenerator;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
-    public void DespawnEnemyOnServer(NetworkObjectReference enemyNetworkObject) { }
+    public void DespawnEnemyOnServer(NetworkObjectReference enemyNetworkObject)
+    {
+        if (enemyNetworkObject.TryGet(out NetworkObject networkObject)) networkObject.Despawn();
+    }
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) { }
     private void Awake() { Instance = this; }
     private void Update() { }
@@ -61,7 +64,16 @@ public class RoundManager : NetworkBehaviour
     public bool SpawnRandomDaytimeEnemy(GameObject[] spawnPoints, float timeUpToCurrentHour) => true;
     public void AssignRandomEnemyToVent(EnemyVent vent, float spawnTime) { }
     public void SpawnEnemyOnServer(Vector3 spawnPosition, float yRot, int enemyNumber = -1) { }
-    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null) => default;
+    /// <summary>Spawns a copy of the type's prefab; the stand-in keeps prefabs inactive, so the copy is switched on.</summary>
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        GameObject enemy = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.SetActive(true);
+        NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
+        networkObject.Spawn(true);
+        SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
+        return networkObject;
+    }
     /// <summary>
     /// Despawns everything when told to; otherwise what lies outside the ship, what is
     /// deactivated, and on a team wipe every scrap item. What stays is marked as persisted.
@@ -116,12 +128,12 @@ public class StartOfRound : NetworkBehaviour
     public AudioClip hitPlayerSFX;
     public AudioClip openingHangarDoorAudio;
     public AudioSource shipDoorAudioSource;
-    public void SetDoorsClosedServerRpc(bool closed) { hangarDoorsClosed = closed; }
+    public void SetDoorsClosedServerRpc(bool closed) { SetShipDoorsClosed(closed); }
     public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null) { }
     public void SwitchCamera(Camera newCamera) { activeCamera = newCamera; }
     private void Awake() { Instance = this; }
     private void Start() { }
-    private void Update() { }
+    private void Update() { if (suckingPlayersOutOfShip) SuckLocalPlayerOutOfShipDoor(); }
     private void LateUpdate() { }
     public void StartGame() { }
     public void ShipLeave() { }
@@ -132,9 +144,19 @@ public class StartOfRound : NetworkBehaviour
     public void LoadUnlockables() { }
     public void AutoSaveShipData() { }
     public void EndPlayersFiredSequenceClientRpc() { }
-    public void SetShipDoorsClosed(bool closed) { }
-    public void SetShipDoorsOverheatServerRpc() { }
-    public void SuckLocalPlayerOutOfShipDoor() { }
+    public void SetShipDoorsClosed(bool closed) { hangarDoorsClosed = closed; }
+    public void SetShipDoorsOverheatServerRpc()
+    {
+        HangarShipDoor door = FindObjectOfType<HangarShipDoor>();
+        if (door != null) door.overheated = true;
+        SetShipDoorsClosed(false);
+    }
+    /// <summary>Pulls the local player out through the open door.</summary>
+    public void SuckLocalPlayerOutOfShipDoor()
+    {
+        PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
+        player.externalForces += Vector3.back * 25f;
+    }
     public void UpdatePlayerVoiceEffects() { }
     private IEnumerator openingDoorsSequence() { yield break; }
 }
@@ -375,9 +397,18 @@ public class EnemyAI : NetworkBehaviour
     public virtual void Start() { }
     public virtual void Update() { }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
-    public void KillEnemy(bool destroy = false) { }
-    public virtual void OnCollideWithPlayer(Collider other) { }
-    public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false) => true;
+    public void KillEnemy(bool destroy = false)
+    {
+        isEnemyDead = true;
+        if (destroy && enemyType != null && enemyType.destroyOnDeath) Destroy(gameObject);
+    }
+    /// <summary>Touching a player hurts them.</summary>
+    public virtual void OnCollideWithPlayer(Collider other)
+    {
+        PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>();
+        if (player != null) player.DamagePlayer(30, true, true, CauseOfDeath.Mauling);
+    }
+    public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false) => agent.SetDestination(position);
 }
 public class SandWormAI : EnemyAI
 {
@@ -469,7 +500,20 @@ public class HangarShipDoor : NetworkBehaviour
     public bool overheated;
     public TextMeshProUGUI doorPowerDisplay;
     public InteractTrigger triggerScript;
-    private void Update() { }
+    public float doorPowerDuration = 30f;
+    /// <summary>Closed doors on a moon run out of power; at zero they overheat and open.</summary>
+    private void Update()
+    {
+        if (StartOfRound.Instance.hangarDoorsClosed && StartOfRound.Instance.shipHasLanded)
+        {
+            doorPower = Mathf.Clamp01(doorPower - Time.deltaTime / doorPowerDuration);
+            if (doorPower <= 0f && !overheated) StartOfRound.Instance.SetShipDoorsOverheatServerRpc();
+        }
+        else
+        {
+            doorPower = Mathf.Clamp01(doorPower + Time.deltaTime / doorPowerDuration);
+        }
+    }
     public void PlayDoorAnimation(bool closed) { }
     public void SetDoorButtonsEnabled(bool doorButtonsEnabled) { }
     private void SetScreenDisplay() { }
@@ -478,7 +522,12 @@ public class ShipBuildModeManager : NetworkBehaviour
 {
     public static ShipBuildModeManager Instance { get; set; }
     private void Awake() { Instance = this; }
-    public void PlaceShipObject(Vector3 placementPosition, Vector3 placementRotation, PlaceableShipObject placeableObject, bool placementSFX = true) { }
+    public void PlaceShipObject(Vector3 placementPosition, Vector3 placementRotation, PlaceableShipObject placeableObject, bool placementSFX = true)
+    {
+        Transform moved = placeableObject.parentObject != null ? placeableObject.parentObject : placeableObject.transform;
+        moved.position = placementPosition;
+        moved.eulerAngles = placementRotation;
+    }
     public void ResetShipObjectToDefaultPosition(PlaceableShipObject placeableObject) { }
 }
 public class ScanNodeProperties : MonoBehaviour
@@ -495,7 +544,12 @@ public class QuicksandTrigger : MonoBehaviour
     public bool isWater;
     public bool sinkingLocalPlayer;
     public void StopSinkingLocalPlayer(PlayerControllerB playerScript) { sinkingLocalPlayer = false; }
-    public void OnTriggerStay(Collider other) { }
+    /// <summary>The local player standing in it starts sinking.</summary>
+    public void OnTriggerStay(Collider other)
+    {
+        PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>();
+        if (player != null && player == GameNetworkManager.Instance.localPlayerController) sinkingLocalPlayer = true;
+    }
 }
 public class DoorLock : NetworkBehaviour
 {
@@ -717,8 +771,32 @@ namespace GameNetcodeStuff
         private bool throwingObject;
         private void Awake() { }
         private void Update() { timeSinceSwitchingSlots += Time.deltaTime; }
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default) { }
-        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) { }
+        /// <summary>Marks the player dead where they stand and leaves a body there.</summary>
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        {
+            if (isPlayerDead) return;
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            placeOfDeath = transform.position;
+            StartOfRound round = StartOfRound.Instance;
+            round.livingPlayers--;
+            round.allPlayersDead = round.livingPlayers <= 0;
+            if (spawnBody)
+            {
+                GameObject body = new GameObject("PlayerRagdoll");
+                body.transform.position = transform.position + positionOffset;
+                deadBody = body.AddComponent<DeadBodyInfo>();
+                deadBody.playerScript = this;
+                deadBody.playerObjectId = Array.IndexOf(round.allPlayerScripts, this);
+            }
+        }
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead) return;
+            health -= damageNumber;
+            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+        }
         public void BeginGrabObject() { }
         public void DespawnHeldObject() { }
         private void DespawnHeldObjectOnClient() { }

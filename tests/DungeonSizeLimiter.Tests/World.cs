@@ -57,6 +57,7 @@ namespace DungeonSizeLimiter.Tests
             PlayerControllerB p = Spawn<PlayerControllerB>(name);
             p.playerUsername = name;
             p.transform.position = position;
+            p.thisController = p.gameObject.AddComponent<CharacterController>();
             p.gameplayCamera = new GameObject(name + "Camera").AddComponent<Camera>();
             p.gameplayCamera.transform.SetParent(p.transform, false);
             p.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
