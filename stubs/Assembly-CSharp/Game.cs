@@ -139,7 +139,17 @@ public class StartOfRound : NetworkBehaviour
     public void ShipLeave() { }
     public void SetShipReadyToLand() { }
     public void ReviveDeadPlayers() { }
-    public void ResetShip() { }
+    /// <summary>Puts every piece of furniture back at its default spot.</summary>
+    public void ResetShip()
+    {
+        allPlayersDead = false;
+        foreach (PlaceableShipObject placeable in FindObjectsOfType<PlaceableShipObject>())
+        {
+            Transform moved = placeable.parentObject != null ? placeable.parentObject : placeable.transform;
+            moved.position = Vector3.zero;
+            moved.eulerAngles = Vector3.zero;
+        }
+    }
     public void ResetShipFurniture(bool onlyClearBoughtFurniture = false, bool despawnProps = true) { }
     public void LoadUnlockables() { }
     public void AutoSaveShipData() { }
