@@ -138,7 +138,16 @@ public class StartOfRound : NetworkBehaviour
     public void StartGame() { }
     public void ShipLeave() { }
     public void SetShipReadyToLand() { }
-    public void ReviveDeadPlayers() { }
+    public void ReviveDeadPlayers()
+    {
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            player.isPlayerDead = false;
+            player.health = 100;
+        }
+        allPlayersDead = false;
+        livingPlayers = allPlayerScripts.Length;
+    }
     /// <summary>Puts every piece of furniture back at its default spot.</summary>
     public void ResetShip()
     {
@@ -167,7 +176,17 @@ public class StartOfRound : NetworkBehaviour
         PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;
         player.externalForces += Vector3.back * 25f;
     }
-    public void UpdatePlayerVoiceEffects() { }
+    /// <summary>The living do not hear the dead; the dead hear everyone, flat.</summary>
+    public void UpdatePlayerVoiceEffects()
+    {
+        PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            if (player == local || player.voicePlayerState == null) continue;
+            player.voicePlayerState.Volume = !player.isPlayerDead || local.isPlayerDead ? 1f : 0f;
+            if (player.currentVoiceChatAudioSource != null) player.currentVoiceChatAudioSource.spatialBlend = player.isPlayerDead ? 0f : 1f;
+        }
+    }
     private IEnumerator openingDoorsSequence() { yield break; }
 }
 public class HUDManager : NetworkBehaviour
@@ -199,7 +218,11 @@ public class HUDManager : NetworkBehaviour
     private void Awake() { Instance = this; }
     private void Start() { }
     private void Update() { playerPingingScan -= Time.deltaTime; }
-    public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "", int playerWhoSent = -1, bool dontRepeat = false) { }
+    public List<string> ChatMessageHistory = new List<string>();
+    public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "", int playerWhoSent = -1, bool dontRepeat = false)
+    {
+        ChatMessageHistory.Add(string.IsNullOrEmpty(nameOfUserWhoTyped) ? chatMessage : nameOfUserWhoTyped + ": " + chatMessage);
+    }
     public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => AddChatMessage(chatMessage, "", playerId);
     private void AssignNewNodes(PlayerControllerB playerScript) { }
     private bool NodeIsNotVisible(ScanNodeProperties node, int elementIndex) => false;
@@ -274,6 +297,7 @@ public class IngamePlayerSettings : MonoBehaviour
 {
     public static IngamePlayerSettings Instance { get; set; }
     public UnityEngine.InputSystem.PlayerInput playerInput;
+    private void Awake() { Instance = this; }
 }
 public class Terminal : NetworkBehaviour
 {
@@ -780,13 +804,16 @@ namespace GameNetcodeStuff
         private float timeSinceSwitchingSlots = 1f;
         private bool throwingObject;
         private void Awake() { }
-        private void Update() { timeSinceSwitchingSlots += Time.deltaTime; }
+        private void Update()
+        {
+            timeSinceSwitchingSlots += Time.deltaTime;
+            if (IsOwner && isPlayerControlled && !isPlayerDead) SetHoverTipAndCurrentInteractTrigger();
+        }
         /// <summary>Marks the player dead where they stand and leaves a body there.</summary>
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
         {
             if (isPlayerDead) return;
             isPlayerDead = true;
-            isPlayerControlled = false;
             health = 0;
             placeOfDeath = transform.position;
             StartOfRound round = StartOfRound.Instance;
@@ -907,7 +934,7 @@ namespace GameNetcodeStuff
         }
         private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemActivate(true); }
         private void SpectateNextPlayer(bool getClosest = false) { }
-        private void UpdatePlayerPositionRpc(Vector3 newPos, bool inElevator, bool isInShip, bool exhausted, bool isPlayerGrounded) { }
+        private void UpdatePlayerPositionRpc(Vector3 newPos, bool inElevator, bool isInShip, bool exhausted, bool isPlayerGrounded) { serverPlayerPosition = newPos; }
     }
 }
 
