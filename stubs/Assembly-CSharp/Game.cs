@@ -137,7 +137,7 @@ public class StartOfRound : NetworkBehaviour
     private void LateUpdate() { }
     public void StartGame() { }
     public void ShipLeave() { }
-    public void SetShipReadyToLand() { }
+    public void SetShipReadyToLand() { inShipPhase = true; shipHasLanded = false; }
     public void ReviveDeadPlayers()
     {
         foreach (PlayerControllerB player in allPlayerScripts)
@@ -310,7 +310,14 @@ public class Terminal : NetworkBehaviour
     private void Update() { }
     public void BeginUsingTerminal() { }
     public void QuitTerminal(bool syncTerminalInUse = true) { }
-    public void RotateShipDecorSelection() { }
+    /// <summary>The game stocks a few random decor items at a time.</summary>
+    public void RotateShipDecorSelection()
+    {
+        List<TerminalNode> all = StartOfRound.Instance.unlockablesList.unlockables
+            .Where(u => u.shopSelectionNode != null && !u.alwaysInStock).Select(u => u.shopSelectionNode).ToList();
+        ShipDecorSelection.Clear();
+        ShipDecorSelection.AddRange(all.OrderBy(_ => UnityEngine.Random.value).Take(2));
+    }
     private string TextPostProcess(string modifiedDisplayText, TerminalNode node) => modifiedDisplayText;
 }
 public class TerminalNode : ScriptableObject
