@@ -778,6 +778,7 @@ namespace GameNetcodeStuff
         public float fallValueUncapped;
         public Vector3 externalForces;
         public Vector2 moveInputVector;
+        public bool isSinking;
         public Vector3 placeOfDeath;
         public Vector3 serverPlayerPosition;
         public int currentItemSlot;

@@ -18,6 +18,14 @@ namespace DungeonSizeLimiter.Tests
             Root = Path.Combine(Path.GetTempPath(), "dsl-tests-" + Guid.NewGuid().ToString("N"));
             Logger.Listeners.Add(this);
             Loader.LayOut(Root);
+            // The whole modpack: every other mod's stand-in goes in plugins/, as a player would have it.
+            foreach (string mod in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "mods"), "*.dll"))
+                File.Copy(mod, Path.Combine(BepInEx.Paths.PluginPath, Path.GetFileName(mod)), true);
+            // The game folder, whose Cache/AssetBundles holds one pre-decompressed bundle.
+            UnityEngine.Application.dataPath = Path.Combine(Root, "Game_Data");
+            CacheDir = Path.Combine(Root, "Cache", "AssetBundles");
+            Directory.CreateDirectory(CacheDir);
+            File.WriteAllText(Path.Combine(CacheDir, "moonbundle_0a1b2c3d"), "decompressed");
             Plugin = Loader.Start();
             StartLog = Lines.ToList();
             StartEngineLimits = (UnityEngine.QualitySettings.asyncUploadBufferSize, UnityEngine.QualitySettings.asyncUploadTimeSlice, UnityEngine.Application.backgroundLoadingPriority);
@@ -26,6 +34,7 @@ namespace DungeonSizeLimiter.Tests
         public (int BufferSize, int TimeSlice, UnityEngine.ThreadPriority Priority) StartEngineLimits { get; }
 
         public string Root { get; }
+        public string CacheDir { get; }
         public Plugin Plugin { get; }
         public List<string> StartLog { get; }
 

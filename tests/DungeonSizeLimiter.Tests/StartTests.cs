@@ -45,7 +45,10 @@ namespace DungeonSizeLimiter.Tests
             string root = Path.Combine(Path.GetTempPath(), "dsl-settings-" + Guid.NewGuid().ToString("N"));
             string cfg = Path.Combine(root, "BepInEx", "config", "com.veltabex.dungeonsizelimiter.cfg");
 
+            // No other mod in plugins/: the start still patches everything and logs no error.
             string first = RunExample(root);
+            Assert.Contains("[Core] Finished patching 19/19 core patch modules.", first);
+            Assert.DoesNotContain("[Error", first);
             Assert.Contains("Dungeon Size Clamped to 1.35x", first);
             string text = File.ReadAllText(cfg);
             Assert.Contains("MaxDungeonSizeMultiplier = 1.35", text);

@@ -1,0 +1,22 @@
+// Stand-in for the DawnLib mod: its registration handlers, which rewrite a moon's spawn weights
+// and zero what they do not know, as the plugin's hooks expect.
+namespace Dawn
+{
+    public static class ItemRegistrationHandler
+    {
+        public static void FreezeItemContent() { }
+        public static void UpdateItemWeightsOnLevel(SelectableLevel level)
+        {
+            foreach (SpawnableItemWithRarity scrap in level.spawnableScrap) scrap.rarity = 0;
+        }
+    }
+
+    public static class EnemyRegistrationHandler
+    {
+        public static void RegisterEnemies() { }
+        public static void UpdateEnemyWeightsOnLevel(SelectableLevel level)
+        {
+            foreach (SpawnableEnemyWithRarity enemy in level.Enemies) enemy.rarity = 0;
+        }
+    }
+}
