@@ -101,8 +101,8 @@ namespace DungeonSizeLimiter.Tests
             {
                 var moons = ((IList)Call("CrackedTerminal.Ship", "Moons")).Cast<object>().ToList();
                 Type moonType = T("CrackedTerminal.Ship+Moon");
-                object rendMoon = moons.Single(m => AccessTools.Field(moonType, "Level").GetValue(m) == rend);
-                object dineMoon = moons.Single(m => AccessTools.Field(moonType, "Level").GetValue(m) == dine);
+                object rendMoon = moons.Single(m => ReferenceEquals(AccessTools.Field(moonType, "Level").GetValue(m), rend));
+                object dineMoon = moons.Single(m => ReferenceEquals(AccessTools.Field(moonType, "Level").GetValue(m), dine));
                 Assert.Equal(550, AccessTools.Field(moonType, "Cost").GetValue(rendMoon));
 
                 object result = Call("CrackedTerminal.Ship", "Route", dineMoon);
