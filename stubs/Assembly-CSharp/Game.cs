@@ -436,7 +436,7 @@ public class EnemyAI : NetworkBehaviour
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) => KillEnemy(overrideDestroy);
     public void KillEnemyServerRpc(bool destroy) => KillEnemy(destroy);
     public virtual void Start() { }
-    public virtual void Update() { }
+    public virtual void Update() { if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime; }
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
     public void KillEnemy(bool destroy = false)
     {

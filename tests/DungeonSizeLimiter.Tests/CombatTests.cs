@@ -82,7 +82,10 @@ namespace DungeonSizeLimiter.Tests
 
             Assert.Equal(5 - Configuration.KickDamage.Value, enemy.enemyHP);
             Assert.Contains(ChatRecorder.Sent, m => m.StartsWith($"DSL_KICK_EVENT:0:{enemy.NetworkObjectId}:"));
-            Assert.True(enemy.GetComponent<EnemyRagdollController>().isKnockedDown);
+            EnemyRagdollController ragdoll = enemy.GetComponent<EnemyRagdollController>();
+            Assert.True(ragdoll.isKnockedDown);
+            EngineLoop.Run(5f);
+            Assert.False(ragdoll.isKnockedDown);
 
             EnemyAI other = Enemy(new Vector3(30, 0, 0));
             world.Hud.AddChatMessage($"DSL_KICK_EVENT:0:{other.NetworkObjectId}:0.00:0.00:1.00:8.5:2.5");

@@ -78,19 +78,11 @@ namespace DungeonSizeLimiter.Tests
             Assert.False((bool)AccessTools.Property(toggle.GetType(), "Value").GetValue(toggle));
         }
 
-        private static SelectableLevel Moon(string name, int id)
-        {
-            var level = ScriptableObject.CreateInstance<SelectableLevel>();
-            level.PlanetName = name;
-            level.levelID = id;
-            return level;
-        }
-
         [Fact]
         public void CrackedTerminal_ListsAllMoonsWithPrices_RefusesLockedOnes_AndFixesItsScrollbar()
         {
             using var world = new World();
-            SelectableLevel rend = Moon("85 Rend", 40), dine = Moon("7 Dine", 41);
+            SelectableLevel rend = World.Moon("85 Rend", 40), dine = World.Moon("7 Dine", 41);
             world.Round.levels = new[] { rend, dine };
             var terminal = World.Spawn<Terminal>("Terminal");
             terminal.moonsCatalogueList = new[] { rend };
@@ -131,7 +123,7 @@ namespace DungeonSizeLimiter.Tests
             bolt.itemName = "Big bolt";
             bolt.isScrap = true;
             bolt.spawnPrefab = new GameObject("Big bolt");
-            SelectableLevel moon = Moon("20 Adamance", 42);
+            SelectableLevel moon = World.Moon("20 Adamance", 42);
             moon.spawnableScrap.Add(new SpawnableItemWithRarity(bolt, 30));
             world.Round.levels = new[] { moon };
 
@@ -185,7 +177,7 @@ namespace DungeonSizeLimiter.Tests
         public void RandomInteriors_KeepsTheNativeInterior_OutsideTheChance()
         {
             using var world = new World();
-            world.Manager.currentLevel = Moon("56 Vow", 43);
+            world.Manager.currentLevel = World.Moon("56 Vow", 43);
             int seed = Enumerable.Range(1, 1000).First(s => new System.Random(s ^ "56 Vow".GetHashCode() ^ 979074077).NextDouble() * 100.0 > Configuration.RandomInteriorChancePercentage.Value);
             object[] args = { world.Manager, seed, 0, 0 };
 
@@ -205,7 +197,7 @@ namespace DungeonSizeLimiter.Tests
             Assert.DoesNotContain("SlushyRH.LethalCompany.FreeMoons", Harmony.GetPatchInfo(terminalStart).Owners);
 
             using var world = new World();
-            SelectableLevel vow = Moon("56 Vow", 44);
+            SelectableLevel vow = World.Moon("56 Vow", 44);
             world.Manager.currentLevel = vow;
             world.Manager.LoadNewLevel(1, vow);
             Assert.Same(vow, world.Manager.currentLevel);
@@ -269,7 +261,7 @@ namespace DungeonSizeLimiter.Tests
         public void WesleyMoonScripts_ForcedLocksAreRead()
         {
             using var world = new World();
-            SelectableLevel titan = Moon("8 Titan", 45);
+            SelectableLevel titan = World.Moon("8 Titan", 45);
             world.Round.levels = new[] { titan };
             var locks = (IList)Get("WesleyMoonScripts.ScriptableObjects.WesleyProgressionIntegration", "AllLevels");
             locks.Add(New("WesleyMoonScripts.ScriptableObjects.LevelProgressionConfig", ("planetName", "8 Titan"), ("forceLock", true)));

@@ -14,14 +14,6 @@ namespace DungeonSizeLimiter.Tests
         private readonly PluginFixture f;
         public MoonTerminalTests(PluginFixture fixture) { f = fixture; }
 
-        private static SelectableLevel Moon(string name, int id)
-        {
-            var level = ScriptableObject.CreateInstance<SelectableLevel>();
-            level.PlanetName = name;
-            level.levelID = id;
-            return level;
-        }
-
         private static Item Scrap(string name, List<ItemGroup> groups = null)
         {
             var item = ScriptableObject.CreateInstance<Item>();
@@ -51,7 +43,7 @@ namespace DungeonSizeLimiter.Tests
             using var world = new World();
             Item bolt = Scrap("Big bolt"), bell = Scrap("Brass bell");
             EnemyType crawler = Monster("Crawler"), dog = Monster("Eyeless dog", outside: true), bee = Monster("Manticoil", daytime: true);
-            SelectableLevel vow = Moon("56 Vow", 0), march = Moon("61 March", 1);
+            SelectableLevel vow = World.Moon("56 Vow", 0), march = World.Moon("61 March", 1);
             vow.spawnableScrap.Add(new SpawnableItemWithRarity(bolt, 40));
             march.spawnableScrap.Add(new SpawnableItemWithRarity(bell, 5));
             vow.Enemies.Add(new SpawnableEnemyWithRarity(crawler, 30));
@@ -93,7 +85,7 @@ namespace DungeonSizeLimiter.Tests
             try
             {
                 using var world = new World();
-                SelectableLevel vow = Moon("56 Vow", 0), march = Moon("61 March", 1);
+                SelectableLevel vow = World.Moon("56 Vow", 0), march = World.Moon("61 March", 1);
                 vow.spawnableScrap.Add(new SpawnableItemWithRarity(Scrap("Big bolt"), 40));
                 march.Enemies.Add(new SpawnableEnemyWithRarity(Monster("Crawler"), 30));
                 world.Round.levels = new[] { vow, march };
@@ -114,7 +106,7 @@ namespace DungeonSizeLimiter.Tests
         public void TerminalRoutes_ConfirmRoutes_TheMoonIsCatalogued_AndAZeroPriceIsFilled()
         {
             using var world = new World();
-            SelectableLevel rend = Moon("85 Rend", 0);
+            SelectableLevel rend = World.Moon("85 Rend", 0);
             world.Round.levels = new[] { rend };
             var reroute = ScriptableObject.CreateInstance<TerminalNode>();
             reroute.buyRerouteToMoon = 0;

@@ -45,6 +45,14 @@ namespace DungeonSizeLimiter.Tests
             Clock.currentDayTimeStarted = true;
         }
 
+        public static SelectableLevel Moon(string name, int id)
+        {
+            var level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.PlanetName = name;
+            level.levelID = id;
+            return level;
+        }
+
         public static T Spawn<T>(string name) where T : Component
         {
             var go = new GameObject(name);
