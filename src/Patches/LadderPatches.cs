@@ -29,14 +29,24 @@ namespace DungeonSizeLimiter.Patches
             }
         }
 
-        // 1. Two-handed ladders: the ladder stops refusing players whose hands are full.
+        // 1. Two-handed ladders: for this use, the ladder does not refuse players whose hands are
+        // full. The ladder's own flag is put back afterwards, so turning the setting off restores
+        // the game's refusal.
         [HarmonyPatch(typeof(InteractTrigger), "Interact")]
         [HarmonyPrefix]
-        public static void InteractTrigger_Interact_Prefix(InteractTrigger __instance)
+        public static void InteractTrigger_Interact_Prefix(InteractTrigger __instance, out bool __state)
         {
+            __state = __instance != null && __instance.twoHandedItemAllowed;
             if (__instance == null || !__instance.isLadder || !Configuration.EnableTwoHandedLadders.Value) return;
             EnsureHeartbeat();
             __instance.twoHandedItemAllowed = true;
+        }
+
+        [HarmonyPatch(typeof(InteractTrigger), "Interact")]
+        [HarmonyFinalizer]
+        public static void InteractTrigger_Interact_Finalizer(InteractTrigger __instance, bool __state)
+        {
+            if (__instance != null) __instance.twoHandedItemAllowed = __state;
         }
 
         // 2 & 3. Auto-climb and Space jump-off, for the local player only.

@@ -28,13 +28,13 @@ namespace DungeonSizeLimiter.Tests
             var ladder = Ladder(new Vector3(0, 0, 0.6f));
             p.twoHanded = true;
 
+            ladder.Interact(p.transform);
+            Assert.True(p.isClimbingLadder);
+            ladder.StopSpecialAnimation();
             Configuration.EnableTwoHandedLadders.Value = false;
             ladder.Interact(p.transform);
             Assert.False(p.isClimbingLadder);
             Configuration.EnableTwoHandedLadders.Value = true;
-            ladder.Interact(p.transform);
-            Assert.True(p.isClimbingLadder);
-            ladder.StopSpecialAnimation();
 
             p.moveInputVector = new Vector2(0, 1);
             EngineLoop.Run(1.1f);
