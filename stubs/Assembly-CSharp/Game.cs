@@ -396,7 +396,6 @@ public class SpawnableOutsideObjectWithRarity
 public class PlayerVoiceIngameSettings : MonoBehaviour
 {
     public bool set2D;
-    public AudioSource voiceAudio;
 }
 public class AllItemsList : ScriptableObject
 {
@@ -484,7 +483,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool isInShipRoom;
     public bool isInFactory = true;
     public bool scrapPersistedThroughRounds;
-    public int scrapValue;
     public PlayerControllerB playerHeldBy;
     public PlayerControllerB previousPlayerHeldBy;
     public bool isBeingUsed;
@@ -630,7 +628,6 @@ public class UnlockableItem
 {
     public string unlockableName = "";
     public bool spawnPrefab;
-    public GameObject prefabObject;
     public bool alreadyUnlocked;
     public bool hasBeenUnlockedByPlayer;
     public bool inStorage;
@@ -647,17 +644,13 @@ public class UnlockablesList : ScriptableObject
 public enum ScreenShakeType { Small, Big, Long, VeryStrong }
 public class HUDElement
 {
-    public CanvasGroup canvasGroup;
-    public float targetAlpha = 1f;
 }
 public class InteractTrigger : MonoBehaviour
 {
     public bool interactable = true;
     public bool isLadder;
     public bool twoHandedItemAllowed = true;
-    public string hoverTip = "";
     public bool isPlayingSpecialAnimation;
-    public Transform topOfLadderPosition;
     public Transform bottomOfLadderPosition;
     private PlayerControllerB playerUsing;
 
@@ -706,7 +699,6 @@ public class AutoParentToShip : MonoBehaviour
 {
     public int unlockableID = -1;
     public Vector3 positionOffset;
-    public Vector3 rotationOffset;
 }
 public class ForestGiantAI : EnemyAI { }
 public class RadMechAI : EnemyAI

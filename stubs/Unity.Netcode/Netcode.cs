@@ -66,8 +66,6 @@ namespace Unity.Netcode
         /// <summary>Set by the caller; the game sets it for the local player's own objects.</summary>
         public bool IsOwner { get; set; }
         public ulong OwnerClientId { get; set; }
-        public virtual void OnNetworkSpawn() { }
-        public virtual void OnNetworkDespawn() { }
         public virtual void OnDestroy() { }
     }
 
@@ -94,19 +92,9 @@ namespace Unity.Netcode
         public T Value { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute { public bool RequireOwnership { get; set; } = true; }
-    public struct ClientRpcParams { }
-    public struct ServerRpcParams { }
 }
 
 namespace Unity.Netcode.Components
 {
     public class NetworkTransform : NetworkBehaviour { }
-    public class NetworkAnimator : NetworkBehaviour
-    {
-        public Animator Animator { get; set; }
-    }
 }

@@ -13,23 +13,14 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
     public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -42,30 +33,17 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
         public int renderQueue { get; set; }
         public void SetColor(string name, Color value) { props[name] = value; if (name == "_Color" || name == "_BaseColor") color = value; }
-        public Color GetColor(string name) => props.TryGetValue(name, out object v) ? (Color)v : color;
         public void SetFloat(string name, float value) => props[name] = value;
         public float GetFloat(string name) => props.TryGetValue(name, out object v) ? (float)v : 0f;
-        public void SetInt(string name, int value) => props[name] = value;
-        public void SetTexture(string name, Texture value) { props[name] = value; if (name == "_MainTex" || name == "_BaseColorMap") mainTexture = value; }
-        public bool HasProperty(string name) => true;
         public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
-        public void SetOverrideTag(string tag, string value) { }
     }
 
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
         public Material material { get; set; } = new Material((Shader)null);
-        public Material sharedMaterial { get => material; set => material = value; }
         public Material[] materials { get => new[] { material }; set => material = value.FirstOrDefault(); }
-        public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public bool isVisible => enabled;
-        public ShadowCastingMode shadowCastingMode { get; set; }
-        public bool receiveShadows { get; set; }
-        public int sortingOrder { get; set; }
-        public bool forceRenderingOff { get; set; }
     }
     public class MeshRenderer : Renderer { }
     public class SpriteRenderer : Renderer
@@ -76,7 +54,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public bool updateWhenOffscreen { get; set; }
     }
     public class MeshFilter : Component
     {
@@ -96,23 +73,11 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { Array.Copy(points, positions, Math.Min(points.Length, positions.Length)); return points.Length; }
-    }
-
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; }
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public void Clear() { }
     }
 
     public struct GradientColorKey
@@ -150,7 +115,6 @@ namespace UnityEngine
                 if (time <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
             return keys[keys.Length - 1].value;
         }
-        public int AddKey(float time, float value) { keys = (keys ?? new Keyframe[0]).Append(new Keyframe(time, value)).ToArray(); return keys.Length - 1; }
     }
 
     public class Mesh : Object
@@ -161,12 +125,10 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
-        public IndexFormat indexFormat { get; set; }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
         public void SetTriangles(int[] inTriangles, int submesh) => triangles = (int[])inTriangles.Clone();
         public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void RecalculateNormals() => normals = vertices.Select(_ => Vector3.up).ToArray();
         public void RecalculateBounds()
         {
@@ -197,12 +159,7 @@ namespace UnityEngine
         }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
         public TextureFormat format { get; private set; }
-        public static Texture2D whiteTexture => new Texture2D(4, 4);
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -248,7 +205,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     /// <summary>Keeps what it was told to play: clip, one-shots and their volumes, for callers to read.</summary>
@@ -258,39 +214,30 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public int priority { get; set; } = 128;
         public float panStereo { get; set; }
         public float time { get; set; }
         public bool bypassEffects { get; set; }
         public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
         public readonly List<AudioClip> PlayedOneShots = new List<AudioClip>();
         public void Play() { isPlaying = clip != null; }
-        public void PlayDelayed(float delay) => Play();
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
-        public void UnPause() { isPlaying = clip != null; }
         public void PlayOneShot(AudioClip c) => PlayedOneShots.Add(c);
         public void PlayOneShot(AudioClip c, float volumeScale) => PlayedOneShots.Add(c);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
     }
 
-    public class AudioListener : Behaviour { }
     public class AudioHighPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 10f; }
     public class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 5000f; public float lowpassResonanceQ { get; set; } = 1f; }
-    public class AudioReverbFilter : Behaviour { }
 
     public class Light : Behaviour
     {
@@ -309,12 +256,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; }
-        public Color backgroundColor { get; set; }
         public float depth { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public Vector3 velocity => Vector3.zero;
 
         /// <summary>A plain pinhole projection along the camera's forward axis.</summary>
@@ -330,35 +272,22 @@ namespace UnityEngine
             Vector3 s = WorldToScreenPoint(position);
             return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
-        public Ray ScreenPointToRay(Vector3 pos) => new Ray(transform.position, transform.forward);
-        public Ray ViewportPointToRay(Vector3 pos) => new Ray(transform.position, transform.forward);
-        public void Render() { }
     }
 
     public class Animator : Behaviour
     {
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
         public void SetBool(string name, bool value) => parameters[name] = value;
         public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && (bool)v;
         public void SetFloat(string name, float value) => parameters[name] = value;
         public float GetFloat(string name) => parameters.TryGetValue(name, out object v) ? (float)v : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) ? (int)v : 0;
         public void SetTrigger(string name) => parameters[name] = true;
         public void ResetTrigger(string name) => parameters.Remove(name);
         public void Play(string stateName) { }
         public void Play(string stateName, int layer) { }
-        public void Rebind() { }
         public void Update(float deltaTime) { }
-        public int layerCount => 1;
-        public void SetLayerWeight(int layerIndex, float weight) { }
     }
-    public class RuntimeAnimatorController : Object { }
-    public class Animation : Behaviour { }
 
     public class Rigidbody : Component
     {
@@ -371,7 +300,6 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 LastForce { get; private set; }
@@ -383,12 +311,6 @@ namespace UnityEngine
         }
         public void AddTorque(Vector3 torque) { }
         public void AddTorque(Vector3 torque, ForceMode mode) { }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => AddForce(force, mode);
-        public void AddExplosionForce(float force, Vector3 position, float radius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force) { }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public class Collider : Component
@@ -418,11 +340,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public int direction { get; set; } = 1;
     }
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-    }
     public class CharacterController : Collider
     {
         public Vector3 velocity { get; set; }
@@ -443,29 +360,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; set; }
     }
 
-    public class ParticleSystem : Component
-    {
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
-        public void Emit(int count) { }
-    }
-
-    public class Canvas : Behaviour
-    {
-        public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
-    }
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-    }
-    public class CanvasRenderer : Component { }
-
     // IMGUI: calls are accepted and recorded as labels; nothing is drawn.
     public class GUIStyle
     {
@@ -475,7 +369,6 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public FontStyle fontStyle { get; set; }
         public bool richText { get; set; }
-        public bool wordWrap { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * fontSize * 0.6f, fontSize * 1.2f);
     }

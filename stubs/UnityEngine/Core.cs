@@ -303,8 +303,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSecondsRealtime(float time) { seconds = time; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> predicate;
@@ -321,7 +319,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<(Coroutine co, float wakeAt, Func<bool> waitWhile)> coroutines = new List<(Coroutine, float, Func<bool>)>();
-        private readonly List<(string method, float at, float repeat)> invokes = new List<(string, float, float)>();
+        private readonly List<(string method, float at)> invokes = new List<(string, float)>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -342,11 +340,9 @@ namespace UnityEngine
             foreach (var c in coroutines) c.co.done = true;
             coroutines.Clear();
         }
-        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
+        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time));
         public void CancelInvoke() => invokes.Clear();
         public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
 
         internal void RunInvokes()
         {
@@ -354,7 +350,6 @@ namespace UnityEngine
             {
                 if (inv.at > Time.time) continue;
                 invokes.Remove(inv);
-                if (inv.repeat > 0f) invokes.Add((inv.method, inv.at + inv.repeat, inv.repeat));
                 EngineLoop.Call(this, inv.method);
             }
         }
@@ -370,8 +365,6 @@ namespace UnityEngine
     {
         internal static readonly List<(float at, Object obj)> Delayed = new List<(float, Object)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-
-        public static int FrameCount => Time.frameCount;
 
         internal static void Call(Behaviour b, string method)
         {
@@ -492,7 +485,6 @@ namespace UnityEngine
         public Transform root => parentValue == null ? this : parentValue.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentValue == null ? 0 : parentValue.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (parentValue == null) return;
@@ -500,7 +492,6 @@ namespace UnityEngine
             parentValue.children.Insert(Math.Min(index, parentValue.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform p)
         {
@@ -542,14 +533,10 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 worldPosition) { Vector3 d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) => LookAt(target.position);
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Translate(Vector3 v) => position += rotation * v;
 
         public Transform Find(string n)
         {
@@ -561,7 +548,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         internal T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         internal T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -589,7 +575,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; }
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }

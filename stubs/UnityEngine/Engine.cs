@@ -13,8 +13,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RuntimePlatform { WindowsPlayer = 2 }
 
     public interface ILogHandler
     {
@@ -53,7 +51,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => unityLogger.LogFormat(LogType.Warning, null, "{0}", message);
         public static void LogError(object message) => unityLogger.LogFormat(LogType.Error, null, "{0}", message);
         public static void LogException(Exception exception) => unityLogger.LogException(exception, null);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
     }
 
     public static class Time
@@ -87,11 +84,8 @@ namespace UnityEngine
         public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
         public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static void Quit() { }
     }
 
     public static class QualitySettings
@@ -99,7 +93,6 @@ namespace UnityEngine
         public static int asyncUploadBufferSize { get; set; } = 4;
         public static int asyncUploadTimeSlice { get; set; } = 2;
         public static bool asyncUploadPersistentBuffer { get; set; } = true;
-        public static int vSyncCount { get; set; }
     }
 
     public static class Screen
@@ -123,7 +116,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -157,10 +149,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 
     /// <summary>Hands on to System.Text.Json, with public fields, as Unity's serializer reads them.</summary>
@@ -182,7 +170,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
         public static T Load<T>(string path) where T : Object => Assets.OfType<T>().FirstOrDefault(a => a.name == path);
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public class AsyncOperation : YieldInstruction
@@ -210,11 +197,7 @@ namespace UnityEngine
         public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc) => LoadFromFileAsync(path);
         public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc, ulong offset) => LoadFromFileAsync(path);
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToArray();
-        public bool isStreamedSceneAssetBundle => false;
-        public string[] GetAllAssetNames() => new string[0];
-        public string[] GetAllScenePaths() => new string[0];
         public T LoadAsset<T>(string name) where T : Object => null;
-        public void Unload(bool unloadAllLoadedObjects) { Loaded.Remove(this); }
     }
 
     public class AssetBundleCreateRequest : AsyncOperation
@@ -231,9 +214,5 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)]
     public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SpaceAttribute : Attribute { }
 }

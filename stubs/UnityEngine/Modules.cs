@@ -22,8 +22,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
         private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
 
         public static void Press(KeyCode key) { if (held.Add(key)) pendingDown.Add(key); }
         public static void Release(KeyCode key) { if (held.Remove(key)) pendingUp.Add(key); }
@@ -39,16 +37,6 @@ namespace UnityEngine
         }
         internal static void EndFrame() { }
 
-        public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
     }
 }
 
@@ -73,7 +61,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl() { All.Add(this); }
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => downNow;
-        public bool wasReleasedThisFrame => upNow;
         public float ReadValue() => pressed ? 1f : 0f;
         public void Press() { if (!pressed) { pressed = true; pendingDown = true; } }
         public void Release() { if (pressed) { pressed = false; pendingUp = true; } }
@@ -107,7 +94,6 @@ namespace UnityEngine.InputSystem
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl leftAltKey => this[Key.LeftAlt];
         public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl altKey => this[Key.LeftAlt];
     }
 
     public class Mouse : InputDevice
@@ -127,7 +113,6 @@ namespace UnityEngine.InputSystem
         public struct CallbackContext
         {
             public float Value { get; set; }
-            public bool performed => true;
             public T ReadValue<T>() where T : struct => (T)(object)Value;
         }
 
@@ -135,8 +120,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public ButtonControl Control { get; } = new ButtonControl();
         public bool IsPressed() => Control.isPressed;
-        public bool WasPressedThisFrame() => Control.wasPressedThisFrame;
-        public bool WasReleasedThisFrame() => Control.wasReleasedThisFrame;
         public T ReadValue<T>() where T : struct => (T)(object)Control.ReadValue();
         public bool triggered => Control.wasPressedThisFrame;
     }
@@ -161,7 +144,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshObstacleShape { Capsule, Box }
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
 
     public struct NavMeshHit
     {
@@ -177,8 +159,6 @@ namespace UnityEngine.AI
         internal Vector3[] points = new Vector3[0];
         public Vector3[] corners => points;
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public int GetCornersNonAlloc(Vector3[] results) { Array.Copy(points, results, Math.Min(points.Length, results.Length)); return Math.Min(points.Length, results.Length); }
-        public void ClearCorners() => points = new Vector3[0];
     }
 
     /// <summary>No baked mesh: every point is on the mesh and every path is a straight line.</summary>
@@ -197,7 +177,6 @@ namespace UnityEngine.AI
             return true;
         }
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = targetPosition }; return false; }
-        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = sourcePosition, hit = true }; return true; }
     }
 
     public class NavMeshAgent : Behaviour
@@ -206,23 +185,15 @@ namespace UnityEngine.AI
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
         public float angularSpeed { get; set; } = 120f;
-        public float stoppingDistance { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
-        public float remainingDistance => Vector3.Distance(transform.position, destination);
         public bool isStopped { get; set; }
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public bool autoBraking { get; set; } = true;
-        public bool hasPath => path.corners.Length > 0;
-        public bool pathPending => false;
         public bool isOnNavMesh { get; set; } = true;
-        public bool isOnOffMeshLink => false;
         public int areaMask { get; set; } = -1;
         public Vector3 velocity { get; set; }
-        public Vector3 nextPosition { get => transform.position; set { } }
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
         public NavMeshPath path { get; set; } = new NavMeshPath();
         public bool SetDestination(Vector3 target)
         {
@@ -231,9 +202,7 @@ namespace UnityEngine.AI
         }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
         public bool Warp(Vector3 newPosition) { transform.position = newPosition; return true; }
-        public void ResetPath() => path = new NavMeshPath();
         public void Move(Vector3 offset) => transform.position += offset;
-        public bool SetPath(NavMeshPath p) { path = p; return true; }
     }
 
     public class NavMeshObstacle : Behaviour
@@ -285,8 +254,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
     public class UIBehaviour : MonoBehaviour { }
     public interface IEventSystemHandler { }
@@ -305,26 +272,14 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
     }
     public class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-    }
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
     public class Text : MaskableGraphic
     {
@@ -344,7 +299,6 @@ namespace UnityEngine.UI
     }
     public class Toggle : Selectable
     {
-        public bool isOn { get; set; }
     }
     public class Scrollbar : Selectable
     {
@@ -353,7 +307,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public float value { get; set; }
         public float size { get; set; }
-        public int numberOfSteps { get; set; }
     }
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
@@ -369,9 +322,7 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public Vector2 normalizedPosition { get; set; }
         /// <summary>Moves the view by the scroll delta times the sensitivity, as the game's UI would.</summary>
         public virtual void OnScroll(PointerEventData data)
         {
@@ -383,47 +334,27 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
     public class LayoutGroup : UIBehaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
     public class HorizontalLayoutGroup : LayoutGroup { }
-    public class ContentSizeFitter : UIBehaviour { }
-    public class LayoutElement : UIBehaviour { }
-    public class CanvasScaler : UIBehaviour { }
-    public class GraphicRaycaster : UIBehaviour { }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
     public struct Scene
     {
         public string name { get; set; }
         public bool isLoaded => true;
-        public bool IsValid() => name != null;
     }
     public static class SceneManager
     {
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static Scene GetActiveScene() => new Scene { name = "SampleSceneRelay" };
-        public static int sceneCount => 1;
-        public static void RaiseSceneLoaded(string name) => sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Additive);
-        public static void RaiseSceneUnloaded(string name) => sceneUnloaded?.Invoke(new Scene { name = name });
     }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : UnityEngine.Object
-    {
-        public bool SetFloat(string name, float value) => true;
-        public bool GetFloat(string name, out float value) { value = 0f; return true; }
-    }
     public class AudioMixerGroup : UnityEngine.Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 }
 
@@ -431,7 +362,6 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Center = 514, Left = 513, Right = 516, BottomRight = 1028, Bottom = 1026, BottomLeft = 1025 }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
 
     public class TMP_FontAsset : UnityEngine.Object { }
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -441,22 +371,13 @@ namespace TMPro
         public TMP_FontAsset font { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public FontStyles fontStyle { get; set; }
-        public bool enableWordWrapping { get; set; }
         public bool richText { get; set; } = true;
-        public TextOverflowModes overflowMode { get; set; }
-        public Color faceColor { get; set; }
-        public float outlineWidth { get; set; }
-        public Color outlineColor { get; set; }
         public int maxVisibleCharacters { get; set; } = 99999;
-        public bool enableAutoSizing { get; set; }
-        public void SetText(string sourceText) => text = sourceText;
-        public void ForceMeshUpdate() { }
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
         public string text { get; set; } = "";
-        public bool isFocused { get; set; }
     }
 }
