@@ -197,7 +197,7 @@ namespace DungeonSizeLimiter
             // Initialize Entrance Radar
             try
             {
-                // This setting and the two below are checked only here in Awake. Changing them
+                // This setting and the three below are checked only here in Awake. Changing them
                 // later takes effect on the next game start.
                 if (Configuration.EnableEntranceRadar.Value)
                 {

@@ -136,7 +136,7 @@ namespace DungeonSizeLimiter.Ghost
                 if (positionOfDeathField != null)
                 {
                     object val = positionOfDeathField.GetValue(localPlayer);
-                    // positionOfDeath is only used when it is non-zero. A zero value is taken to
+                    // placeOfDeath is only used when it is non-zero. A zero value is taken to
                     // mean unset and falls back to the transform position.
                     if (val is Vector3 v && v != Vector3.zero) deathPos = v;
                 }
@@ -492,10 +492,10 @@ namespace DungeonSizeLimiter.Ghost
                 LocalGhostPosition = targetPos;
                 specCam.transform.position = targetPos;
 
-                // The factory flag is taken from the exit door so that the inside/outside state
-                // matches the side the ghost lands on. It is set before the RPC because the RPC is
-                // sent with isInFactory = false.
-                localPlayer.isInsideFactory = nearestDoor.exitScript.isEntranceToBuilding;
+                // The factory flag is taken from the door used (true on the outside door) so that
+                // the inside/outside state matches the side the ghost lands on. It is set before
+                // the RPC because the RPC is sent with isInFactory = false.
+                localPlayer.isInsideFactory = nearestDoor.isEntranceToBuilding;
                 SendGhostPosition(localPlayer, targetPos);
                 lastSyncedPos = targetPos;
                 Plugin.Log?.LogInfo($"[GhostSystem] Ghost passed through facility entrance to {targetPos}.");

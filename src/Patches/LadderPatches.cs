@@ -95,7 +95,6 @@ namespace DungeonSizeLimiter.Patches
             Vector3 away = ladder != null ? player.transform.position - ladder.transform.position : -player.transform.forward;
             away.y = 0f;
             if (away.sqrMagnitude < 0.0001f) away = -player.transform.forward;
-            away.y = 0f;
             player.externalForces += away.normalized * Configuration.LadderBoostForce.Value;
             Plugin.Log?.LogInfo($"[Ladders] Jumped off ladder with a {Configuration.LadderBoostForce.Value:F1} push.");
         }

@@ -29,6 +29,8 @@ namespace DungeonSizeLimiter.Patches {
         /// and empties the list.
         /// </summary>
         private static readonly List<GrabbableObject> temporarilyProtectedLockerItems = new List<GrabbableObject>();
+        // The shared Item of each protected item, which gets a copy of its own for the despawn.
+        private static readonly Dictionary<GrabbableObject, Item> lockerItemSharedProperties = new Dictionary<GrabbableObject, Item>();
         private static bool appliedRandomInteriorsPatch = false;
         private static bool unpatchedLcr2 = false;
         private static bool unpatchedFreeMoons = false;
@@ -1261,6 +1263,8 @@ namespace DungeonSizeLimiter.Patches {
                 }
 
                 if (routeKeyword == null || routeKeyword.compatibleNouns == null) return;
+                // The catalogue below leaves locked moons out, so the lock cache is read fresh.
+                RefreshLockedMoonsCache();
 
                 int repairedCount = 0;
                 int totalRoutableCount = 0;
@@ -2037,6 +2041,7 @@ namespace DungeonSizeLimiter.Patches {
             // The list is cleared before any check, so items from an earlier despawn are never
             // restored twice or carried into this one.
             temporarilyProtectedLockerItems.Clear();
+            lockerItemSharedProperties.Clear();
 
             try
             {
@@ -2066,7 +2071,10 @@ namespace DungeonSizeLimiter.Patches {
                         item.isInShipRoom = true;
                         item.isInElevator = true;
                         // This is undone in the postfix. The list is what links the two halves, so
-                        // every item changed here must be added to it.
+                        // every item changed here must be added to it. The Item is a copy, so
+                        // other items of the same kind stay scrap.
+                        lockerItemSharedProperties[item] = item.itemProperties;
+                        item.itemProperties = UnityEngine.Object.Instantiate(item.itemProperties);
                         item.itemProperties.isScrap = false;
 
                         temporarilyProtectedLockerItems.Add(item);
@@ -2091,13 +2099,15 @@ namespace DungeonSizeLimiter.Patches {
         {
             try
             {
-                // Restores isScrap and marks the item as persisted so it stays aboard into the
-                // next round.
+                // Puts the shared Item back and marks the item as persisted so it stays aboard
+                // into the next round.
                 for (int i = 0; i < temporarilyProtectedLockerItems.Count; i++)
                 {
                     GrabbableObject item = temporarilyProtectedLockerItems[i];
                     if (item != null && item.itemProperties != null)
                     {
+                        UnityEngine.Object.Destroy(item.itemProperties);
+                        item.itemProperties = lockerItemSharedProperties[item];
                         item.itemProperties.isScrap = true;
                         item.scrapPersistedThroughRounds = true; // Ensure it persists on ship landing!
                     }
@@ -2109,6 +2119,7 @@ namespace DungeonSizeLimiter.Patches {
                 // Cleared even if a restore throws, so a later despawn never touches stale
                 // objects.
                 temporarilyProtectedLockerItems.Clear();
+                lockerItemSharedProperties.Clear();
             }
         }
 

@@ -101,6 +101,7 @@ namespace DungeonSizeLimiter.Patches
                 foreach (KeyValuePair<GrabbableObject, Item> entry in protectedShipScrap)
                 {
                     if (entry.Key == null) continue;
+                    UnityEngine.Object.Destroy(entry.Key.itemProperties);
                     entry.Key.itemProperties = entry.Value;
                     entry.Key.scrapPersistedThroughRounds = true;
                 }

@@ -295,7 +295,7 @@ namespace DungeonSizeLimiter.Patches
                                 {
                                     HUDManager.Instance.holdInteractionFillAmount.fillAmount = 0f;
                                 }
-                                HUDManager.Instance.DisplayTip("CPR SUCCESSFUL!", $"Revived {target.Name}!");
+                                HUDManager.Instance.DisplayTip("CPR SUCCESSFUL!", $"Revived {target.Name}!", false, false, "DSL_CPR");
                             }
 
                             // Revive using our synchronized multiplayer revive system

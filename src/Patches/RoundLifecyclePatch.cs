@@ -291,6 +291,7 @@ namespace DungeonSizeLimiter.Patches
                 // The timer is reset before the config check so it happens even with the radar
                 // disabled.
                 generationAckTimer = 0f;
+                DungeonSizeLimiter.Ghost.GhostManager.ResetAllPlayerVoiceEffectsCleanly();
                 if (!Configuration.EnableEntranceRadar.Value)
                 {
                     return;
@@ -310,6 +311,7 @@ namespace DungeonSizeLimiter.Patches
             {
                 // Ensure priority is reset to Normal (2) once loading finalizes and doors open
                 Application.backgroundLoadingPriority = ThreadPriority.Normal;
+                DungeonSizeLimiter.Ghost.GhostManager.ResetAllPlayerVoiceEffectsCleanly();
 
                 // Safety: Clear any standard game loading screen overlays on players when doors open
                 if (HUDManager.Instance != null && HUDManager.Instance.LoadingScreen != null)

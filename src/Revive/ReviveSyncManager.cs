@@ -178,7 +178,7 @@ namespace DungeonSizeLimiter.Revive
                             HUDManager.Instance.gameOverAnimator.SetTrigger("revive");
                         }
 
-                        HUDManager.Instance.DisplayTip("REVIVED!", reviverName + " revived you with CPR! (20% HP)", false, false, "LC_Tip1");
+                        HUDManager.Instance.DisplayTip("REVIVED!", reviverName + " revived you with CPR! (20% HP)", false, false, "DSL_CPR");
                     }
 
                     // Switch back to player gameplay camera
@@ -194,7 +194,7 @@ namespace DungeonSizeLimiter.Revive
                     // For other players (non-owner), show a notification that someone got revived
                     if (HUDManager.Instance != null)
                     {
-                        HUDManager.Instance.DisplayTip("TEAMMATE REVIVED", reviverName + " revived " + target.playerUsername + " with CPR!", false, false, "LC_Tip1");
+                        HUDManager.Instance.DisplayTip("TEAMMATE REVIVED", reviverName + " revived " + target.playerUsername + " with CPR!", false, false, "DSL_CPR");
                     }
                 }
 

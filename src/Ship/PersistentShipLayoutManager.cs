@@ -89,6 +89,16 @@ namespace DungeonSizeLimiter.Ship
             return placeableObject.gameObject.name.Replace("(Clone)", "").Trim();
         }
 
+        // An entry is matched by ID only when no entry has the piece's name and no unlockable holds
+        // the entry's own name, as RestoreUnlockablesListValues resolves it: name first, then ID.
+        private static bool MatchesByID(SavedFurnitureEntry e, string name, PlaceableShipObject placeableObject)
+        {
+            if (e.unlockableID != placeableObject.unlockableID) return false;
+            if (!string.IsNullOrEmpty(name) && layoutData.entries.Exists(x => x.unlockableName == name)) return false;
+            if (StartOfRound.Instance == null || StartOfRound.Instance.unlockablesList == null) return true;
+            return !StartOfRound.Instance.unlockablesList.unlockables.Exists(u => u != null && u.unlockableName == e.unlockableName);
+        }
+
         public static bool HasSavedLayout(PlaceableShipObject placeableObject)
         {
             if (placeableObject == null) return false;
@@ -96,7 +106,7 @@ namespace DungeonSizeLimiter.Ship
             string name = GetItemName(placeableObject);
             return layoutData.entries.Exists(e => 
                 (!string.IsNullOrEmpty(name) && e.unlockableName == name) || 
-                e.unlockableID == placeableObject.unlockableID);
+                MatchesByID(e, name, placeableObject));
         }
 
         public static void RecordAndSaveObject(PlaceableShipObject placeableObject, Vector3 pos, Vector3 rot)
@@ -106,7 +116,7 @@ namespace DungeonSizeLimiter.Ship
             string name = GetItemName(placeableObject);
             var existing = layoutData.entries.Find(e => 
                 (!string.IsNullOrEmpty(name) && e.unlockableName == name) || 
-                e.unlockableID == placeableObject.unlockableID);
+                MatchesByID(e, name, placeableObject));
             if (existing == null)
             {
                 existing = new SavedFurnitureEntry();
@@ -129,7 +139,7 @@ namespace DungeonSizeLimiter.Ship
             string name = GetItemName(placeableObject);
             var existing = layoutData.entries.Find(e => 
                 (!string.IsNullOrEmpty(name) && e.unlockableName == name) || 
-                e.unlockableID == placeableObject.unlockableID);
+                MatchesByID(e, name, placeableObject));
             if (existing != null)
             {
                 pos = existing.GetPosition();

@@ -1,6 +1,9 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -103,11 +106,11 @@ namespace DungeonSizeLimiter.Tests
         private static TerminalKeyword Word(string word) { var k = ScriptableObject.CreateInstance<TerminalKeyword>(); k.word = word; return k; }
 
         [Fact]
-        public void TerminalRoutes_ConfirmRoutes_TheMoonIsCatalogued_AndAZeroPriceIsFilled()
+        public void TerminalRoutes_ConfirmRoutes_TheMoonIsCatalogued_ALockedOneIsNot_AndAZeroPriceIsFilled()
         {
             using var world = new World();
-            SelectableLevel rend = World.Moon("85 Rend", 0);
-            world.Round.levels = new[] { rend };
+            SelectableLevel rend = World.Moon("85 Rend", 0), dine = World.Moon("7 Dine", 1);
+            world.Round.levels = new[] { rend, dine };
             var reroute = ScriptableObject.CreateInstance<TerminalNode>();
             reroute.buyRerouteToMoon = 0;
             var echo = ScriptableObject.CreateInstance<TerminalNode>();
@@ -116,12 +119,32 @@ namespace DungeonSizeLimiter.Tests
             var moonNode = ScriptableObject.CreateInstance<TerminalNode>();
             moonNode.terminalOptions = new[] { confirm, deny };
             TerminalKeyword route = Word("route");
-            route.compatibleNouns = new[] { new CompatibleNoun { noun = Word("rend"), result = moonNode } };
+            var dineReroute = ScriptableObject.CreateInstance<TerminalNode>();
+            dineReroute.buyRerouteToMoon = 1;
+            var dineNode = ScriptableObject.CreateInstance<TerminalNode>();
+            dineNode.terminalOptions = new[] { new CompatibleNoun { noun = Word("confirm"), result = dineReroute } };
+            route.compatibleNouns = new[] { new CompatibleNoun { noun = Word("rend"), result = moonNode }, new CompatibleNoun { noun = Word("dine"), result = dineNode } };
+            // LethalLevelLoader locks Dine.
+            Type extended = AccessTools.TypeByName("LethalLevelLoader.ExtendedLevel");
+            object locked = Activator.CreateInstance(extended);
+            AccessTools.Property(extended, "SelectableLevel").SetValue(locked, dine);
+            AccessTools.Property(extended, "IsRouteLocked").SetValue(locked, true);
+            var extendedLevels = (IList)AccessTools.Property(AccessTools.TypeByName("LethalLevelLoader.PatchedContent"), "ExtendedLevels").GetValue(null);
+            extendedLevels.Add(locked);
+            EngineLoop.Run(2.1f);
             var terminal = World.Spawn<Terminal>("Terminal");
             terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             terminal.terminalNodes.allKeywords = new[] { route };
 
-            EngineLoop.Step();
+            try
+            {
+                EngineLoop.Step();
+            }
+            finally
+            {
+                extendedLevels.Remove(locked);
+            }
+            Assert.DoesNotContain(dine, terminal.moonsCatalogueList);
 
             Assert.Same(reroute, confirm.result);
             Assert.Same(echo, deny.result);
@@ -178,11 +201,16 @@ namespace DungeonSizeLimiter.Tests
                 var stored = World.Spawn<GrabbableObject>("Cash register");
                 stored.itemProperties = cash;
                 stored.transform.SetParent(closet);
+                var onTheFloor = World.Spawn<GrabbableObject>("Cash register");
+                onTheFloor.itemProperties = cash;
+                onTheFloor.isInShipRoom = true;
                 world.Round.allPlayersDead = true;
 
                 world.Manager.DespawnPropsAtEndOfRound();
 
                 Assert.True(stored != null);
+                Assert.True(onTheFloor == null);
+                Assert.Same(cash, stored.itemProperties);
                 Assert.True(cash.isScrap);
                 Assert.True(stored.scrapPersistedThroughRounds);
             }

@@ -75,6 +75,12 @@ namespace DungeonSizeLimiter.Tests
             Assert.Empty(world.Hud.ChatMessageHistory);
             world.Hud.AddChatMessage("hello");
             Assert.Equal(new[] { "hello" }, world.Hud.ChatMessageHistory);
+
+            world.Hud.tipsPanelHeader = world.Hud.gameObject.AddComponent<TextMeshProUGUI>();
+            world.Local.KillPlayer(Vector3.zero);
+            world.Hud.AddChatMessage("DSL_REVIVE_EVENT:0:0.00:0.35:0.00:Medic");
+            Assert.False(world.Local.isPlayerDead);
+            Assert.Equal("REVIVED!", world.Hud.tipsPanelHeader.text);
         }
 
         private static Camera SpectateCamera(World world)
@@ -103,6 +109,25 @@ namespace DungeonSizeLimiter.Tests
             Keyboard.current.wKey.Release();
             Assert.InRange(spectate.transform.position.z, 4 + Configuration.GhostFlySpeed.Value * 0.95f, 4 + Configuration.GhostFlySpeed.Value * 1.05f);
             Assert.True(Vector3.Distance(spectate.transform.position, world.Local.serverPlayerPosition) < 0.2f);
+
+            // E by a door goes through it, and the inside flag follows the side the ghost lands on.
+            var outside = World.Spawn<EntranceTeleport>("Outside");
+            var inside = World.Spawn<EntranceTeleport>("Inside");
+            outside.isEntranceToBuilding = true;
+            outside.entrancePoint = outside.transform;
+            inside.entrancePoint = inside.transform;
+            outside.transform.position = spectate.transform.position;
+            inside.transform.position = new Vector3(0, -150, 0);
+            outside.exitScript = inside;
+            inside.exitScript = outside;
+            Keyboard.current.eKey.Press();
+            EngineLoop.Step();
+            Keyboard.current.eKey.Release();
+            Assert.Equal(new Vector3(0, -149, 0), spectate.transform.position);
+            Assert.True(world.Local.isInsideFactory);
+            Keyboard.current.eKey.Press();
+            EngineLoop.Step();
+            Assert.False(world.Local.isInsideFactory);
 
             Keyboard.current.qKey.Press();
             EngineLoop.Step();
@@ -146,6 +171,10 @@ namespace DungeonSizeLimiter.Tests
             Assert.Equal(1f, buddy.currentVoiceChatAudioSource.spatialBlend);
             Assert.Equal(new Vector3(8, 3, 3), buddy.currentVoiceChatAudioSource.transform.position);
             Assert.Equal(new Vector3(8, 3, 3), voice.Position);
+
+            buddy.voiceMuffledByEnemy = true;
+            world.Round.StartGame();
+            Assert.False(buddy.voiceMuffledByEnemy);
 
             world.Round.ReviveDeadPlayers();
             Assert.Equal(1f, buddy.voicePlayerState.Volume);

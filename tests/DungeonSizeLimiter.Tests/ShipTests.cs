@@ -14,9 +14,10 @@ namespace DungeonSizeLimiter.Tests
 
         private static PlaceableShipObject Furniture(World world, string name)
         {
-            world.Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+            if (world.Round.unlockablesList == null) world.Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
             world.Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = name, spawnPrefab = true, hasBeenUnlockedByPlayer = true });
             var piece = new GameObject(name).AddComponent<PlaceableShipObject>();
+            piece.unlockableID = world.Round.unlockablesList.unlockables.Count - 1;
             var box = piece.gameObject.AddComponent<BoxCollider>();
             box.size = new Vector3(2f, 1f, 0.5f);
             piece.placeObjectCollider = box;
@@ -24,7 +25,7 @@ namespace DungeonSizeLimiter.Tests
         }
 
         [Fact]
-        public void ShipLayout_IsSavedOnPlacement_AndRestoredAfterAReset()
+        public void ShipLayout_IsSavedOnPlacement_AndRestoredAfterAReset_AlsoWhenTheIDsMove()
         {
             using var world = new World();
             World.Spawn<ShipBuildModeManager>("ShipBuildModeManager");
@@ -38,6 +39,22 @@ namespace DungeonSizeLimiter.Tests
 
             Assert.Equal(new Vector3(3, 0, 2), lights.transform.position);
             Assert.Equal(90f, lights.transform.eulerAngles.y, 2);
+
+            // A mod adds an unlockable in front of two saved pieces, so their IDs move by one.
+            PlaceableShipObject fern = Furniture(world, "Fern"), desk = Furniture(world, "Desk");
+            ShipBuildModeManager.Instance.PlaceShipObject(new Vector3(-2, 0, 4), Vector3.zero, desk);
+            ShipBuildModeManager.Instance.PlaceShipObject(new Vector3(5, 0, -1), Vector3.zero, fern);
+            PlaceableShipObject lamp = Furniture(world, "Wall lamp");
+            var unlockables = world.Round.unlockablesList.unlockables;
+            unlockables.Insert(1, unlockables[3]);
+            unlockables.RemoveAt(4);
+            (lamp.unlockableID, fern.unlockableID, desk.unlockableID) = (1, 2, 3);
+
+            world.Round.ResetShip();
+
+            Assert.Equal(new Vector3(5, 0, -1), fern.transform.position);
+            Assert.Equal(new Vector3(-2, 0, 4), desk.transform.position);
+            Assert.Equal(Vector3.zero, lamp.transform.position);
         }
 
         private static HangarShipDoor Door(World world)
