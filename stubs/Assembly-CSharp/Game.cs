@@ -481,7 +481,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool deactivated;
     public bool isInElevator;
     public bool isInShipRoom;
-    public bool isInFactory = true;
     public bool scrapPersistedThroughRounds;
     public PlayerControllerB playerHeldBy;
     public PlayerControllerB previousPlayerHeldBy;
@@ -961,6 +960,7 @@ namespace DunGen
 
 namespace DunGen.Graph
 {
+    // The plugin names this namespace in a using directive and calls nothing in it.
     public class DungeonFlow : ScriptableObject { }
 }
 

@@ -13,7 +13,6 @@ namespace Unity.Netcode
         public bool IsServer { get; set; }
         public bool IsHost { get; set; }
         public bool IsClient { get; set; } = true;
-        public bool IsListening { get; set; } = true;
         public ulong LocalClientId { get; set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         internal NetworkMessageManager MessageManager { get; } = new NetworkMessageManager();
@@ -96,5 +95,6 @@ namespace Unity.Netcode
 
 namespace Unity.Netcode.Components
 {
+    // The plugin names this namespace in a using directive and calls nothing in it.
     public class NetworkTransform : NetworkBehaviour { }
 }

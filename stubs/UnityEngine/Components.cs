@@ -42,7 +42,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material material { get; set; } = new Material((Shader)null);
-        public Material[] materials { get => new[] { material }; set => material = value.FirstOrDefault(); }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
     }
     public class MeshRenderer : Renderer { }
@@ -67,7 +66,6 @@ namespace UnityEngine
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
@@ -75,7 +73,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
     }
@@ -95,26 +92,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
         public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        public Color Evaluate(float t) => colorKeys.Length == 0 ? Color.white : colorKeys[0].color;
-    }
-    public struct Keyframe
-    {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
-    }
-    public class AnimationCurve
-    {
-        public Keyframe[] keys { get; set; }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float time)
-        {
-            if (keys == null || keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public class Mesh : Object
@@ -218,7 +195,6 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
         public int priority { get; set; } = 128;
         public float panStereo { get; set; }
         public float time { get; set; }
@@ -245,7 +221,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
     }
 
@@ -253,9 +228,6 @@ namespace UnityEngine
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public Vector3 velocity => Vector3.zero;
 
@@ -266,11 +238,6 @@ namespace UnityEngine
             float f = Screen.height / 2f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             float z = Math.Abs(local.z) < 1e-5f ? 1e-5f : local.z;
             return new Vector3(Screen.width / 2f + local.x * f / z, Screen.height / 2f + local.y * f / z, local.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
     }
 
@@ -297,8 +264,6 @@ namespace UnityEngine
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -343,7 +308,6 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         public Vector3 velocity { get; set; }
-        public bool isGrounded { get; set; } = true;
         public float height { get; set; } = 2f;
         public float radius { get; set; } = 0.5f;
         public Vector3 center { get; set; }
@@ -375,7 +339,6 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.white;
-        public Texture2D background { get; set; }
     }
     public class GUIContent
     {

@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         public Logger(ILogHandler logHandler) { this.logHandler = logHandler; }
         public ILogHandler logHandler { get; set; }
-        public bool logEnabled { get; set; } = true;
         public void LogFormat(LogType logType, Object context, string format, params object[] args) => logHandler?.LogFormat(logType, context, format, args);
         public void LogException(Exception exception, Object context) => logHandler?.LogException(exception, context);
         public void Log(LogType logType, object message) => LogFormat(logType, null, "{0}", message);
@@ -60,7 +59,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float realtimeSinceStartup { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt)
@@ -82,17 +80,13 @@ namespace UnityEngine
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
         public static string dataPath { get; set; } = AppContext.BaseDirectory;
         public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
         public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version => "1.0";
     }
 
     public static class QualitySettings
     {
         public static int asyncUploadBufferSize { get; set; } = 4;
         public static int asyncUploadTimeSlice { get; set; } = 2;
-        public static bool asyncUploadPersistentBuffer { get; set; } = true;
     }
 
     public static class Screen
@@ -126,7 +120,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
@@ -137,7 +130,6 @@ namespace UnityEngine
     /// <summary>There is no physics world in the stand-in: every query reports no hit.</summary>
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
@@ -174,9 +166,6 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; set; } = true;
-        public float progress { get; set; } = 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
     }
 
@@ -212,7 +201,4 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
 }

@@ -13,7 +13,7 @@ namespace UnityEngine
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4 }
 
-    /// <summary>Legacy input. Press/Release/SetAxis are the stand-in's own setters for callers.</summary>
+    /// <summary>Legacy input. Press/Release are the stand-in's own setters for callers.</summary>
     public static class Input
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
@@ -21,12 +21,10 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         public static void Press(KeyCode key) { if (held.Add(key)) pendingDown.Add(key); }
         public static void Release(KeyCode key) { if (held.Remove(key)) pendingUp.Add(key); }
-        public static void SetAxis(string name, float value) => axes[name] = value;
-        public static void ReleaseAll() { foreach (KeyCode k in held.ToArray()) Release(k); axes.Clear(); }
+        public static void ReleaseAll() { foreach (KeyCode k in held.ToArray()) Release(k); }
 
         internal static void BeginFrame()
         {
@@ -100,7 +98,6 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; set; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
-        public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
         public Vector2Control delta { get; } = new Vector2Control();
         public Vector2Control scroll { get; } = new Vector2Control();
@@ -121,7 +118,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl Control { get; } = new ButtonControl();
         public bool IsPressed() => Control.isPressed;
         public T ReadValue<T>() where T : struct => (T)(object)Control.ReadValue();
-        public bool triggered => Control.wasPressedThisFrame;
     }
 
     public class InputActionAsset
@@ -183,14 +179,10 @@ namespace UnityEngine.AI
     {
         public Vector3 destination { get; set; }
         public float speed { get; set; } = 3.5f;
-        public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool isStopped { get; set; }
         public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool autoBraking { get; set; } = true;
         public bool isOnNavMesh { get; set; } = true;
         public int areaMask { get; set; } = -1;
         public Vector3 velocity { get; set; }
@@ -209,8 +201,6 @@ namespace UnityEngine.AI
     {
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
-        public float carvingMoveThreshold { get; set; } = 0.1f;
-        public float carvingTimeToStationary { get; set; } = 0.5f;
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
@@ -221,25 +211,8 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public class UnityEventBase { }
-    public class UnityEvent : UnityEventBase
-    {
-        private readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
-    }
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
-    }
+    // The plugin names this namespace in a using directive and calls nothing in it.
+    public class UnityEvent { }
 }
 
 namespace UnityEngine.EventSystems
@@ -292,14 +265,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
     }
-    public class Button : Selectable
-    {
-        public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-    public class Toggle : Selectable
-    {
-    }
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
@@ -318,8 +283,6 @@ namespace UnityEngine.UI
         public float decelerationRate { get; set; } = 0.135f;
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public float verticalNormalizedPosition { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; }
@@ -341,11 +304,6 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; set; }
-        public bool isLoaded => true;
-    }
     public static class SceneManager
     {
     }
@@ -372,7 +330,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; }
         public FontStyles fontStyle { get; set; }
         public bool richText { get; set; } = true;
-        public int maxVisibleCharacters { get; set; } = 99999;
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
