@@ -12,8 +12,8 @@ using UnityEngine.AI;
 using UnityEngine.UI;
 using TMPro;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum CauseOfDeath { Unknown, Gravity, Suffocation, Mauling }
+public enum LevelWeatherType { None = -1, Rainy, Eclipsed }
 
 public class RoundManager : NetworkBehaviour
 {
@@ -251,25 +251,22 @@ public class TimeOfDay : NetworkBehaviour
     public int numberOfHours = 18;
     public int profitQuota = 130;
     public int timesFulfilledQuota;
-    public int quotaFulfilled;
     public float totalTime = 900f;
     public float timeUntilDeadline;
     public int daysUntilDeadline;
     public QuotaSettings quotaVariables = new QuotaSettings();
 
-    /// <summary>Server side: raises the quota and tells every client, which resets the deadline.</summary>
+    /// <summary>Server side: starts the next quota and tells every client, which resets the deadline.</summary>
     public void SetNewProfitQuota()
     {
         timesFulfilledQuota++;
-        int overtimeBonus = Math.Max(0, quotaFulfilled - profitQuota) / 5;
-        SyncNewProfitQuotaClientRpc(profitQuota + (int)(quotaVariables.increaseSteepness * timesFulfilledQuota), overtimeBonus, timesFulfilledQuota);
+        SyncNewProfitQuotaClientRpc(profitQuota, timesFulfilledQuota);
     }
 
-    public void SyncNewProfitQuotaClientRpc(int newProfitQuota, int overtimeBonus, int fulfilledQuota)
+    public void SyncNewProfitQuotaClientRpc(int newProfitQuota, int fulfilledQuota)
     {
         profitQuota = newProfitQuota;
         timesFulfilledQuota = fulfilledQuota;
-        quotaFulfilled = 0;
         timeUntilDeadline = totalTime * quotaVariables.deadlineDaysAmount;
         daysUntilDeadline = quotaVariables.deadlineDaysAmount;
     }
@@ -278,7 +275,6 @@ public class TimeOfDay : NetworkBehaviour
 public class QuotaSettings
 {
     public int deadlineDaysAmount = 3;
-    public float increaseSteepness = 16f;
 }
 public class GameNetworkManager : MonoBehaviour
 {
@@ -640,7 +636,7 @@ public class UnlockablesList : ScriptableObject
 {
     public List<UnlockableItem> unlockables = new List<UnlockableItem>();
 }
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small, Big }
 public class HUDElement
 {
 }
@@ -933,7 +929,7 @@ namespace GameNetcodeStuff
         }
         private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemActivate(true); }
         private void SpectateNextPlayer(bool getClosest = false) { }
-        private void UpdatePlayerPositionRpc(Vector3 newPos, bool inElevator, bool isInShip, bool exhausted, bool isPlayerGrounded) { serverPlayerPosition = newPos; }
+        private void UpdatePlayerPositionRpc(Vector3 newPos, bool exhausted, bool sink, bool hauling, bool isInFactory) { serverPlayerPosition = newPos; }
     }
 }
 
@@ -954,7 +950,7 @@ namespace DunGen
         public float LengthMultiplier = 1f;
         public bool Generate() => true;
     }
-    public enum GenerationStatus { NotStarted, PreProcessing, TileInjection, MainPath, Branching, BranchPruning, InstantiatingTiles, PostProcessing, Complete, Failed }
+    public enum GenerationStatus { Complete }
     public class Dungeon : MonoBehaviour { }
 }
 

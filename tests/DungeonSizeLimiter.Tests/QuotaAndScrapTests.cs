@@ -19,7 +19,7 @@ namespace DungeonSizeLimiter.Tests
             Assert.Equal(host.totalTime * host.daysUntilDeadline, host.timeUntilDeadline);
 
             TimeOfDay client = new GameObject("ClientTimeOfDay").AddComponent<TimeOfDay>();
-            client.SyncNewProfitQuotaClientRpc(host.profitQuota, 0, host.timesFulfilledQuota);
+            client.SyncNewProfitQuotaClientRpc(host.profitQuota, host.timesFulfilledQuota);
             Assert.Equal(host.daysUntilDeadline, client.daysUntilDeadline);
 
             Configuration.MinQuotaDays.Value = 10;
