@@ -60,8 +60,16 @@ public class RoundManager : NetworkBehaviour
     public void SpawnDaytimeEnemiesOutside() { }
     public void SpawnOutsideHazards() { }
     public void SpawnWeedEnemies(int currentHour) { }
-    public bool SpawnRandomOutsideEnemy(GameObject[] spawnPoints, float timeUpToCurrentHour) => true;
-    public bool SpawnRandomDaytimeEnemy(GameObject[] spawnPoints, float timeUpToCurrentHour) => true;
+    public bool SpawnRandomOutsideEnemy(GameObject[] spawnPoints, float timeUpToCurrentHour) => SpawnRandomEnemy(currentLevel.OutsideEnemies, spawnPoints);
+    public bool SpawnRandomDaytimeEnemy(GameObject[] spawnPoints, float timeUpToCurrentHour) => SpawnRandomEnemy(currentLevel.DaytimeEnemies, spawnPoints);
+    /// <summary>Spawns one enemy of the list at one of the points; answers whether one spawned.</summary>
+    private bool SpawnRandomEnemy(List<SpawnableEnemyWithRarity> enemies, GameObject[] spawnPoints)
+    {
+        if (enemies.Count == 0 || spawnPoints.Length == 0) return false;
+        EnemyType type = enemies[UnityEngine.Random.Range(0, enemies.Count)].enemyType;
+        Vector3 position = spawnPoints[UnityEngine.Random.Range(0, spawnPoints.Length)].transform.position;
+        return SpawnEnemyGameObject(position, 0f, -1, type).TryGet(out NetworkObject _);
+    }
     public void AssignRandomEnemyToVent(EnemyVent vent, float spawnTime) { }
     public void SpawnEnemyOnServer(Vector3 spawnPosition, float yRot, int enemyNumber = -1) { }
     /// <summary>Spawns a copy of the type's prefab; the stand-in keeps prefabs inactive, so the copy is switched on.</summary>
@@ -225,7 +233,12 @@ public class HUDManager : NetworkBehaviour
     }
     public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => AddChatMessage(chatMessage, "", playerId);
     private void AssignNewNodes(PlayerControllerB playerScript) { }
-    private bool NodeIsNotVisible(ScanNodeProperties node, int elementIndex) => false;
+    /// <summary>Hidden when the element index is beyond the HUD's nodes or the local player is out of the node's range.</summary>
+    private bool NodeIsNotVisible(ScanNodeProperties node, int elementIndex)
+    {
+        float distance = Vector3.Distance(GameNetworkManager.Instance.localPlayerController.transform.position, node.transform.position);
+        return elementIndex >= nodesOnScreen.Count || distance < node.minRange || distance > node.maxRange;
+    }
     public TextMeshProUGUI tipsPanelHeader;
     public TextMeshProUGUI tipsPanelBody;
     public TextMeshProUGUI globalNotificationText;
@@ -606,6 +619,8 @@ public class RagdollGrabbableObject : GrabbableObject
 public class SpikeRoofTrap : NetworkBehaviour
 {
     private EntranceTeleport[] entrancesInLevel;
+    private bool nearEntrance;
+    private void Update() { nearEntrance = GetNearEntrance(); }
     private bool GetNearEntrance()
     {
         for (int i = 0; i < entrancesInLevel.Length; i++)
@@ -869,7 +884,11 @@ namespace GameNetcodeStuff
         }
         private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem) { if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Grab", setTrue); }
         private void SwitchToSlotServerRpc(int slot) { }
-        public int FirstEmptyItemSlot(GrabbableObject attemptingGrab = null) => -1;
+        public int FirstEmptyItemSlot(GrabbableObject attemptingGrab = null)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == null) return i;
+            return -1;
+        }
         private int NextItemSlot(bool forward) => forward ? (currentItemSlot + 1) % ItemSlots.Length : (currentItemSlot <= 0 ? ItemSlots.Length - 1 : currentItemSlot - 1);
         private void PlaceObjectClientRpc(NetworkObjectReference parentObjectReference, Vector3 placePositionOffset, bool matchRotationOfParent, NetworkObjectReference grabbedObject) { }
         /// <summary>The game's scroll waits 0.3 s after a switch before it switches again.</summary>

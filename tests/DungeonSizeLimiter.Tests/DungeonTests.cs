@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using DunGen;
 using UnityEngine;
 using Xunit;
@@ -62,13 +61,10 @@ namespace DungeonSizeLimiter.Tests
         {
             using var world = new World();
             world.Manager.gameObject.AddComponent<ManualCameraRenderer>();
+            new GameObject("Trap").AddComponent<SpikeRoofTrap>();
             f.ClearLog();
             EngineLoop.Step();
             Assert.DoesNotContain(f.Lines, l => l.Contains("NullReferenceException") || l.Contains("Object reference"));
-
-            SpikeRoofTrap trap = new GameObject("Trap").AddComponent<SpikeRoofTrap>();
-            MethodInfo near = typeof(SpikeRoofTrap).GetMethod("GetNearEntrance", BindingFlags.Instance | BindingFlags.NonPublic);
-            Assert.False((bool)near.Invoke(trap, null));
         }
     }
 }

@@ -101,6 +101,8 @@ namespace DungeonSizeLimiter.Tests
         private static bool Spawned(World world, EnemyType type, Vector3 pos)
             => world.Manager.SpawnEnemyGameObject(pos, 0f, -1, type).TryGet(out NetworkObject _);
 
+        private static bool SpawnedOutside(World world) => world.Manager.SpawnRandomOutsideEnemy(new[] { new GameObject("OutsideAINode") }, 0f);
+
         [Fact]
         public void OutsideEnemies_WaitForTheGateHour_UnlessEclipsed_AndInsideOnesAreLeftAlone()
         {
@@ -108,9 +110,10 @@ namespace DungeonSizeLimiter.Tests
             world.Land();
             world.Manager.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
             EnemyType dog = Type("Eyeless dog", true);
+            world.Manager.currentLevel.OutsideEnemies.Add(new SpawnableEnemyWithRarity(dog, 100));
             world.Clock.normalizedTimeOfDay = 0.1f;
 
-            Assert.False(Spawned(world, dog, Vector3.zero));
+            Assert.False(SpawnedOutside(world));
             EnemyAI early = Enemy<EnemyAI>("Stray", new Vector3(20, 0, 0));
             EnemyAI inside = Enemy<EnemyAI>("Lurker", Inside);
             EngineLoop.Step();
@@ -118,11 +121,11 @@ namespace DungeonSizeLimiter.Tests
             Assert.True(inside != null && !inside.isEnemyDead);
 
             world.Manager.currentLevel.currentWeather = LevelWeatherType.Eclipsed;
-            Assert.True(Spawned(world, dog, Vector3.zero));
+            Assert.True(SpawnedOutside(world));
             world.Manager.currentLevel.currentWeather = LevelWeatherType.None;
 
             world.Clock.normalizedTimeOfDay = 0.6f;
-            Assert.True(Spawned(world, dog, new Vector3(0, 0, 10)));
+            Assert.True(SpawnedOutside(world));
             EnemyAI late = Enemy<EnemyAI>("Late", new Vector3(20, 0, 0));
             EngineLoop.Step();
             Assert.True(late != null && !late.isEnemyDead);
