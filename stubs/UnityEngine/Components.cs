@@ -243,8 +243,14 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+        private Dictionary<string, object> parameters = new Dictionary<string, object>();
         public float speed { get; set; } = 1f;
+        internal override object CloneMembers()
+        {
+            var copy = (Animator)base.CloneMembers();
+            copy.parameters = new Dictionary<string, object>(parameters);
+            return copy;
+        }
         public void SetBool(string name, bool value) => parameters[name] = value;
         public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && (bool)v;
         public void SetFloat(string name, float value) => parameters[name] = value;

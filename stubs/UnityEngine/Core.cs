@@ -235,7 +235,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>();
 
-        internal object CloneMembers()
+        internal virtual object CloneMembers()
         {
             var copy = (Component)MemberwiseClone();
             copy.destroyed = false;

@@ -106,6 +106,8 @@ namespace DungeonSizeLimiter.Tests
             Invoke(p, "UseUtilitySlot_performed", tab);
             Assert.Equal(51, p.currentItemSlot);
             Assert.Same(flashlight, p.currentlyHeldObjectServer);
+            Assert.True(DualUtilitySlotManager.utilitySlot2Animator.GetBool("selectedSlot"));
+            Assert.False(world.Hud.itemOnlySlotIconFrame.GetComponent<Animator>().GetBool("selectedSlot"));
             Assert.True(walkie.isPocketed);
 
             p.DiscardHeldObject();
