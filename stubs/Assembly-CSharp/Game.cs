@@ -25,7 +25,6 @@ public class RoundManager : NetworkBehaviour
     public bool dungeonFinishedGeneratingForAllPlayers;
     public List<ulong> playersFinishedGeneratingFloor = new List<ulong>();
     public DunGen.DungeonGenerator dungeonGenerator;
-    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public void DespawnEnemyOnServer(NetworkObjectReference enemyNetworkObject)
     {
         if (enemyNetworkObject.TryGet(out NetworkObject networkObject)) networkObject.Despawn();
@@ -79,7 +78,6 @@ public class RoundManager : NetworkBehaviour
         enemy.SetActive(true);
         NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
         networkObject.Spawn(true);
-        SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
         return networkObject;
     }
     /// <summary>
@@ -162,9 +160,8 @@ public class StartOfRound : NetworkBehaviour
         allPlayersDead = false;
         foreach (PlaceableShipObject placeable in FindObjectsOfType<PlaceableShipObject>())
         {
-            Transform moved = placeable.parentObject != null ? placeable.parentObject : placeable.transform;
-            moved.position = Vector3.zero;
-            moved.eulerAngles = Vector3.zero;
+            placeable.transform.position = Vector3.zero;
+            placeable.transform.eulerAngles = Vector3.zero;
         }
     }
     public void ResetShipFurniture(bool onlyClearBoughtFurniture = false, bool despawnProps = true) { }
@@ -538,7 +535,6 @@ public class PlaceableShipObject : MonoBehaviour
     public int unlockableID;
     public MeshFilter mainMesh;
     public Collider placeObjectCollider;
-    public Transform parentObject;
 }
 public class HangarShipDoor : NetworkBehaviour
 {
@@ -571,9 +567,8 @@ public class ShipBuildModeManager : NetworkBehaviour
     private void Awake() { Instance = this; }
     public void PlaceShipObject(Vector3 placementPosition, Vector3 placementRotation, PlaceableShipObject placeableObject, bool placementSFX = true)
     {
-        Transform moved = placeableObject.parentObject != null ? placeableObject.parentObject : placeableObject.transform;
-        moved.position = placementPosition;
-        moved.eulerAngles = placementRotation;
+        placeableObject.transform.position = placementPosition;
+        placeableObject.transform.eulerAngles = placementRotation;
     }
     public void ResetShipObjectToDefaultPosition(PlaceableShipObject placeableObject) { }
 }
@@ -708,7 +703,6 @@ public class OccludeAudio : MonoBehaviour
 public class AutoParentToShip : MonoBehaviour
 {
     public int unlockableID = -1;
-    public Vector3 positionOffset;
 }
 public class ForestGiantAI : EnemyAI { }
 public class RadMechAI : EnemyAI

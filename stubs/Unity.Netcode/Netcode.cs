@@ -12,7 +12,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; set; }
         public bool IsServer { get; set; }
         public bool IsHost { get; set; }
-        public bool IsClient { get; set; } = true;
         public ulong LocalClientId { get; set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         internal NetworkMessageManager MessageManager { get; } = new NetworkMessageManager();
@@ -36,7 +35,6 @@ namespace Unity.Netcode
         private static ulong nextId = 1;
         public ulong NetworkObjectId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public ulong OwnerClientId { get; set; }
         public void Spawn(bool destroyWithScene = false)
         {
             if (IsSpawned) return;
@@ -61,10 +59,8 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton == null || NetworkManager.Singleton.IsClient;
         /// <summary>Set by the caller; the game sets it for the local player's own objects.</summary>
         public bool IsOwner { get; set; }
-        public ulong OwnerClientId { get; set; }
         public virtual void OnDestroy() { }
     }
 
@@ -83,12 +79,6 @@ namespace Unity.Netcode
         public static implicit operator NetworkObjectReference(NetworkObject o) => new NetworkObjectReference(o);
         public static implicit operator NetworkObject(NetworkObjectReference r) { r.TryGet(out NetworkObject o); return o; }
         public static implicit operator NetworkObjectReference(GameObject g) => new NetworkObjectReference(g);
-    }
-
-    public class NetworkVariable<T>
-    {
-        public NetworkVariable(T value = default) { Value = value; }
-        public T Value { get; set; }
     }
 
 }

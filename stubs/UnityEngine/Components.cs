@@ -7,16 +7,15 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LineAlignment { View, TransformZ }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum LightType { Point }
+    public enum LightShadows { None }
+    public enum AudioRolloffMode { Linear }
+    public enum ScaleMode { ScaleToFit }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, LowerRight }
+    public enum FontStyle { Bold }
 
     public class Shader : Object
     {
@@ -34,7 +33,6 @@ namespace UnityEngine
         public int renderQueue { get; set; }
         public void SetColor(string name, Color value) { props[name] = value; if (name == "_Color" || name == "_BaseColor") color = value; }
         public void SetFloat(string name, float value) => props[name] = value;
-        public float GetFloat(string name) => props.TryGetValue(name, out object v) ? (float)v : 0f;
         public void EnableKeyword(string keyword) { }
     }
 
@@ -71,7 +69,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
@@ -101,7 +98,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
         public void SetTriangles(int[] inTriangles, int submesh) => triangles = (int[])inTriangles.Clone();
@@ -157,11 +153,6 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false) => tex.LoadImage(data);
     }
 
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-    }
-
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
@@ -170,21 +161,17 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect };
     }
 
-    public class Font : Object { }
-
     public class AudioClip : Object
     {
         private float[] data;
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0f : (float)samples / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, data = new float[lengthSamples * channels] };
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
-    /// <summary>Keeps what it was told to play: clip, one-shots and their volumes, for callers to read.</summary>
+    /// <summary>Keeps what it was told to play, for callers to read; one-shots are not kept.</summary>
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
@@ -203,13 +190,10 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
-        public readonly List<AudioClip> PlayedOneShots = new List<AudioClip>();
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c) => PlayedOneShots.Add(c);
-        public void PlayOneShot(AudioClip c, float volumeScale) => PlayedOneShots.Add(c);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+        public void PlayOneShot(AudioClip c) { }
+        public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 
     public class AudioHighPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 10f; }
@@ -254,7 +238,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => parameters[name] = value;
         public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && (bool)v;
         public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out object v) ? (float)v : 0f;
         public void SetTrigger(string name) => parameters[name] = true;
         public void ResetTrigger(string name) => parameters.Remove(name);
         public void Play(string stateName) { }
@@ -273,11 +256,9 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 LastForce { get; private set; }
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            LastForce = force;
             if (!isKinematic && (mode == ForceMode.Impulse || mode == ForceMode.VelocityChange)) velocity += mode == ForceMode.Impulse ? force / mass : force;
         }
         public void AddTorque(Vector3 torque) { }
@@ -291,9 +272,7 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public PhysicsMaterial material { get; set; }
     }
-    public class PhysicsMaterial : Object { }
     public class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
@@ -317,9 +296,7 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float radius { get; set; } = 0.5f;
         public Vector3 center { get; set; }
-        public CollisionFlags Move(Vector3 motion) { transform.position += motion; return CollisionFlags.None; }
     }
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     public class Collision
     {

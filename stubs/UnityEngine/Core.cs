@@ -9,8 +9,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum PrimitiveType { Sphere, Capsule }
 
     public class Object
     {
@@ -154,7 +154,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c != null && type.IsInstanceOfType(c));
         public Component GetComponent(string type) => components.FirstOrDefault(c => c != null && c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => c is T && c != null).Cast<T>().ToArray();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
@@ -226,8 +225,6 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public Component GetComponent(string type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
@@ -275,80 +272,23 @@ namespace UnityEngine
 
     public class Coroutine : YieldInstruction
     {
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal MonoBehaviour host;
-        internal bool done;
+        internal IEnumerator routine;
     }
 
     public class YieldInstruction { }
-    public class CustomYieldInstruction : IEnumerator
-    {
-        public virtual bool keepWaiting => false;
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 
+    /// <summary>Runs coroutines that yield null: each one goes on once a frame until it ends.</summary>
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<(Coroutine co, float wakeAt, Func<bool> waitWhile)> coroutines = new List<(Coroutine, float, Func<bool>)>();
-        private readonly List<(string method, float at)> invokes = new List<(string, float)>();
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine { host = this };
-            co.stack.Push(routine);
-            EngineLoop.Advance(this, co);
+            var co = new Coroutine { routine = routine };
+            if (routine.MoveNext()) coroutines.Add(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.RemoveAll(c => c.co == routine);
-        }
-        public void StopCoroutine(IEnumerator routine) => coroutines.RemoveAll(c => c.co.stack.Contains(routine));
-        public void StopAllCoroutines()
-        {
-            foreach (var c in coroutines) c.co.done = true;
-            coroutines.Clear();
-        }
-        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time));
-        public void CancelInvoke() => invokes.Clear();
-        public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
-
-        internal void RunInvokes()
-        {
-            foreach (var inv in invokes.ToArray())
-            {
-                if (inv.at > Time.time) continue;
-                invokes.Remove(inv);
-                EngineLoop.Call(this, inv.method);
-            }
-        }
-
+        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     /// <summary>
@@ -384,59 +324,17 @@ namespace UnityEngine
             if (result is IEnumerator routine && b is MonoBehaviour mb) mb.StartCoroutine(routine);
         }
 
-        internal static void Advance(MonoBehaviour host, Coroutine co)
-        {
-            while (!co.done && co.stack.Count > 0)
-            {
-                IEnumerator top = co.stack.Peek();
-                if (!top.MoveNext())
-                {
-                    co.stack.Pop();
-                    continue;
-                }
-                object y = top.Current;
-                switch (y)
-                {
-                    case IEnumerator nested when !(y is CustomYieldInstruction):
-                        co.stack.Push(nested);
-                        continue;
-                    case Coroutine other:
-                        host.coroutines.Add((co, 0f, () => !other.done));
-                        return;
-                    case WaitForSeconds w:
-                        host.coroutines.Add((co, Time.time + w.seconds, null));
-                        return;
-                    case WaitForSecondsRealtime w:
-                        host.coroutines.Add((co, Time.time + w.seconds, null));
-                        return;
-                    case CustomYieldInstruction c:
-                        host.coroutines.Add((co, 0f, () => c.keepWaiting));
-                        return;
-                    default:
-                        host.coroutines.Add((co, Time.time + 1e-6f, null));
-                        return;
-                }
-            }
-            co.done = true;
-        }
-
         private static void RunCoroutines(MonoBehaviour mb)
         {
-            foreach (var entry in mb.coroutines.ToArray())
-            {
-                if (entry.co.done || mb.destroyed) continue;
-                if (entry.wakeAt > Time.time) continue;
-                if (entry.waitWhile != null && entry.waitWhile()) continue;
-                mb.coroutines.Remove(entry);
-                Advance(mb, entry.co);
-            }
+            foreach (Coroutine co in mb.coroutines.ToArray())
+                if (!mb.destroyed && !co.routine.MoveNext()) mb.coroutines.Remove(co);
         }
 
         /// <summary>Runs one frame of deltaTime seconds over every live object.</summary>
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.Advance(deltaTime);
-            Input.BeginFrame();
+            InputSystem.InputControl.BeginFrame();
             var behaviours = GameObject.All.ToArray()
                 .Where(g => g != null && g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<Behaviour>().ToArray()).ToList();
@@ -444,13 +342,12 @@ namespace UnityEngine
                 if (b && b.enabled && !b.started) { b.started = true; Call(b, "Start"); }
             foreach (var b in behaviours) if (b && b.isActiveAndEnabled) Call(b, "Update");
             foreach (var b in behaviours)
-                if (b is MonoBehaviour mb && mb && mb.isActiveAndEnabled) { mb.RunInvokes(); RunCoroutines(mb); }
+                if (b is MonoBehaviour mb && mb && mb.isActiveAndEnabled) RunCoroutines(mb);
             foreach (var b in behaviours) if (b && b.isActiveAndEnabled) Call(b, "LateUpdate");
             GUI.LabelsThisFrame.Clear();
             foreach (var b in behaviours) if (b && b.isActiveAndEnabled) Call(b, "OnGUI");
             foreach (var d in Delayed.ToArray())
                 if (d.at <= Time.time) { Delayed.Remove(d); Object.DestroyImmediate(d.obj); }
-            Input.EndFrame();
         }
 
         /// <summary>Runs frames until seconds of game time have passed.</summary>
@@ -522,10 +419,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public void LookAt(Vector3 worldPosition) { Vector3 d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
         public Transform Find(string n)
         {

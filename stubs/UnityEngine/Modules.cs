@@ -1,4 +1,4 @@
-// Stand-in for Unity's modules: legacy Input, the Input System package, navigation (answers
+// Stand-in for Unity's modules: the Input System package, navigation (answers
 // plainly: a straight path, a sample at the given point), uGUI, TextMeshPro, scenes, audio mixer
 // and events. Input state is set by the caller (a test, or the example).
 using System;
@@ -6,45 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-namespace UnityEngine
-{
-    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4 }
-
-    /// <summary>Legacy input. Press/Release are the stand-in's own setters for callers.</summary>
-    public static class Input
-    {
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
-
-        public static void Press(KeyCode key) { if (held.Add(key)) pendingDown.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) pendingUp.Add(key); }
-        public static void ReleaseAll() { foreach (KeyCode k in held.ToArray()) Release(k); }
-
-        internal static void BeginFrame()
-        {
-            down.Clear(); up.Clear();
-            down.UnionWith(pendingDown); up.UnionWith(pendingUp);
-            pendingDown.Clear(); pendingUp.Clear();
-            InputSystem.InputControl.BeginFrame();
-        }
-        internal static void EndFrame() { }
-
-    }
-}
-
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
-        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock }
+    public enum Key { Space, A, C, D, E, Q, S, W, LeftShift, LeftAlt, RightAlt, LeftCtrl, Escape }
 
     public class InputControl
     {
@@ -55,14 +19,14 @@ namespace UnityEngine.InputSystem
     /// <summary>A button whose state a caller sets with Press/Release; "this frame" means the next stepped frame.</summary>
     public class ButtonControl : InputControl
     {
-        private bool pressed, pendingDown, pendingUp, downNow, upNow;
+        private bool pressed, pendingDown, downNow;
         public ButtonControl() { All.Add(this); }
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => downNow;
         public float ReadValue() => pressed ? 1f : 0f;
         public void Press() { if (!pressed) { pressed = true; pendingDown = true; } }
-        public void Release() { if (pressed) { pressed = false; pendingUp = true; } }
-        internal void Roll() { downNow = pendingDown; upNow = pendingUp; pendingDown = pendingUp = false; }
+        public void Release() => pressed = false;
+        internal void Roll() { downNow = pendingDown; pendingDown = false; }
     }
     public class KeyControl : ButtonControl { }
 
@@ -100,8 +64,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
         public Vector2Control delta { get; } = new Vector2Control();
-        public Vector2Control scroll { get; } = new Vector2Control();
-        public Vector2Control position { get; } = new Vector2Control();
     }
 
     public class InputAction
@@ -138,8 +100,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshObstacleShape { Capsule, Box }
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshObstacleShape { Box }
 
     public struct NavMeshHit
     {
@@ -154,7 +115,6 @@ namespace UnityEngine.AI
     {
         internal Vector3[] points = new Vector3[0];
         public Vector3[] corners => points;
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
     /// <summary>No baked mesh: every point is on the mesh and every path is a straight line.</summary>
@@ -169,7 +129,6 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.points = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = targetPosition }; return false; }
@@ -194,7 +153,6 @@ namespace UnityEngine.AI
         }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
         public bool Warp(Vector3 newPosition) { transform.position = newPosition; return true; }
-        public void Move(Vector3 offset) => transform.position += offset;
     }
 
     public class NavMeshObstacle : Behaviour
@@ -217,49 +175,32 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public PointerEventData(EventSystem eventSystem) { }
         public Vector2 scrollDelta { get; set; }
         public Vector2 position { get; set; }
     }
-    public class EventSystem : MonoBehaviour
-    {
-        public static EventSystem current { get; set; }
-    }
+    public class EventSystem : MonoBehaviour { }
     public class UIBehaviour : MonoBehaviour { }
-    public interface IEventSystemHandler { }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
 {
     using UnityEngine.EventSystems;
-    using UnityEngine.Events;
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
+    public enum CanvasUpdate { PostLayout }
 
     public class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Material material { get; set; }
     }
     public class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public float fillAmount { get; set; } = 1f;
-    }
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
-        public Font font { get; set; }
-        public TextAnchor alignment { get; set; }
     }
     public class Selectable : UIBehaviour
     {
@@ -267,16 +208,16 @@ namespace UnityEngine.UI
     }
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
         public float value { get; set; }
         public float size { get; set; }
     }
-    public class ScrollRect : UIBehaviour, IScrollHandler
+    public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent }
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public bool inertia { get; set; } = true;
@@ -318,21 +259,11 @@ namespace UnityEngine.Audio
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Center = 514, Left = 513, Right = 516, BottomRight = 1028, Bottom = 1026, BottomLeft = 1025 }
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-
-    public class TMP_FontAsset : UnityEngine.Object { }
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         public virtual string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
-        public TMP_FontAsset font { get; set; }
-        public TextAlignmentOptions alignment { get; set; }
-        public FontStyles fontStyle { get; set; }
-        public bool richText { get; set; } = true;
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
         public string text { get; set; } = "";

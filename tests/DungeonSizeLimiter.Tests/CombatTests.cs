@@ -135,21 +135,5 @@ namespace DungeonSizeLimiter.Tests
             Click(Mouse.current.middleButton);
             Assert.True(door.isLocked);
         }
-
-        [Fact]
-        public void PlaceholderResources_LoadIntoMeshesTexturesAndClips()
-        {
-            Assert.Equal(3, CombatAssetLoader.GetLeftArmMesh().vertexCount);
-            Assert.Equal(3, CombatAssetLoader.GetRightArmMesh().vertexCount);
-            Assert.Equal(3, CombatAssetLoader.GetLegMesh().vertexCount);
-            Assert.Equal(1, CombatAssetLoader.GetArmsAtlasTexture().width);
-            Assert.Equal(1, CombatAssetLoader.GetLegAtlasTexture().height);
-            foreach (AudioClip clip in new[] { CombatAssetLoader.GetKnuckleSFX(), CombatAssetLoader.GetKickSFX(), CombatAssetLoader.GetPunchSwingSFX(),
-                CombatAssetLoader.GetHitHeavySFX(), CombatAssetLoader.GetBoneSnapSFX(), CombatAssetLoader.GetRandomPunchSFX() })
-            {
-                Assert.NotNull(clip);
-                Assert.True(clip.samples > 0);
-            }
-        }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using DungeonSizeLimiter.Patches;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -102,6 +101,15 @@ namespace DungeonSizeLimiter.Tests
                 Assert.NotSame(dine, world.Manager.currentLevel);
                 result = Call("CrackedTerminal.Ship", "Route", rendMoon);
                 Assert.True((bool)AccessTools.Field(result.GetType(), "Ok").GetValue(result));
+
+                // The moons page marks the locked moon's row, and a redraw keeps its list in range.
+                object page = Activator.CreateInstance(T("CrackedTerminal.MoonsPage"));
+                var area = new GameObject("MoonsArea").AddComponent<RectTransform>();
+                AccessTools.Method(page.GetType(), "Build").Invoke(page, new object[] { area });
+                Assert.Contains(area.GetComponentsInChildren<TextMeshProUGUI>(), t => t.text.Contains("[LOCKED]"));
+                area.GetComponentInChildren<ScrollRect>().verticalNormalizedPosition = 1.3f;
+                AccessTools.Method(page.GetType(), "Redraw").Invoke(page, null);
+                Assert.Equal(1f, area.GetComponentInChildren<ScrollRect>().verticalNormalizedPosition);
             }
             finally
             {
@@ -250,6 +258,7 @@ namespace DungeonSizeLimiter.Tests
             var giant = (EnemyAI)new GameObject("RollingGiant").AddComponent(T("RollingGiant.RollingGiantAI"));
             giant.agent = giant.gameObject.AddComponent<NavMeshAgent>();
             giant.agent.speed = 5f;
+            giant.agent.destination = new Vector3(40, 0, 0);
 
             AccessTools.Method(giant.GetType(), "MoveAccelerate").Invoke(giant, null);
             Assert.Equal(Configuration.RollingGiantSpeed.Value, giant.agent.speed);
@@ -258,23 +267,30 @@ namespace DungeonSizeLimiter.Tests
         }
 
         [Fact]
-        public void WesleyMoonScripts_ForcedLocksAreRead()
+        public void WesleyMoonScripts_ForcedLocksAreRead_UnlessLethalLevelLoaderUnlocksTheMoon()
         {
             using var world = new World();
-            SelectableLevel titan = World.Moon("8 Titan", 45);
-            world.Round.levels = new[] { titan };
+            SelectableLevel titan = World.Moon("8 Titan", 45), embrion = World.Moon("5 Embrion", 46);
+            world.Round.levels = new[] { titan, embrion };
+            World.Spawn<Terminal>("Terminal").moonsCatalogueList = new[] { titan, embrion };
             var locks = (IList)Get("WesleyMoonScripts.ScriptableObjects.WesleyProgressionIntegration", "AllLevels");
-            locks.Add(New("WesleyMoonScripts.ScriptableObjects.LevelProgressionConfig", ("planetName", "8 Titan"), ("forceLock", true)));
+            foreach (string moon in new[] { "8 Titan", "5 Embrion" })
+                locks.Add(New("WesleyMoonScripts.ScriptableObjects.LevelProgressionConfig", ("planetName", moon), ("forceLock", true)));
+            object open = New("LethalLevelLoader.ExtendedLevel");
+            AccessTools.Property(open.GetType(), "SelectableLevel").SetValue(open, embrion);
+            var extendedLevels = (IList)AccessTools.Property(T("LethalLevelLoader.PatchedContent"), "ExtendedLevels").GetValue(null);
+            extendedLevels.Add(open);
             EngineLoop.Run(2.1f);
             try
             {
-                ModpackFixes.RefreshLockedMoonsCache();
-                Assert.True(ModpackFixes.IsMoonLocked(titan));
+                Call("CrackedTerminal.Ship", "Moons");
                 Assert.True(titan.lockedForDemo);
+                Assert.False(embrion.lockedForDemo);
             }
             finally
             {
                 locks.Clear();
+                extendedLevels.Remove(open);
             }
         }
     }

@@ -94,7 +94,6 @@ namespace DungeonSizeLimiter.Tests
             HUDManager.Instance = null;
             TimeOfDay.Instance = null;
             GameNetworkManager.Instance = null;
-            Input.ReleaseAll();
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
         }

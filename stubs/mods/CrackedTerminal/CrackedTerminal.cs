@@ -3,6 +3,7 @@
 // them. The catalogue lists only what the terminal knows of; routing always goes ahead.
 using System.Collections.Generic;
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -51,6 +52,8 @@ namespace CrackedTerminal
             view.transform.SetParent(parent, false);
             scroll = view.AddComponent<ScrollRect>();
             scroll.scrollSensitivity = 1f;
+            scroll.content = new GameObject("Content").AddComponent<RectTransform>();
+            scroll.content.transform.SetParent(view.transform, false);
             return view;
         }
     }
@@ -59,11 +62,51 @@ namespace CrackedTerminal
     {
         private readonly Dictionary<string, ScrollRect> liveScrolls = new Dictionary<string, ScrollRect>();
         private readonly Dictionary<string, float> scrolls = new Dictionary<string, float>();
-        public virtual void Redraw() { }
+        protected RectTransform area;
+
+        /// <summary>A scroll view whose position the page keeps across redraws under the key.</summary>
+        protected ScrollRect LiveScroll(string key)
+        {
+            Ui.Scroll(area.transform, out ScrollRect scroll);
+            liveScrolls[key] = scroll;
+            return scroll;
+        }
+
+        protected virtual void Draw() { }
+
+        /// <summary>Saves where each scroll view stands, draws the page anew and puts them back there.</summary>
+        public virtual void Redraw()
+        {
+            foreach (var live in liveScrolls) scrolls[live.Key] = live.Value.verticalNormalizedPosition;
+            foreach (Transform child in area.transform) Object.Destroy(child.gameObject);
+            liveScrolls.Clear();
+            Draw();
+            foreach (var live in liveScrolls)
+                if (scrolls.TryGetValue(live.Key, out float saved)) live.Value.verticalNormalizedPosition = saved;
+        }
     }
 
     public class MoonsPage : Page
     {
-        public void Build(RectTransform area) { }
+        /// <summary>A row per shown moon, its name in the second cell and its price in the fifth.</summary>
+        public void Build(RectTransform area)
+        {
+            this.area = area;
+            ScrollRect list = LiveScroll("moons");
+            foreach (Ship.Moon moon in Ship.Moons().Where(m => !m.Hidden))
+            {
+                var row = new GameObject("Row");
+                row.transform.SetParent(list.content.transform, false);
+                row.AddComponent<HorizontalLayoutGroup>();
+                foreach (string cell in new[] { "", moon.Level.PlanetName, "", "", moon.Cost == 0 ? "FREE" : "$" + moon.Cost })
+                {
+                    var text = new GameObject("Cell").AddComponent<TextMeshProUGUI>();
+                    text.transform.SetParent(row.transform, false);
+                    text.text = cell;
+                }
+            }
+        }
+
+        protected override void Draw() => Build(area);
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the DawnLib mod: its registration handlers, which rewrite a moon's spawn weights
-// and zero what they do not know, as the plugin's hooks expect.
+// Stand-in for the DawnLib mod: its registration handlers, which rewrite every spawn weight of a
+// moon to zero; the plugin's hooks top them up again.
 namespace Dawn
 {
     public static class ItemRegistrationHandler

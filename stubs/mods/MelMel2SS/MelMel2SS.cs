@@ -1,5 +1,5 @@
 // Stand-in for the 2StoryShip mod (MelMel2SS): its ship and material fields, and the patch
-// methods the plugin guards, which fail while the window materials are missing.
+// methods the plugin guards, which fail while the ship or the window materials are missing.
 using System;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -15,17 +15,21 @@ namespace MelMel2SS
     public static class Setup
     {
         public static GameObject melShip;
+        internal static void RequireShip()
+        {
+            if (melShip == null) throw new NullReferenceException("2StoryShip: ship not found");
+        }
     }
 
     public static class HarmonyPatches
     {
         public static Material[] matRef;
-        public static void RemoveNav0() => throw new NullReferenceException("2StoryShip: NavMesh surface not found");
+        public static void RemoveNav0() => Setup.RequireShip();
     }
 
     public static class NavPatches
     {
-        public static void RemoveNav1() => throw new NullReferenceException("2StoryShip: NavMesh surface not found");
+        public static void RemoveNav1() => Setup.RequireShip();
     }
 
     public static class ShipWindowPatch

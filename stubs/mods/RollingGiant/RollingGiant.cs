@@ -1,5 +1,5 @@
-// Stand-in for the RollingGiant mod: an enemy whose own speed steps push its agent far past the
-// plugin's cap.
+// Stand-in for the RollingGiant mod: an enemy whose own speed steps, a push and a speed set from
+// the distance to its destination, take its agent past the plugin's cap.
 using UnityEngine;
 
 namespace RollingGiant
@@ -7,6 +7,6 @@ namespace RollingGiant
     public class RollingGiantAI : EnemyAI
     {
         public void MoveAccelerate() => agent.speed += 20f;
-        public void CalculateAgentSpeed() => agent.speed = 60f;
+        public void CalculateAgentSpeed() => agent.speed = Vector3.Distance(transform.position, agent.destination) / 2f;
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the SCP4666 mod: a plugin that hooks the player's death; both of its death hooks
-// throw, as they do against a missing library method.
+// throw while the SnowyLib they call lacks the method they need.
 using System;
 using BepInEx;
 using GameNetcodeStuff;
@@ -22,11 +22,16 @@ namespace SCP4666.Items
 {
     public static class ChildSackPatches
     {
-        public static void KillPlayerPostfix() => throw new MissingMethodException("SnowyLib.Utils", "GetPlayerFromClientId");
+        public static void KillPlayerPostfix() => RequireSnowyLib();
+        internal static void RequireSnowyLib()
+        {
+            if (AccessTools.TypeByName("SnowyLib.Utils")?.GetMethod("GetPlayerFromClientId") == null)
+                throw new MissingMethodException("SnowyLib.Utils", "GetPlayerFromClientId");
+        }
     }
 
     public static class ChildSackBehavior
     {
-        public static void OnPlayerDeath() => throw new MissingMethodException("SnowyLib.Utils", "GetPlayerFromClientId");
+        public static void OnPlayerDeath() => ChildSackPatches.RequireSnowyLib();
     }
 }

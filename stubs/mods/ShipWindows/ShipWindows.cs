@@ -1,6 +1,6 @@
 // Stand-in for the ShipWindows mod: its window registry and voice-line settings, the window
-// manager and skybox it creates, the start-up that throws, and the "Wesley" shutter voice lines,
-// which log what they would say.
+// manager and skybox it creates, the start-up that throws while its asset bundle is missing, and
+// the "Wesley" shutter voice lines, which log what they would say.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,7 +30,10 @@ namespace ShipWindows
 
     public static class ShipWindowApplication
     {
-        public static void Initialization() => throw new InvalidOperationException("ShipWindows: terminal application failed to initialize");
+        public static void Initialization()
+        {
+            if (ShipWindows.mainAssetBundle == null) throw new InvalidOperationException("ShipWindows: terminal application failed to initialize");
+        }
     }
 }
 

@@ -1,13 +1,17 @@
 // Stand-in for the WiderShipMod mod: the patch methods and wall builder the plugin guards. Each
-// throws, as the mod does when its ship parts are missing, which the plugin's finalizers swallow.
+// builds on the ship's inside and throws, as the mod does, while that is missing; the plugin's
+// finalizers swallow it.
 using System;
+using UnityEngine;
 
 namespace WiderShipMod.Patches
 {
     public static class WiderShipPatches
     {
-        public static void FinishGeneratingLevelPrefix() => throw new NullReferenceException("WiderShipMod: ShipInside not found");
-        public static void FinishGeneratingLevelPost() => throw new NullReferenceException("WiderShipMod: ShipInside not found");
+        internal static GameObject ShipInside()
+            => GameObject.Find("ShipInside") ?? throw new NullReferenceException("WiderShipMod: ShipInside not found");
+        public static void FinishGeneratingLevelPrefix() => ShipInside();
+        public static void FinishGeneratingLevelPost() => ShipInside();
     }
 }
 
@@ -15,6 +19,6 @@ namespace WiderShipMod.Methods
 {
     public static class Walls
     {
-        public static void CreateWalls() => throw new NullReferenceException("WiderShipMod: wall prefab not found");
+        public static void CreateWalls() => Patches.WiderShipPatches.ShipInside();
     }
 }
