@@ -276,10 +276,7 @@ namespace DungeonSizeLimiter.Tests
             var locks = (IList)Get("WesleyMoonScripts.ScriptableObjects.WesleyProgressionIntegration", "AllLevels");
             foreach (string moon in new[] { "8 Titan", "5 Embrion" })
                 locks.Add(New("WesleyMoonScripts.ScriptableObjects.LevelProgressionConfig", ("planetName", moon), ("forceLock", true)));
-            object open = New("LethalLevelLoader.ExtendedLevel");
-            AccessTools.Property(open.GetType(), "SelectableLevel").SetValue(open, embrion);
-            var extendedLevels = (IList)AccessTools.Property(T("LethalLevelLoader.PatchedContent"), "ExtendedLevels").GetValue(null);
-            extendedLevels.Add(open);
+            object open = World.LoaderLevel(embrion, false);
             EngineLoop.Run(2.1f);
             try
             {
@@ -290,7 +287,7 @@ namespace DungeonSizeLimiter.Tests
             finally
             {
                 locks.Clear();
-                extendedLevels.Remove(open);
+                World.LoaderLevels.Remove(open);
             }
         }
     }

@@ -1,9 +1,6 @@
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -125,12 +122,7 @@ namespace DungeonSizeLimiter.Tests
             dineNode.terminalOptions = new[] { new CompatibleNoun { noun = Word("confirm"), result = dineReroute } };
             route.compatibleNouns = new[] { new CompatibleNoun { noun = Word("rend"), result = moonNode }, new CompatibleNoun { noun = Word("dine"), result = dineNode } };
             // LethalLevelLoader locks Dine.
-            Type extended = AccessTools.TypeByName("LethalLevelLoader.ExtendedLevel");
-            object locked = Activator.CreateInstance(extended);
-            AccessTools.Property(extended, "SelectableLevel").SetValue(locked, dine);
-            AccessTools.Property(extended, "IsRouteLocked").SetValue(locked, true);
-            var extendedLevels = (IList)AccessTools.Property(AccessTools.TypeByName("LethalLevelLoader.PatchedContent"), "ExtendedLevels").GetValue(null);
-            extendedLevels.Add(locked);
+            object locked = World.LoaderLevel(dine, true);
             EngineLoop.Run(2.1f);
             var terminal = World.Spawn<Terminal>("Terminal");
             terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
@@ -142,7 +134,7 @@ namespace DungeonSizeLimiter.Tests
             }
             finally
             {
-                extendedLevels.Remove(locked);
+                World.LoaderLevels.Remove(locked);
             }
             Assert.DoesNotContain(dine, terminal.moonsCatalogueList);
 

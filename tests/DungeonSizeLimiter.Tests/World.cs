@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using GameNetcodeStuff;
+using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -51,6 +53,20 @@ namespace DungeonSizeLimiter.Tests
             level.PlanetName = name;
             level.levelID = id;
             return level;
+        }
+
+        /// <summary>LethalLevelLoader's stand-in's list of moons, reached by name as the plugin reaches it.</summary>
+        public static IList LoaderLevels => (IList)AccessTools.Property(AccessTools.TypeByName("LethalLevelLoader.PatchedContent"), "ExtendedLevels").GetValue(null);
+
+        /// <summary>Lists the moon with LethalLevelLoader, locked or not; the caller takes it out of LoaderLevels.</summary>
+        public static object LoaderLevel(SelectableLevel level, bool locked)
+        {
+            Type type = AccessTools.TypeByName("LethalLevelLoader.ExtendedLevel");
+            object entry = Activator.CreateInstance(type);
+            AccessTools.Property(type, "SelectableLevel").SetValue(entry, level);
+            AccessTools.Property(type, "IsRouteLocked").SetValue(entry, locked);
+            LoaderLevels.Add(entry);
+            return entry;
         }
 
         public static T Spawn<T>(string name) where T : Component
