@@ -354,7 +354,8 @@ namespace DungeonSizeLimiter.Combat
                         clip.SetData(samples, 0);
                         return clip;
                     }
-                    dataChunkPos += 8 + chunkSize;
+                    // A chunk of odd size is followed by a pad byte.
+                    dataChunkPos += 8 + chunkSize + (chunkSize & 1);
                 }
             }
             catch (Exception e)

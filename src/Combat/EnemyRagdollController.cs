@@ -31,6 +31,7 @@ namespace DungeonSizeLimiter.Combat
         private float knockdownTimer = 0f;
 
         private CapsuleCollider safetyCollider;
+        private AudioSource impactSource;
         private float lastImpactSoundTime = 0f;
 
         private void Awake()
@@ -120,7 +121,10 @@ namespace DungeonSizeLimiter.Combat
                 return;
             }
 
-            // Enter knockdown ragdoll state
+            // Enter knockdown ragdoll state. A get-up still blending is stopped, so it cannot turn
+            // the agent and animator back on and end this new knockdown.
+            StopAllCoroutines();
+            isGettingUp = false;
             isKnockedDown = true;
             // The stun never lasts under 2.5 s; a duration of 1 becomes 2.5.
             knockdownTimer = Mathf.Max(2.5f, duration);
@@ -263,11 +267,11 @@ namespace DungeonSizeLimiter.Combat
                 AudioClip clip = CombatAssetLoader.GetHitHeavySFX();
                 if (clip != null)
                 {
-                    // Pitch, blend and distance are written onto whatever source is found,
-                    // including one the enemy already had.
-                    AudioSource src = GetComponent<AudioSource>();
+                    // The thud has a source of its own, so the pitch, blend and distance set here
+                    // never change the enemy's own sounds.
+                    AudioSource src = impactSource;
                     if (src == null)
-                        src = gameObject.AddComponent<AudioSource>();
+                        src = impactSource = gameObject.AddComponent<AudioSource>();
 
                     src.pitch = UnityEngine.Random.Range(0.85f, 1.15f);
                     src.spatialBlend = 1.0f; // 3D physical thud

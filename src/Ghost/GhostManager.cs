@@ -310,7 +310,7 @@ namespace DungeonSizeLimiter.Ghost
                 rpcArgs[1] = false;
                 rpcArgs[2] = false;
                 rpcArgs[3] = false;
-                rpcArgs[4] = false;
+                rpcArgs[4] = player.isInsideFactory;
 
                 // Any reflection or RPC failure is swallowed. A failed send leaves remote clients
                 // at the last position they received.
@@ -494,7 +494,7 @@ namespace DungeonSizeLimiter.Ghost
 
                 // The factory flag is taken from the door used (true on the outside door) so that
                 // the inside/outside state matches the side the ghost lands on. It is set before
-                // the RPC because the RPC is sent with isInFactory = false.
+                // the RPC, which sends it as isInFactory.
                 localPlayer.isInsideFactory = nearestDoor.isEntranceToBuilding;
                 SendGhostPosition(localPlayer, targetPos);
                 lastSyncedPos = targetPos;

@@ -16,6 +16,7 @@ namespace DungeonSizeLimiter.Ghost
         private float bobSeed;
         private Light ghostLight;
         private GameObject visualMeshObj;
+        private Material orbMaterial;
 
         public static GhostVisualEntity Create(ulong clientId, string username, Vector3 initialPosition)
         {
@@ -61,7 +62,7 @@ namespace DungeonSizeLimiter.Ghost
                 Shader hdrpUnlitShader = Shader.Find("HDRP/Unlit") ?? Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
                 if (hdrpUnlitShader != null)
                 {
-                    Material visMat = new Material(hdrpUnlitShader);
+                    Material visMat = orbMaterial = new Material(hdrpUnlitShader);
                     Color ghostCyan = new Color(0.42f, 0.88f, 1f, 0.80f);
                     visMat.color = ghostCyan;
                     visMat.EnableKeyword("_EMISSION");
@@ -127,13 +128,20 @@ namespace DungeonSizeLimiter.Ghost
 
             if (ghostLight != null)
             {
-                // Each frame this overrides the 80 set at build time, leaving intensity between
-                // 0.40 and 0.60.
-                ghostLight.intensity = 0.50f + Mathf.Sin(Time.time * 3.0f + bobSeed) * 0.10f;
+                // Pulses by a fifth around the 80 set at build time, between 64 and 96.
+                ghostLight.intensity = 80f + Mathf.Sin(Time.time * 3.0f + bobSeed) * 16f;
             }
         }
 
         public Vector3 GetWorldPosition() => transform.position;
+
+        /// <summary>
+        /// The orb's material was made at runtime, so it goes with the ghost.
+        /// </summary>
+        private void OnDestroy()
+        {
+            if (orbMaterial != null) Destroy(orbMaterial);
+        }
 
         public void SafeDestroy()
         {

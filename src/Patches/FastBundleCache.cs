@@ -32,11 +32,11 @@ namespace DungeonSizeLimiter.Patches
         private static bool heartbeatLogged = false;
         /// <summary>
         /// Values are full paths inside cacheDir, and keys never contain an extension or folder.
-        /// Lookups ignore case.
+        /// Lookups ignore case. A key that several files share holds null.
         /// </summary>
         private static readonly Dictionary<string, string> baseNameToCacheFile = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Filled only by the postfix, keyed by the path it receives.
+        /// Filled only by the postfix, keyed by the source path the prefix received.
         /// </summary>
         private static readonly Dictionary<string, CacheEntry> fastLookup = new Dictionary<string, CacheEntry>(StringComparer.OrdinalIgnoreCase);
         private static string cacheDir = null;
@@ -78,20 +78,20 @@ namespace DungeonSizeLimiter.Patches
                             if (lastUnderscore > 0)
                             {
                                 string baseName = fileName.Substring(0, lastUnderscore).ToLowerInvariant();
-                                baseNameToCacheFile[baseName] = f;
+                                IndexCacheFile(baseName, f);
                             }
                             
                             // Each file is also stored under its name without extension and under
-                            // that name minus the last "_" suffix. Keys shared by several files
-                            // point to whichever file was enumerated last.
+                            // that name minus the last "_" suffix. A key shared by several files
+                            // points to none of them.
                             string noExt = Path.GetFileNameWithoutExtension(f).ToLowerInvariant();
                             int lastU = noExt.LastIndexOf('_');
                             if (lastU > 0)
                             {
                                 string baseName2 = noExt.Substring(0, lastU);
-                                baseNameToCacheFile[baseName2] = f;
+                                IndexCacheFile(baseName2, f);
                             }
-                            baseNameToCacheFile[noExt] = f;
+                            IndexCacheFile(noExt, f);
                             
                             count++;
                         }
@@ -105,6 +105,23 @@ namespace DungeonSizeLimiter.Patches
             {
                 Plugin.Log?.LogWarning($"[FastBundleCache] Notice during initialization: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// Two bundles whose copies share a key could be sent to each other's copy, so such a key
+        /// is kept without a file.
+        /// </summary>
+        private static void IndexCacheFile(string key, string file)
+        {
+            baseNameToCacheFile[key] = baseNameToCacheFile.TryGetValue(key, out string known) && known != file ? null : file;
+        }
+
+        /// <summary>
+        /// A copy made before the source was last written is stale.
+        /// </summary>
+        private static bool IsCopyCurrent(string source, string copy)
+        {
+            return File.Exists(copy) && File.GetLastWriteTimeUtc(copy) >= File.GetLastWriteTimeUtc(source);
         }
 
         /// <summary>
@@ -185,15 +202,15 @@ namespace DungeonSizeLimiter.Patches
                     return true;
                 }
 
-                // Unlike the prefix, this does not compare length or write time.
-                if (fastLookup.TryGetValue(path, out CacheEntry e) && File.Exists(e.DecompressedPath))
+                // As in the prefix, length and write time must match.
+                if (fastLookup.TryGetValue(path, out CacheEntry e) && new FileInfo(path) is FileInfo fi && fi.Length == e.FileLength && fi.LastWriteTimeUtc.Ticks == e.LastWriteTicks && File.Exists(e.DecompressedPath))
                 {
                     cachedPath = e.DecompressedPath;
                     return true;
                 }
 
                 string baseName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
-                if (baseNameToCacheFile.TryGetValue(baseName, out string cf) && File.Exists(cf))
+                if (baseNameToCacheFile.TryGetValue(baseName, out string cf) && cf != null && IsCopyCurrent(path, cf))
                 {
                     cachedPath = cf;
                     return true;
@@ -208,8 +225,9 @@ namespace DungeonSizeLimiter.Patches
         /// Returning false skips the original loader, and the ref path carries the redirect.
         /// Because the postfix also takes ref path, it sees the rewritten value.
         /// </summary>
-        public static bool Prefix_LoadAssetBundleFromFileFast(ref string path)
+        public static bool Prefix_LoadAssetBundleFromFileFast(ref string path, out string __state)
         {
+            __state = path;
             if (!heartbeatLogged)
             {
                 heartbeatLogged = true;
@@ -248,7 +266,7 @@ namespace DungeonSizeLimiter.Patches
                 string baseName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
                 // The key is built from the path without extension and lowercased, the same form
                 // the index stores.
-                if (baseNameToCacheFile.TryGetValue(baseName, out string cachedFile) && File.Exists(cachedFile))
+                if (baseNameToCacheFile.TryGetValue(baseName, out string cachedFile) && cachedFile != null && IsCopyCurrent(path, cachedFile))
                 {
                     path = cachedFile; // Hijack to cached path instantly!
                     return false; // Skip original plugin's hashing overhead completely
@@ -263,21 +281,21 @@ namespace DungeonSizeLimiter.Patches
             return true;
         }
 
-        public static void Postfix_LoadAssetBundleFromFileFast(ref string path)
+        public static void Postfix_LoadAssetBundleFromFileFast(ref string path, string __state)
         {
             if (string.IsNullOrEmpty(path)) return;
             try
             {
-                // Only paths inside cacheDir are recorded, so each entry maps a cache file to
-                // itself.
+                // Only loads that end inside cacheDir are recorded, each under the source path with
+                // that source's length and write time.
                 if (cacheDir != null && path.StartsWith(cacheDir, StringComparison.OrdinalIgnoreCase) && File.Exists(path))
                 {
                     // Populate in-memory index to instantly catch future references
-                    var fi = new FileInfo(path);
-                    fastLookup[path] = new CacheEntry
+                    var fi = new FileInfo(__state);
+                    fastLookup[__state] = new CacheEntry
                     {
                         FileLength = fi.Length,
-                        LastWriteTicks = File.GetLastWriteTimeUtc(path).Ticks,
+                        LastWriteTicks = fi.LastWriteTimeUtc.Ticks,
                         DecompressedPath = path
                     };
                 }

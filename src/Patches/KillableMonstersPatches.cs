@@ -23,6 +23,13 @@ namespace DungeonSizeLimiter.Patches
         private static bool loggedHitHeartbeat = false;
         private static bool loggedKillHeartbeat = false;
         
+        /// <summary>
+        /// How many HitEnemy calls are running, so that the base call made from inside an
+        /// override is not judged on its own, before the override has dealt its damage.
+        /// </summary>
+        private static int hitEnemyDepth = 0;
+        private static bool hitEnemyOverridesPatched = false;
+
         // Track catched EnemyTypes to avoid repeated processing
         private static readonly HashSet<int> processedEnemyTypeIds = new HashSet<int>();
 
@@ -59,6 +66,35 @@ namespace DungeonSizeLimiter.Patches
         {
             // Runs once at round start to catch enemy types that are already loaded.
             CatchAllEnemyTypesAndGiveLife("StartOfRound.Awake");
+            PatchHitEnemyOverrides();
+        }
+
+        /// <summary>
+        /// Puts the hit patches on every HitEnemy override as well, once all mods are loaded. The
+        /// patch on EnemyAI.HitEnemy alone runs inside base.HitEnemy, before an override takes HP
+        /// itself, and never for an override that does not call base.
+        /// </summary>
+        private static void PatchHitEnemyOverrides()
+        {
+            if (hitEnemyOverridesPatched || Plugin.HarmonyInstance == null) return;
+            hitEnemyOverridesPatched = true;
+            HarmonyMethod prefix = new HarmonyMethod(typeof(KillableMonstersPatches), nameof(Prefix_EnemyAI_HitEnemy));
+            HarmonyMethod postfix = new HarmonyMethod(typeof(KillableMonstersPatches), nameof(Postfix_EnemyAI_HitEnemy));
+            HarmonyMethod finalizer = new HarmonyMethod(typeof(KillableMonstersPatches), nameof(Finalizer_EnemyAI_HitEnemy));
+            foreach (Type t in AccessTools.AllTypes())
+            {
+                if (!t.IsSubclassOf(typeof(EnemyAI)) || t.ContainsGenericParameters) continue;
+                System.Reflection.MethodInfo hit = AccessTools.DeclaredMethod(t, "HitEnemy", new[] { typeof(int), typeof(PlayerControllerB), typeof(bool), typeof(int) });
+                if (hit == null || hit.IsAbstract) continue;
+                try
+                {
+                    Plugin.HarmonyInstance.Patch(hit, prefix, postfix, finalizer: finalizer);
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log?.LogWarning($"[KillableMonsters] Could not patch {t.Name}.HitEnemy: {ex.Message}");
+                }
+            }
         }
 
         /// <summary>
@@ -235,6 +271,7 @@ namespace DungeonSizeLimiter.Patches
             // the list wins over a more specific one further down, so reordering changes which
             // config value an enemy gets.
             if (typeName.Contains("spring") || enemyName.Contains("spring") || typeName.Contains("knight") || enemyName.Contains("coil")) return Configuration.CoilHeadHealth.Value;
+            if (typeName.Contains("rollinggiant") || enemyName.Contains("rolling giant")) return Configuration.RollingGiantHealth.Value;
             if (typeName.Contains("forestgiant") || typeName.Contains("giant") || enemyName.Contains("giant") || enemyName.Contains("keeper")) return Configuration.ForestGiantHealth.Value;
             if (typeName.Contains("claysurgeon") || typeName.Contains("barber") || enemyName.Contains("barber") || enemyName.Contains("clay")) return Configuration.BarberHealth.Value;
             if (typeName.Contains("radmech") || typeName.Contains("mech") || enemyName.Contains("old bird") || enemyName.Contains("radmech")) return Configuration.OldBirdHealth.Value;
@@ -245,7 +282,6 @@ namespace DungeonSizeLimiter.Patches
             if (typeName.Contains("snail") || enemyName.Contains("snail")) return 2; // Immortal Snail gets a low value
             if (typeName.Contains("shyguy") || enemyName.Contains("shy guy") || enemyName.Contains("096")) return 15; // Shy Guy (SCP-096) has 15 HP
             if (typeName.Contains("baldi") || enemyName.Contains("baldi")) return 5; // Baldi has 5 HP
-            if (typeName.Contains("rollinggiant") || enemyName.Contains("rolling giant")) return Configuration.RollingGiantHealth.Value;
             if (typeName.Contains("bees") || enemyName.Contains("bees")) return 2; // Bees dead in 1 to 2 shots
 
             // 2. Scale health based on monster's vanilla Power Level
@@ -291,12 +327,15 @@ namespace DungeonSizeLimiter.Patches
             // whether the game already applied the hit. A null instance stores 0, and the postfix
             // returns early for null anyway.
             __state = __instance != null ? __instance.enemyHP : 0;
+            hitEnemyDepth++;
         }
 
         [HarmonyPatch(typeof(EnemyAI), "HitEnemy")]
         [HarmonyPostfix]
         public static void Postfix_EnemyAI_HitEnemy(EnemyAI __instance, int force, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID, int __state)
         {
+            // Only the outermost call judges the hit, after any override around it has run.
+            if (hitEnemyDepth > 1) return;
             if (__instance == null || !Configuration.MakeAllMonstersKillable.Value) return;
 
             if (!loggedHitHeartbeat)
@@ -363,6 +402,14 @@ namespace DungeonSizeLimiter.Patches
             {
                 Plugin.Log?.LogWarning($"[KillableMonsters] Postfix_EnemyAI_HitEnemy caught: {ex.Message}");
             }
+        }
+
+        [HarmonyPatch(typeof(EnemyAI), "HitEnemy")]
+        [HarmonyFinalizer]
+        public static void Finalizer_EnemyAI_HitEnemy()
+        {
+            // Runs even when HitEnemy throws, so the depth always comes back down.
+            hitEnemyDepth--;
         }
 
         /// <summary>

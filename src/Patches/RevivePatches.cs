@@ -43,6 +43,12 @@ namespace DungeonSizeLimiter.Patches
             Vector3 eyePos = localPlayer.gameplayCamera.transform.position;
             Vector3 forward = localPlayer.gameplayCamera.transform.forward;
 
+            // Walls and floors block both paths.
+            int mask = LayerMask.GetMask("Room", "Colliders");
+            // GetMask returns 0 when neither layer name exists, and the fixed mask
+            // is used in that case.
+            if (mask == 0) mask = 768;
+
             // --- PATH 1: SPHERE CAST (COLLIDERS) ---
             Ray ray = new Ray(eyePos, forward);
             RaycastHit[] hits = Physics.SphereCastAll(ray, 0.6f, 5f);
@@ -73,6 +79,9 @@ namespace DungeonSizeLimiter.Patches
                         if (dbInfo.playerObjectId >= 0 && dbInfo.playerObjectId < StartOfRound.Instance.allPlayerScripts.Length)
                             deadPlayer = StartOfRound.Instance.allPlayerScripts[dbInfo.playerObjectId];
                     }
+
+                    // As in the fallback, a body behind a wall or floor is not a target.
+                    if (Physics.Linecast(eyePos, dbInfo.transform.position + Vector3.up * 0.25f, mask)) continue;
 
                     // MOD IS NOW PERMISSIVE: Accept any target where isPlayerDead is true, even if consumed/decapitated!
                     if (deadPlayer != null && deadPlayer != localPlayer && deadPlayer.isPlayerDead)
@@ -141,10 +150,6 @@ namespace DungeonSizeLimiter.Patches
                         if (dot > bestDot)
                         {
                             // Wall occlusion check
-                            int mask = LayerMask.GetMask("Room", "Colliders");
-                            // GetMask returns 0 when neither layer name exists, and the fixed mask
-                            // is used in that case.
-                            if (mask == 0) mask = 768;
                             // The line ends 0.25 m above the target so that a point lying on the
                             // floor is not reported as blocked by the floor itself.
                             if (!Physics.Linecast(eyePos, targetPos + Vector3.up * 0.25f, mask))

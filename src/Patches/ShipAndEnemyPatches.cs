@@ -409,6 +409,8 @@ namespace DungeonSizeLimiter.Patches
 
             if (!Configuration.ShipDoorInfinitePower.Value)
             {
+                // The game's own Update runs the door, and the barrier still follows it.
+                UpdateDoorBarrierState();
                 return true;
             }
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using HarmonyLib;
+using BepInEx.Configuration;
 using DunGen;
 using DunGen.Graph;
 
@@ -609,7 +610,19 @@ namespace DungeonSizeLimiter.Patches
                 if (configEntry != null)
                 {
                     PropertyInfo valueProp = AccessTools.Property(configEntry.GetType(), "Value");
-                    if (valueProp != null) valueProp.SetValue(configEntry, val, null);
+                    // Set for this session only, so the other mod's file keeps the player's own
+                    // values and turning the mute off takes effect on the next start.
+                    ConfigFile file = ((ConfigEntryBase)configEntry).ConfigFile;
+                    bool saveOnSet = file.SaveOnConfigSet;
+                    file.SaveOnConfigSet = false;
+                    try
+                    {
+                        if (valueProp != null) valueProp.SetValue(configEntry, val, null);
+                    }
+                    finally
+                    {
+                        file.SaveOnConfigSet = saveOnSet;
+                    }
                 }
             }
             catch { }

@@ -52,6 +52,8 @@ namespace DungeonSizeLimiter.Radar
         public static Vector3 GetEntranceNavPosition(Vector3 playerPosition)
         {
             Vector3 pos = GetEntrancePosition(playerPosition);
+            // Zero means no entrance was found, and stays so.
+            if (pos == Vector3.zero) return pos;
             if (NavMesh.SamplePosition(pos, out NavMeshHit hit, 15f, NavMesh.AllAreas))
             {
                 return hit.position;

@@ -38,7 +38,8 @@ namespace DungeonSizeLimiter.Revive
             try
             {
                 string payload = chatMessage.Substring(REVIVE_MESSAGE_TAG.Length);
-                string[] parts = payload.Split(':');
+                // The name comes last and may hold colons itself.
+                string[] parts = payload.Split(new[] { ':' }, 5);
                 if (parts.Length >= 5)
                 {
                     int targetId = int.Parse(parts[0]);

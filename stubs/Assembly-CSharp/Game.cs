@@ -726,7 +726,15 @@ public class DressGirlAI : EnemyAI
     public AudioSource heartbeatMusic;
     public void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false) { }
 }
-public class CentipedeAI : EnemyAI { }
+public class CentipedeAI : EnemyAI
+{
+    /// <summary>Calls base first and then takes the HP itself, as the game's own enemies do.</summary>
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        enemyHP -= force;
+    }
+}
 public class MouthDogAI : EnemyAI
 {
     public void StopKillAnimationServerRpc() { }

@@ -223,6 +223,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+        public bool SaveOnConfigSet { get; set; } = true;
 
         public void Reload()
         {
@@ -246,7 +247,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (saved.TryGetValue((section, key), out string text)) entry.Deserialize(text);
             entries[(section, key)] = entry;
-            entry.SettingChanged += (s, e) => Save();
+            entry.SettingChanged += (s, e) => { if (SaveOnConfigSet) Save(); };
             Save();
             return entry;
         }

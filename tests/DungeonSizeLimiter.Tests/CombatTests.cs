@@ -84,6 +84,11 @@ namespace DungeonSizeLimiter.Tests
             Assert.Contains(ChatRecorder.Sent, m => m.StartsWith($"DSL_KICK_EVENT:0:{enemy.NetworkObjectId}:"));
             EnemyRagdollController ragdoll = enemy.GetComponent<EnemyRagdollController>();
             Assert.True(ragdoll.isKnockedDown);
+            // Knocked down again while getting up, it stays down for the whole new stun.
+            for (int i = 0; i < 1000 && !ragdoll.isGettingUp; i++) EngineLoop.Step();
+            ragdoll.TriggerKnockdown(Vector3.forward, Configuration.KickKnockbackForce.Value, 2.5f);
+            EngineLoop.Run(1f);
+            Assert.True(ragdoll.isKnockedDown);
             EngineLoop.Run(5f);
             Assert.False(ragdoll.isKnockedDown);
 

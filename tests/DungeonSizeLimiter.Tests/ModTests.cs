@@ -141,11 +141,19 @@ namespace DungeonSizeLimiter.Tests
             Assert.InRange(moon.spawnableScrap.Single(s => s.spawnableItem == bolt).rarity, 12, 26);
         }
 
+        /// <summary>A bundle written before the fixture made its cache copies.</summary>
+        private string OlderBundle(string fileName, string content)
+        {
+            string bundle = Path.Combine(f.Root, fileName);
+            File.WriteAllText(bundle, content);
+            File.SetLastWriteTimeUtc(bundle, DateTime.UtcNow.AddHours(-1));
+            return bundle;
+        }
+
         [Fact]
         public void LethalLevelLoader_LoadsABundleAtOnceFromTheCache()
         {
-            string bundle = Path.Combine(f.Root, "moonbundle.lethalbundle");
-            File.WriteAllText(bundle, "compressed");
+            string bundle = OlderBundle("moonbundle.lethalbundle", "compressed");
             object info = Activator.CreateInstance(T("LethalLevelLoader.AssetBundles.AssetBundleInfo"), bundle);
 
             Assert.True((bool)AccessTools.Method(info.GetType(), "TryLoadBundle").Invoke(info, null));
@@ -160,15 +168,21 @@ namespace DungeonSizeLimiter.Tests
         [Fact]
         public void FasterLoadAssetBundles_IsRedirectedToTheCacheCopy_AndTheCacheIsNotPurged()
         {
-            string bundle = Path.Combine(f.Root, "moonbundle.bundle");
-            File.WriteAllText(bundle, "compressed");
+            string[] cached = Directory.GetFiles(f.CacheDir);
+            string bundle = OlderBundle("moonbundle.bundle", "compressed");
 
             AssetBundle loaded = AssetBundle.LoadFromFile(bundle);
 
             Assert.Equal(Path.Combine(f.CacheDir, "moonbundle_0a1b2c3d"), loaded.path);
-            Assert.Single(Directory.GetFiles(f.CacheDir));
+            Assert.Equal(cached, Directory.GetFiles(f.CacheDir));
             Call("BepInExFasterLoadAssetBundles.Managers.MetadataManager", "DeleteOldBundles");
-            Assert.Single(Directory.GetFiles(f.CacheDir));
+            Assert.Equal(cached, Directory.GetFiles(f.CacheDir));
+
+            // A bundle written after its copy, or one whose name two copies share, gets a copy of its own.
+            File.WriteAllText(bundle, "updated");
+            Assert.Equal("updated", File.ReadAllText(AssetBundle.LoadFromFile(bundle).path));
+            Assert.Equal("shared", File.ReadAllText(AssetBundle.LoadFromFile(OlderBundle("sharedbundle.bundle", "shared")).path));
+            foreach (string file in Directory.GetFiles(f.CacheDir).Except(cached)) File.Delete(file);
         }
 
         [Fact]

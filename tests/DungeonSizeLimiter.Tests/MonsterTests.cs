@@ -44,6 +44,7 @@ namespace DungeonSizeLimiter.Tests
             JesterAI jester = Enemy<JesterAI>("Jester", Inside + Vector3.forward * 5);
             jester.farAudio = Looping(jester, "Music");
             EnemyAI crawler = Enemy<EnemyAI>("Crawler", Inside + Vector3.right * 5);
+            CentipedeAI flea = Enemy<CentipedeAI>("Snare flea", Inside - Vector3.right * 5);
             EngineLoop.Step();
 
             Assert.Equal(Configuration.JesterHealth.Value, jester.enemyHP);
@@ -55,6 +56,11 @@ namespace DungeonSizeLimiter.Tests
             Assert.False(jester.farAudio.isPlaying);
             Assert.Equal(0f, jester.farAudio.volume);
             Assert.True(jester != null);
+
+            // An override that takes HP itself after base.HitEnemy is not hit a second time.
+            int fleaHp = flea.enemyHP;
+            flea.HitEnemy(1, world.Local, false, -1);
+            Assert.Equal(fleaHp - 1, flea.enemyHP);
 
             jester.OnCollideWithPlayer(world.Local.thisController);
             Assert.Equal(100, world.Local.health);

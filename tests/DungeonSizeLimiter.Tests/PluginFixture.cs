@@ -21,11 +21,14 @@ namespace DungeonSizeLimiter.Tests
             // The whole modpack: every other mod's stand-in goes in plugins/, as a player would have it.
             foreach (string mod in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "mods"), "*.dll"))
                 File.Copy(mod, Path.Combine(BepInEx.Paths.PluginPath, Path.GetFileName(mod)), true);
-            // The game folder, whose Cache/AssetBundles holds one pre-decompressed bundle.
+            // The game folder, whose Cache/AssetBundles holds one pre-decompressed bundle, and two
+            // copies of two bundles that share a name.
             UnityEngine.Application.dataPath = Path.Combine(Root, "Game_Data");
             CacheDir = Path.Combine(Root, "Cache", "AssetBundles");
             Directory.CreateDirectory(CacheDir);
             File.WriteAllText(Path.Combine(CacheDir, "moonbundle_0a1b2c3d"), "decompressed");
+            File.WriteAllText(Path.Combine(CacheDir, "sharedbundle_aaaa1111"), "first");
+            File.WriteAllText(Path.Combine(CacheDir, "sharedbundle_bbbb2222"), "second");
             Plugin = Loader.Start();
             StartLog = Lines.ToList();
             StartEngineLimits = (UnityEngine.QualitySettings.asyncUploadBufferSize, UnityEngine.QualitySettings.asyncUploadTimeSlice, UnityEngine.Application.backgroundLoadingPriority);

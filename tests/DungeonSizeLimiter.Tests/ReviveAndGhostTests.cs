@@ -147,6 +147,8 @@ namespace DungeonSizeLimiter.Tests
 
             GhostVisualEntity orb = Object.FindObjectsOfType<GhostVisualEntity>().Single();
             Assert.Equal("Buddy", orb.PlayerUsername);
+            EngineLoop.Step();
+            Assert.InRange(orb.GetComponentInChildren<Light>().intensity, 64f, 96f);
             Assert.Contains(GUI.LabelsThisFrame, l => l != null && l.StartsWith("Buddy") && l.EndsWith("m"));
 
             world.Round.ReviveDeadPlayers();
