@@ -117,11 +117,21 @@ namespace DungeonSizeLimiter.Patches
         }
 
         /// <summary>
-        /// A copy made before the source was last written is stale.
+        /// A copy made before the source was last written is stale. A shared key's null copy
+        /// does not exist.
         /// </summary>
         private static bool IsCopyCurrent(string source, string copy)
         {
             return File.Exists(copy) && File.GetLastWriteTimeUtc(copy) >= File.GetLastWriteTimeUtc(source);
+        }
+
+        /// <summary>
+        /// An entry holds while its source keeps the length and write time it was recorded with.
+        /// </summary>
+        private static bool IsEntryCurrent(string source, CacheEntry entry)
+        {
+            var fi = new FileInfo(source);
+            return fi.Length == entry.FileLength && fi.LastWriteTimeUtc.Ticks == entry.LastWriteTicks;
         }
 
         /// <summary>
@@ -203,14 +213,14 @@ namespace DungeonSizeLimiter.Patches
                 }
 
                 // As in the prefix, length and write time must match.
-                if (fastLookup.TryGetValue(path, out CacheEntry e) && new FileInfo(path) is FileInfo fi && fi.Length == e.FileLength && fi.LastWriteTimeUtc.Ticks == e.LastWriteTicks && File.Exists(e.DecompressedPath))
+                if (fastLookup.TryGetValue(path, out CacheEntry e) && IsEntryCurrent(path, e) && File.Exists(e.DecompressedPath))
                 {
                     cachedPath = e.DecompressedPath;
                     return true;
                 }
 
                 string baseName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
-                if (baseNameToCacheFile.TryGetValue(baseName, out string cf) && cf != null && IsCopyCurrent(path, cf))
+                if (baseNameToCacheFile.TryGetValue(baseName, out string cf) && IsCopyCurrent(path, cf))
                 {
                     cachedPath = cf;
                     return true;
@@ -249,10 +259,9 @@ namespace DungeonSizeLimiter.Patches
 
                 if (fastLookup.TryGetValue(path, out var entry))
                 {
-                    var fi = new FileInfo(path);
                     // Both size and write time must match, or the entry is ignored and base-name
                     // matching is tried.
-                    if (fi.Length == entry.FileLength && fi.LastWriteTimeUtc.Ticks == entry.LastWriteTicks)
+                    if (IsEntryCurrent(path, entry))
                     {
                         if (File.Exists(entry.DecompressedPath))
                         {
@@ -266,7 +275,7 @@ namespace DungeonSizeLimiter.Patches
                 string baseName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
                 // The key is built from the path without extension and lowercased, the same form
                 // the index stores.
-                if (baseNameToCacheFile.TryGetValue(baseName, out string cachedFile) && cachedFile != null && IsCopyCurrent(path, cachedFile))
+                if (baseNameToCacheFile.TryGetValue(baseName, out string cachedFile) && IsCopyCurrent(path, cachedFile))
                 {
                     path = cachedFile; // Hijack to cached path instantly!
                     return false; // Skip original plugin's hashing overhead completely
