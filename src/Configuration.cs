@@ -9,8 +9,8 @@ namespace DungeonSizeLimiter
 {
     /// <summary>
     /// Holds every setting as a static ConfigEntry. All entries stay null until Init runs, so
-    /// reading .Value before that throws a NullReferenceException. Plugin.Awake calls Init in step
-    /// 2, after the step-1 bundle and assembly patches are installed.
+    /// reading .Value before that throws a NullReferenceException. Plugin.Awake calls Init after
+    /// the bundle and assembly patches are installed.
     /// </summary>
     public static partial class Configuration
     {

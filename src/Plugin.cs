@@ -32,7 +32,7 @@ namespace DungeonSizeLimiter
 
         private void Awake()
         {
-            // Set first, because every catch below logs through Log, including the step-1 catch.
+            // Set first, because every catch below logs through Log, including the first one.
             Instance = this;
             Log = this.Logger;
 
@@ -43,7 +43,7 @@ namespace DungeonSizeLimiter
             // or removed by that ID.
             HarmonyInstance = new Harmony(PLUGIN_GUID);
 
-            // STEP 1: Install Early-Loading UnityEngine.AssetBundle & Assembly Caches
+            // Install Early-Loading UnityEngine.AssetBundle & Assembly Caches
             try
             {
                 // Configuration entries are still null at this point, so code run here must not
@@ -56,7 +56,7 @@ namespace DungeonSizeLimiter
                 Log.LogError($"[FastBundleCache] Failed to apply early bundle/engine patches: {ex}");
             }
 
-            // STEP 2: Load Configuration settings
+            // Load Configuration settings
             try
             {
                 // The file name leaves out the GUID's "0_" prefix. Settings therefore live apart
@@ -74,7 +74,7 @@ namespace DungeonSizeLimiter
                 Configuration.Init(this.Config);
             }
 
-            // STEP 3: Install Console Spammer Filter Handler (silences BoxCollider negative scale spam without hiding errors)
+            // Install Console Spammer Filter Handler (silences BoxCollider negative scale spam without hiding errors)
             try
             {
                 if (Debug.unityLogger != null && Debug.unityLogger.logHandler != null)
@@ -90,7 +90,7 @@ namespace DungeonSizeLimiter
                 Log.LogWarning("Could not install FilteredLogHandler: " + ex.Message);
             }
 
-            // STEP 4: Patch all core class processors (with try/catch so one failing module never blocks the rest)
+            // Patch all core class processors (with try/catch so one failing module never blocks the rest)
             Type[] patchTypes = new Type[]
             {
                 typeof(ShipAndEnemyPatches),
