@@ -262,7 +262,7 @@ namespace DungeonSizeLimiter.Radar
             tex.wrapMode = TextureWrapMode.Clamp;
 
             Color clear = new Color(0f, 0f, 0f, 0f);
-            Color sol = new Color(1f, 0.45f, 0.05f, 0.95f);
+            Color solid = new Color(1f, 0.45f, 0.05f, 0.95f);
             Color glow = new Color(1f, 0.65f, 0.2f, 0.35f);
 
             // Starts every pixel transparent, so any pixel the later passes skip stays
@@ -288,8 +288,8 @@ namespace DungeonSizeLimiter.Radar
                     {
                         // Alpha ramps up over one pixel at each edge of the 5-pixel band. For
                         // example, dist 21.5 gives 0.5, and dist 23.5 gives 2.5, clamped to 1.
-                        float alpha = Mathf.Clamp01(Mathf.Min(dist - innerR, outerR - dist) / 1.0f);
-                        tex.SetPixel(x, y, Color.Lerp(clear, sol, alpha));
+                        float alpha = Mathf.Clamp01(Mathf.Min(dist - innerR, outerR - dist));
+                        tex.SetPixel(x, y, Color.Lerp(clear, solid, alpha));
                     }
                     else if (dist >= innerR - 2.5f && dist <= outerR + 2.5f)
                     {
@@ -306,10 +306,10 @@ namespace DungeonSizeLimiter.Radar
                 for (int x = 23; x <= 39; x++)
                 {
                     bool isSill = (y <= 17);
-                    bool isCol = (x <= 25 || x >= 37 || y >= 43);
-                    if (isSill || isCol)
+                    bool isFrame = (x <= 25 || x >= 37 || y >= 43);
+                    if (isSill || isFrame)
                     {
-                        tex.SetPixel(x, y, sol);
+                        tex.SetPixel(x, y, solid);
                     }
                     else
                     {
@@ -331,7 +331,7 @@ namespace DungeonSizeLimiter.Radar
             tex.Apply();
             // At 64 pixels per unit, the 64-pixel sprite is 1 world unit across, with its pivot at
             // the center.
-            mainDoorSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 64f);
+            mainDoorSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
             return mainDoorSprite;
         }
 
@@ -366,7 +366,7 @@ namespace DungeonSizeLimiter.Radar
                     float dist = Vector2.Distance(new Vector2(x, y), center);
                     if (dist >= innerR && dist <= outerR)
                     {
-                        float alpha = Mathf.Clamp01(Mathf.Min(dist - innerR, outerR - dist) / 1.0f);
+                        float alpha = Mathf.Clamp01(Mathf.Min(dist - innerR, outerR - dist));
                         tex.SetPixel(x, y, Color.Lerp(clear, edge, alpha));
                     }
                     else if (dist >= innerR - 2.5f && dist <= outerR + 2.5f)
@@ -381,8 +381,8 @@ namespace DungeonSizeLimiter.Radar
                 for (int x = 23; x <= 39; x++)
                 {
                     bool isSill = (y <= 17);
-                    bool isCol = (x <= 25 || x >= 37 || y >= 43);
-                    if (isSill || isCol)
+                    bool isFrame = (x <= 25 || x >= 37 || y >= 43);
+                    if (isSill || isFrame)
                     {
                         tex.SetPixel(x, y, edge);
                     }
@@ -407,7 +407,7 @@ namespace DungeonSizeLimiter.Radar
             }
 
             tex.Apply();
-            fireExitSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 64f);
+            fireExitSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
             return fireExitSprite;
         }
     }
