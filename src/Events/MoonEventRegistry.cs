@@ -13,7 +13,7 @@ namespace DungeonSizeLimiter.Events
             new HoarderHiveEvent(),
             new GhostAudioEvent(),
             new GnatCloudEvent(),
-            new HydrodereSurgeEvent(),
+            new HygrodereSurgeEvent(),
             new SnareFleaNestingEvent(),
             new BaboonWarEvent(),
             new TemporalDilationEvent(),

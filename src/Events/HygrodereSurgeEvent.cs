@@ -5,10 +5,10 @@ using BepInEx.Configuration;
 
 namespace DungeonSizeLimiter.Events
 {
-    public class HydrodereSurgeEvent : MoonEvent
+    public class HygrodereSurgeEvent : MoonEvent
     {
         public override int EventId => 22;
-        public override string EventName => "Hydrodere Expansion Surge";
+        public override string EventName => "Hygrodere Expansion Surge";
         public override string NotificationText => "Viscous bio-sludge runoff active in lower complex foundations.";
     }
 }
