@@ -9,7 +9,7 @@ using TMPro;
 namespace DungeonSizeLimiter.Inventory
 {
     /// <summary>
-    /// Manages the state, extension, and UI visuals of the 51st custom utility slot.
+    /// Manages the state, extension, and UI visuals of the custom utility slot 51.
     /// </summary>
     public static class DualUtilitySlotManager
     {
@@ -36,7 +36,7 @@ namespace DungeonSizeLimiter.Inventory
         private static bool hudHeartbeatLogged = false;
 
         /// <summary>
-        /// Retrieves the 51st item stored in the player's utility slot 2.
+        /// Retrieves the item stored in the player's utility slot 2 (slot 51).
         /// </summary>
         public static GrabbableObject GetSlot2(PlayerControllerB player)
         {
@@ -50,7 +50,7 @@ namespace DungeonSizeLimiter.Inventory
         }
 
         /// <summary>
-        /// Sets the 51st item for a player and updates its UI icon.
+        /// Sets the slot-51 item for a player and updates its UI icon.
         /// </summary>
         public static void SetSlot2(PlayerControllerB player, GrabbableObject item)
         {
@@ -106,13 +106,13 @@ namespace DungeonSizeLimiter.Inventory
 
                 // The clone sits 45 units to the right along local x; the key label moves by the
                 // same amount.
-                Vector3 shiftDown = new Vector3(45f, 0f, 0f);
-                utilitySlot2Obj.transform.localPosition = originalSlot.transform.localPosition + shiftDown;
+                Vector3 shiftRight = new Vector3(45f, 0f, 0f);
+                utilitySlot2Obj.transform.localPosition = originalSlot.transform.localPosition + shiftRight;
 
                 // Shift [TAB] label by the same offset
                 if (hud.utilitySlotKeyText != null)
                 {
-                    hud.utilitySlotKeyText.transform.localPosition += shiftDown;
+                    hud.utilitySlotKeyText.transform.localPosition += shiftRight;
                 }
 
                 utilitySlot2IconFrame = utilitySlot2Obj.GetComponent<Image>();

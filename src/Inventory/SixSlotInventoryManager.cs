@@ -92,7 +92,6 @@ namespace DungeonSizeLimiter.Inventory
                 slot5Obj.transform.localPosition = oldFrames[3].transform.localPosition + offset * 2f;
 
                 // Shift all six slots left by one full offset so the row stays centered
-                Vector3 halfOffset = offset * 1.0f;
                 // Example with 50 spacing and the four slots centered at -75, -25, 25, 75: the
                 // clones land at 125 and 175, and shifting all six by 50 gives -125 to 125,
                 // centered again.
@@ -100,46 +99,46 @@ namespace DungeonSizeLimiter.Inventory
                 {
                     if (oldFrames[i] != null)
                     {
-                        oldFrames[i].transform.localPosition -= halfOffset;
+                        oldFrames[i].transform.localPosition -= offset;
                     }
                 }
 
                 // The clones were placed from slot 3's position before the shift, so they need the
                 // same shift.
-                slot4Obj.transform.localPosition -= halfOffset;
-                slot5Obj.transform.localPosition -= halfOffset;
+                slot4Obj.transform.localPosition -= offset;
+                slot5Obj.transform.localPosition -= offset;
 
                 // Reset icon sprites of duplicated slots to null
-                Image slot4Icon = slot4Obj.GetComponent<Image>();
+                Image slot4Frame = slot4Obj.GetComponent<Image>();
                 // Find actual icon child if Image is on root frame
                 Image[] childImages4 = slot4Obj.GetComponentsInChildren<Image>(true);
                 // GetComponentsInChildren includes the root's own Image (the frame), so the first
                 // other Image is taken as the icon; it stays null if there is none.
-                Image actualSlot4Icon = null;
+                Image slot4Icon = null;
                 for (int i = 0; i < childImages4.Length; i++)
                 {
-                    if (childImages4[i] != slot4Icon) { actualSlot4Icon = childImages4[i]; break; }
+                    if (childImages4[i] != slot4Frame) { slot4Icon = childImages4[i]; break; }
                 }
 
-                Image slot5Icon = slot5Obj.GetComponent<Image>();
+                Image slot5Frame = slot5Obj.GetComponent<Image>();
                 Image[] childImages5 = slot5Obj.GetComponentsInChildren<Image>(true);
-                Image actualSlot5Icon = null;
+                Image slot5Icon = null;
                 for (int i = 0; i < childImages5.Length; i++)
                 {
-                    if (childImages5[i] != slot5Icon) { actualSlot5Icon = childImages5[i]; break; }
+                    if (childImages5[i] != slot5Frame) { slot5Icon = childImages5[i]; break; }
                 }
 
                 // Clears the sprite copied from slot 3 so the new slots don't show its item until
                 // filled.
-                if (actualSlot4Icon != null)
+                if (slot4Icon != null)
                 {
-                    actualSlot4Icon.enabled = false;
-                    actualSlot4Icon.sprite = null;
+                    slot4Icon.enabled = false;
+                    slot4Icon.sprite = null;
                 }
-                if (actualSlot5Icon != null)
+                if (slot5Icon != null)
                 {
-                    actualSlot5Icon.enabled = false;
-                    actualSlot5Icon.sprite = null;
+                    slot5Icon.enabled = false;
+                    slot5Icon.sprite = null;
                 }
 
                 // Create new arrays and append references
@@ -151,11 +150,11 @@ namespace DungeonSizeLimiter.Inventory
 
                 // Indices 4 and 5 get the clone's root Image as frame and its first child Image as
                 // icon.
-                newFrames[4] = slot4Icon;
-                newFrames[5] = slot5Icon;
+                newFrames[4] = slot4Frame;
+                newFrames[5] = slot5Frame;
 
-                newIcons[4] = actualSlot4Icon;
-                newIcons[5] = actualSlot5Icon;
+                newIcons[4] = slot4Icon;
+                newIcons[5] = slot5Icon;
 
                 // The HUD arrays are swapped only after every clone is set up, so an exception
                 // earlier leaves them at their old length.
