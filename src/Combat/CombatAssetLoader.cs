@@ -337,16 +337,16 @@ namespace DungeonSizeLimiter.Combat
                         {
                             for (int i = 0; i < sampleCount; i++)
                             {
-                                short val = BitConverter.ToInt16(wavData, dataChunkPos + i * 2);
-                                samples[i] = val / 32768f;
+                                short sample = BitConverter.ToInt16(wavData, dataChunkPos + i * 2);
+                                samples[i] = sample / 32768f;
                             }
                         }
                         else if (bitsPerSample == 8)
                         {
                             for (int i = 0; i < sampleCount; i++)
                             {
-                                byte b = wavData[dataChunkPos + i];
-                                samples[i] = (b - 128) / 128f;
+                                byte sample = wavData[dataChunkPos + i];
+                                samples[i] = (sample - 128) / 128f;
                             }
                         }
 

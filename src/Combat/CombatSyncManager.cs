@@ -139,10 +139,10 @@ namespace DungeonSizeLimiter.Combat
             {
                 if (NetworkManager.Singleton != null && NetworkManager.Singleton.SpawnManager != null)
                 {
-                    NetworkObject nob;
-                    if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out nob) && nob != null)
+                    NetworkObject networkObject;
+                    if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out networkObject) && networkObject != null)
                     {
-                        EnemyAI ai = nob.GetComponent<EnemyAI>();
+                        EnemyAI ai = networkObject.GetComponent<EnemyAI>();
                         if (ai != null)
                         {
                             return ai;

@@ -155,9 +155,9 @@ namespace DungeonSizeLimiter.Combat
                 mainRb.isKinematic = false;
 
                 // Check if this unit is a Forest Giant or RadMech (destructive heavy unit)
-                bool isForestGiant = enemyAI is ForestGiantAI || (enemyAI != null && enemyAI.GetType().Name.IndexOf("RadMech", StringComparison.OrdinalIgnoreCase) >= 0);
+                bool isHeavyUnit = enemyAI is ForestGiantAI || (enemyAI != null && enemyAI.GetType().Name.IndexOf("RadMech", StringComparison.OrdinalIgnoreCase) >= 0);
 
-                if (isForestGiant)
+                if (isHeavyUnit)
                 {
                     // Forest Giants and RadMechs are much heavier (700kg mass)
                     // and only take a reduced share of the push
@@ -223,18 +223,18 @@ namespace DungeonSizeLimiter.Combat
                 }
 
                 // Verify official stun system isn't actively locking enemy out of motion
-                bool officialStunComplete = (knockdownTimer <= 0f);
+                bool stunComplete = (knockdownTimer <= 0f);
 
                 if (enemyAI != null)
                 {
                     // Check native stun timers to avoid overlapping stun mechanics
                     if (enemyAI.stunNormalizedTimer > 0.05f)
                     {
-                        officialStunComplete = false;
+                        stunComplete = false;
                     }
                 }
 
-                if (officialStunComplete)
+                if (stunComplete)
                 {
                     // The routine sets isGettingUp before its first yield, so the next Update does
                     // not start a second one.
@@ -250,8 +250,8 @@ namespace DungeonSizeLimiter.Combat
                 // Play impact sounds on terrain collisions to make physics heavy and organic
                 if (Time.time - lastImpactSoundTime > 0.35f)
                 {
-                    float impactVelocity = collision.relativeVelocity.sqrMagnitude;
-                    if (impactVelocity > 4.0f) // ~2.0 m/s
+                    float impactSpeedSqr = collision.relativeVelocity.sqrMagnitude;
+                    if (impactSpeedSqr > 4.0f) // ~2.0 m/s
                     {
                         lastImpactSoundTime = Time.time;
                         PlayImpactAudio();
@@ -269,14 +269,13 @@ namespace DungeonSizeLimiter.Combat
                 {
                     // The thud has a source of its own, so the pitch, blend and distance set here
                     // never change the enemy's own sounds.
-                    AudioSource src = impactSource;
-                    if (src == null)
-                        src = impactSource = gameObject.AddComponent<AudioSource>();
+                    if (impactSource == null)
+                        impactSource = gameObject.AddComponent<AudioSource>();
 
-                    src.pitch = UnityEngine.Random.Range(0.85f, 1.15f);
-                    src.spatialBlend = 1.0f; // 3D physical thud
-                    src.maxDistance = 25f;
-                    src.PlayOneShot(clip, 0.85f);
+                    impactSource.pitch = UnityEngine.Random.Range(0.85f, 1.15f);
+                    impactSource.spatialBlend = 1.0f; // 3D physical thud
+                    impactSource.maxDistance = 25f;
+                    impactSource.PlayOneShot(clip, 0.85f);
                 }
             }
             catch { }

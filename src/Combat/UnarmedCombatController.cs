@@ -62,10 +62,10 @@ namespace DungeonSizeLimiter.Combat
                     return;
                 }
 
-                Keyboard kb = Keyboard.current;
+                Keyboard keyboard = Keyboard.current;
                 Mouse mouse = Mouse.current;
 
-                if (kb != null && (kb.leftAltKey.wasPressedThisFrame || kb.rightAltKey.wasPressedThisFrame))
+                if (keyboard != null && (keyboard.leftAltKey.wasPressedThisFrame || keyboard.rightAltKey.wasPressedThisFrame))
                 {
                     SetBrawling(!IsBrawling, player);
                 }
