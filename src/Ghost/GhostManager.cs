@@ -324,10 +324,10 @@ namespace DungeonSizeLimiter.Ghost
             var spectateCam = StartOfRound.Instance?.spectateCamera;
             if (spectateCam == null) return;
 
-            var kb = Keyboard.current;
+            var keyboard = Keyboard.current;
             var mouse = Mouse.current;
 
-            if (kb == null) return;
+            if (keyboard == null) return;
 
             // Ghost flight should never hijack the cursor away from chat, the terminal, or the quick menu.
             if (localPlayer.isTypingChat || (localPlayer.quickMenuManager != null && localPlayer.quickMenuManager.isMenuOpen))
@@ -347,7 +347,7 @@ namespace DungeonSizeLimiter.Ghost
             }
 
             // 1. Toggle mode with 'Q'
-            if (kb.qKey.wasPressedThisFrame)
+            if (keyboard.qKey.wasPressedThisFrame)
             {
                 // Q only switches modes while the player is dead, because this method is only
                 // called for a dead player.
@@ -401,24 +401,24 @@ namespace DungeonSizeLimiter.Ghost
             // 2. Mouse Look
             if (mouse != null)
             {
-                Vector2 md = mouse.delta.ReadValue();
+                Vector2 mouseDelta = mouse.delta.ReadValue();
                 // Mouse delta is in pixels per frame and scaled by 0.14°, so a 100-pixel swipe
                 // turns the view 14°. Yaw is not wrapped.
-                ghostYaw += md.x * 0.14f;
-                ghostPitch = Mathf.Clamp(ghostPitch - md.y * 0.14f, -88f, 88f);
+                ghostYaw += mouseDelta.x * 0.14f;
+                ghostPitch = Mathf.Clamp(ghostPitch - mouseDelta.y * 0.14f, -88f, 88f);
                 spectateCam.transform.rotation = Quaternion.Euler(ghostPitch, ghostYaw, 0f);
             }
 
             // 3. WASD + Space/Ctrl Free-Flight
             Vector3 move = Vector3.zero;
-            if (kb.wKey.isPressed) move += spectateCam.transform.forward;
-            if (kb.sKey.isPressed) move -= spectateCam.transform.forward;
-            if (kb.dKey.isPressed) move += spectateCam.transform.right;
-            if (kb.aKey.isPressed) move -= spectateCam.transform.right;
-            if (kb.spaceKey.isPressed) move += Vector3.up;
-            if (kb.leftCtrlKey.isPressed || kb.cKey.isPressed) move -= Vector3.up;
+            if (keyboard.wKey.isPressed) move += spectateCam.transform.forward;
+            if (keyboard.sKey.isPressed) move -= spectateCam.transform.forward;
+            if (keyboard.dKey.isPressed) move += spectateCam.transform.right;
+            if (keyboard.aKey.isPressed) move -= spectateCam.transform.right;
+            if (keyboard.spaceKey.isPressed) move += Vector3.up;
+            if (keyboard.leftCtrlKey.isPressed || keyboard.cKey.isPressed) move -= Vector3.up;
 
-            bool isSprinting = kb.leftShiftKey.isPressed;
+            bool isSprinting = keyboard.leftShiftKey.isPressed;
 
             // The threshold skips normalizing a zero or cancelled vector, for example W and S
             // pressed together, which would otherwise give NaN.
@@ -439,7 +439,7 @@ namespace DungeonSizeLimiter.Ghost
             spectateCam.transform.position = LocalGhostPosition;
 
             // 4. Snap/Door Teleport ('E')
-            if (kb.eKey.wasPressedThisFrame)
+            if (keyboard.eKey.wasPressedThisFrame)
             {
                 HandleSnapOrDoorTeleport(localPlayer, spectateCam);
             }
@@ -666,7 +666,7 @@ namespace DungeonSizeLimiter.Ghost
             }
 
             // Clean up ghost entities for players who are alive again
-            List<ulong> deadEntityIds = new List<ulong>();
+            List<ulong> revivedEntityIds = new List<ulong>();
             // Ids are gathered first and removed in a second loop because removing from a
             // Dictionary while enumerating it throws.
             foreach (var kvp in activeGhostEntities)
@@ -676,13 +676,13 @@ namespace DungeonSizeLimiter.Ghost
                     // Entities are removed here only when their owner is alive again this frame;
                     // an id that leaves allPlayerScripts or stops being controlled keeps its
                     // entity until OnReviveAll or OnDestroy.
-                    deadEntityIds.Add(kvp.Key);
+                    revivedEntityIds.Add(kvp.Key);
                 }
             }
 
-            for (int i = 0; i < deadEntityIds.Count; i++)
+            for (int i = 0; i < revivedEntityIds.Count; i++)
             {
-                ulong id = deadEntityIds[i];
+                ulong id = revivedEntityIds[i];
                 if (activeGhostEntities.TryGetValue(id, out GhostVisualEntity entity) && entity != null)
                 {
                     entity.SafeDestroy();
@@ -979,11 +979,11 @@ namespace DungeonSizeLimiter.Ghost
             int size = 48;
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
 
-            Color c_blank = new Color(0, 0, 0, 0);
-            Color c_ghost = new Color(0.9f, 0.97f, 1f, 0.96f);   // Crisp white-cyan majority
-            Color c_cyan = new Color(0.4f, 0.85f, 1f, 0.5f);     // Soft cyan outline halo
-            Color c_dark = new Color(0.08f, 0.12f, 0.18f, 0.95f); // Sharp eyes / mouth outline
-            Color c_white = new Color(1f, 1f, 1f, 0.95f);        // Pupils / highlight
+            Color blank = new Color(0, 0, 0, 0);
+            Color ghostWhite = new Color(0.9f, 0.97f, 1f, 0.96f);   // Crisp white-cyan majority
+            Color haloCyan = new Color(0.4f, 0.85f, 1f, 0.5f);     // Soft cyan outline halo
+            Color dark = new Color(0.08f, 0.12f, 0.18f, 0.95f); // Sharp eyes / mouth outline
+            Color highlight = new Color(1f, 1f, 1f, 0.95f);        // Pupils / highlight
 
             for (int x = 0; x < size; x++)
             {
@@ -1016,16 +1016,16 @@ namespace DungeonSizeLimiter.Ghost
                         {
                             if ((y == 20 && x == 31) || (y == 30 && x == 31))
                             {
-                                tex.SetPixel(y, x, c_white);
+                                tex.SetPixel(y, x, highlight);
                             }
                             else
                             {
-                                tex.SetPixel(y, x, c_dark);
+                                tex.SetPixel(y, x, dark);
                             }
                         }
                         else
                         {
-                            tex.SetPixel(y, x, c_ghost);
+                            tex.SetPixel(y, x, ghostWhite);
                         }
                     }
                     else
@@ -1035,11 +1035,11 @@ namespace DungeonSizeLimiter.Ghost
                         bool nearBody = Mathf.Abs(Mathf.Abs(dy) - edgeWidth) < 3.0f;
                         if ((nearHead || nearBody) && x >= 6 && x <= 47)
                         {
-                            tex.SetPixel(y, x, c_cyan);
+                            tex.SetPixel(y, x, haloCyan);
                         }
                         else
                         {
-                            tex.SetPixel(y, x, c_blank);
+                            tex.SetPixel(y, x, blank);
                         }
                     }
                 }

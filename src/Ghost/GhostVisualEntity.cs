@@ -51,31 +51,31 @@ namespace DungeonSizeLimiter.Ghost
 
             // Removing the primitive's collider keeps the orb from blocking players or catching
             // raycasts.
-            Collider capsuleCol = visualMeshObj.GetComponent<Collider>();
-            if (capsuleCol != null) Object.Destroy(capsuleCol);
+            Collider orbCollider = visualMeshObj.GetComponent<Collider>();
+            if (orbCollider != null) Object.Destroy(orbCollider);
 
-            Renderer visRenderer = visualMeshObj.GetComponent<Renderer>();
-            if (visRenderer != null)
+            Renderer orbRenderer = visualMeshObj.GetComponent<Renderer>();
+            if (orbRenderer != null)
             {
                 // Tries each shader in turn and keeps the first one found; if none is present the
                 // sphere keeps its default material.
-                Shader hdrpUnlitShader = Shader.Find("HDRP/Unlit") ?? Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
-                if (hdrpUnlitShader != null)
+                Shader orbShader = Shader.Find("HDRP/Unlit") ?? Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
+                if (orbShader != null)
                 {
-                    Material visMat = orbMaterial = new Material(hdrpUnlitShader);
+                    orbMaterial = new Material(orbShader);
                     Color ghostCyan = new Color(0.42f, 0.88f, 1f, 0.80f);
-                    visMat.color = ghostCyan;
-                    visMat.EnableKeyword("_EMISSION");
+                    orbMaterial.color = ghostCyan;
+                    orbMaterial.EnableKeyword("_EMISSION");
                     // The colour goes under each common property name because each shader in the
                     // chain reads a different one.
-                    visMat.SetColor("_UnlitColor", ghostCyan);
-                    visMat.SetColor("_BaseColor", ghostCyan);
-                    visMat.SetColor("_Color", ghostCyan);
+                    orbMaterial.SetColor("_UnlitColor", ghostCyan);
+                    orbMaterial.SetColor("_BaseColor", ghostCyan);
+                    orbMaterial.SetColor("_Color", ghostCyan);
                     // Emission is scaled by 1.8, so channels reach above 1 (e.g. 0.8 * 1.8 = 1.44)
                     // and the orb glows.
-                    visMat.SetColor("_EmissionColor", new Color(0.35f, 0.8f, 1f) * 1.8f);
-                    visMat.renderQueue = 3100; // Draw after opaque world
-                    visRenderer.material = visMat;
+                    orbMaterial.SetColor("_EmissionColor", new Color(0.35f, 0.8f, 1f) * 1.8f);
+                    orbMaterial.renderQueue = 3100; // Draw after opaque world
+                    orbRenderer.material = orbMaterial;
                 }
             }
 
