@@ -18,8 +18,8 @@ namespace DungeonSizeLimiter.Revive
             {
                 if (HUDManager.Instance != null)
                 {
-                    string msg = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}:{2:F2}:{3:F2}:{4:F2}:{5}", REVIVE_MESSAGE_TAG, targetPlayerId, revivePosition.x, revivePosition.y, revivePosition.z, reviverName);
-                    HUDManager.Instance.AddTextToChatOnServer(msg, -1);
+                    string payload = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}:{2:F2}:{3:F2}:{4:F2}:{5}", REVIVE_MESSAGE_TAG, targetPlayerId, revivePosition.x, revivePosition.y, revivePosition.z, reviverName);
+                    HUDManager.Instance.AddTextToChatOnServer(payload, -1);
                 }
             }
             catch (Exception ex)
@@ -286,7 +286,7 @@ namespace DungeonSizeLimiter.Revive
             }
             catch (Exception ex)
             {
-                Plugin.Log?.LogWarning($"[ReviveSync] Error cleaning up dead body: " + ex.Message);
+                Plugin.Log?.LogWarning($"[ReviveSync] Error cleaning up dead body: {ex.Message}");
             }
         }
     }
