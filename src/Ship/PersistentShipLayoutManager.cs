@@ -21,7 +21,7 @@ namespace DungeonSizeLimiter.Ship
             get
             {
                 // Flat config path inside BepInEx config folder
-                return Path.Combine(BepInEx.Paths.ConfigPath, "Pelsadex_PersistentShipLayout.json");
+                return Path.Combine(Paths.ConfigPath, "Pelsadex_PersistentShipLayout.json");
             }
         }
 
@@ -173,7 +173,7 @@ namespace DungeonSizeLimiter.Ship
                 }
 
                 if (unlockable != null && unlockable.inStorage) continue;
-                if (unlockable != null && (unlockable.spawnPrefab && !unlockable.alreadyUnlocked && !unlockable.hasBeenUnlockedByPlayer)) continue;
+                if (unlockable != null && unlockable.spawnPrefab && !unlockable.alreadyUnlocked && !unlockable.hasBeenUnlockedByPlayer) continue;
 
                 if (TryGetSavedLayout(placeableObject, out Vector3 pos, out Vector3 rot))
                 {
