@@ -137,8 +137,8 @@ namespace DungeonSizeLimiter.Patches
 
                 // The floor of 0.05 keeps the later division from hitting zero or flipping sign on
                 // a zero or negative level factor.
-                float factory = Mathf.Max(__instance.currentLevel.factorySizeMultiplier, 0.05f);
-                float original = factory * __instance.mapSizeMultiplier;
+                float factorySize = Mathf.Max(__instance.currentLevel.factorySizeMultiplier, 0.05f);
+                float original = factorySize * __instance.mapSizeMultiplier;
                 float maxMulti = Configuration.MaxDungeonSizeMultiplier.Value;
 
                 // Only the combined product is capped. Example: factory 2, map 1.5, max 2 gives
@@ -146,7 +146,7 @@ namespace DungeonSizeLimiter.Patches
                 if (original > maxMulti)
                 {
                     float originalMapMulti = __instance.mapSizeMultiplier;
-                    __instance.mapSizeMultiplier = maxMulti / factory;
+                    __instance.mapSizeMultiplier = maxMulti / factorySize;
 
                     Plugin.Log?.LogInfo($"[DungeonSizeLimiter] Clamped {__instance.currentLevel.PlanetName} dungeon multiplier: {original:F2} -> {maxMulti:F2} (mapSizeMultiplier: {originalMapMulti:F2} -> {__instance.mapSizeMultiplier:F2})");
                 }

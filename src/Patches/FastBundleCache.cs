@@ -85,11 +85,11 @@ namespace DungeonSizeLimiter.Patches
                             // that name minus the last "_" suffix. A key shared by several files
                             // points to none of them.
                             string noExt = Path.GetFileNameWithoutExtension(f).ToLowerInvariant();
-                            int lastU = noExt.LastIndexOf('_');
-                            if (lastU > 0)
+                            int noExtUnderscore = noExt.LastIndexOf('_');
+                            if (noExtUnderscore > 0)
                             {
-                                string baseName2 = noExt.Substring(0, lastU);
-                                IndexCacheFile(baseName2, f);
+                                string noExtBaseName = noExt.Substring(0, noExtUnderscore);
+                                IndexCacheFile(noExtBaseName, f);
                             }
                             IndexCacheFile(noExt, f);
                             
@@ -220,9 +220,9 @@ namespace DungeonSizeLimiter.Patches
                 }
 
                 string baseName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
-                if (baseNameToCacheFile.TryGetValue(baseName, out string cf) && IsCopyCurrent(path, cf))
+                if (baseNameToCacheFile.TryGetValue(baseName, out string cachedFile) && IsCopyCurrent(path, cachedFile))
                 {
-                    cachedPath = cf;
+                    cachedPath = cachedFile;
                     return true;
                 }
             }

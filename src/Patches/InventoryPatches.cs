@@ -15,14 +15,14 @@ namespace DungeonSizeLimiter.Patches
     public static class InventoryPatches
     {
         // ========================================================================
-        // 🚨 DIAGNOSTIC HEARTBEAT STATICS
+        // DIAGNOSTIC HEARTBEAT STATICS
         // ========================================================================
         private static bool heartbeatLogged = false;
         private static bool switchHeartbeatLogged = false;
         private static bool discardHeartbeatLogged = false;
 
         // ========================================================================
-        // 🚨 PRIVATE METHOD REFERENCES (Cached via AccessTools)
+        // PRIVATE METHOD REFERENCES (Cached via AccessTools)
         // ========================================================================
         private static readonly MethodInfo mSwitchToItemSlot = AccessTools.Method(
             typeof(PlayerControllerB),
@@ -59,7 +59,7 @@ namespace DungeonSizeLimiter.Patches
         );
 
         // ========================================================================
-        // 🚨 REFLECTION WRAPPERS (Avoid C# extension syntax mismatch errors)
+        // REFLECTION WRAPPERS (Avoid C# extension syntax mismatch errors)
         // ========================================================================
         private static void InvokeSwitchToItemSlot(PlayerControllerB player, int slot, GrabbableObject item)
         {
@@ -69,10 +69,10 @@ namespace DungeonSizeLimiter.Patches
             mSwitchToItemSlot.Invoke(player, new object[] { slot, item });
         }
 
-        private static void InvokeSetSpecialGrabAnimationBool(PlayerControllerB player, bool b, GrabbableObject item)
+        private static void InvokeSetSpecialGrabAnimationBool(PlayerControllerB player, bool enable, GrabbableObject item)
         {
             if (player == null || mSetSpecialGrabAnimationBool == null) return;
-            mSetSpecialGrabAnimationBool.Invoke(player, new object[] { b, item });
+            mSetSpecialGrabAnimationBool.Invoke(player, new object[] { enable, item });
         }
 
         private static void InvokeSwitchToSlotServerRpc(PlayerControllerB player, int slot)
@@ -106,7 +106,7 @@ namespace DungeonSizeLimiter.Patches
         }
 
         // ========================================================================
-        // 🚨 ATOMIC SLOT MASK HELPERS
+        // ATOMIC SLOT MASK HELPERS
         // ========================================================================
         public class SlotSwapState
         {
@@ -158,25 +158,25 @@ namespace DungeonSizeLimiter.Patches
         /// to, then restores the owner's HUD icon. Clearing Active makes a second call with the
         /// same state do nothing.
         /// </summary>
-        private static void EndMask(PlayerControllerB player, SlotSwapState s)
+        private static void EndMask(PlayerControllerB player, SlotSwapState state)
         {
-            if (player == null || s == null || !s.Active) return;
+            if (player == null || state == null || !state.Active) return;
 
-            player.ItemOnlySlot = s.SavedItemOnlySlot;
+            player.ItemOnlySlot = state.SavedItemOnlySlot;
             player.currentItemSlot = 51;
 
             HUDManager hud = HUDManager.Instance;
             if (player.IsOwner && hud != null && hud.itemOnlySlotIcon != null)
             {
-                hud.itemOnlySlotIcon.sprite = s.SavedIconSprite;
-                hud.itemOnlySlotIcon.enabled = s.SavedIconEnabled;
+                hud.itemOnlySlotIcon.sprite = state.SavedIconSprite;
+                hud.itemOnlySlotIcon.enabled = state.SavedIconEnabled;
             }
 
-            s.Active = false;
+            state.Active = false;
         }
 
         // ========================================================================
-        // 🚨 HOOKS
+        // HOOKS
         // ========================================================================
 
         [HarmonyPatch(typeof(PlayerControllerB), "Awake")]
@@ -249,11 +249,11 @@ namespace DungeonSizeLimiter.Patches
             {
                 if (__instance != null && __instance.IsOwner)
                 {
-                    float sw = GetTimeSinceSwitchingSlots(__instance);
+                    float sinceSwitch = GetTimeSinceSwitchingSlots(__instance);
                     // Once 0.04 s have passed since the last switch, the timer is pushed to 1.0,
                     // so any check on it with a threshold up to 1.0 passes. For example, 0.05
                     // becomes 1.0 and 0.03 is left as it is.
-                    if (sw >= 0.04f)
+                    if (sinceSwitch >= 0.04f)
                     {
                         SetTimeSinceSwitchingSlots(__instance, 1.0f);
                     }
@@ -339,7 +339,7 @@ namespace DungeonSizeLimiter.Patches
 
             try
             {
-                // 🚨 HEARTBEAT: Verify Slot 51 capture executes at runtime (executed only once)
+                // HEARTBEAT: Verify Slot 51 capture executes at runtime (executed only once)
                 if (!switchHeartbeatLogged)
                 {
                     // These flags are static, so each heartbeat logs once per process, not once
@@ -550,7 +550,7 @@ namespace DungeonSizeLimiter.Patches
             {
                 if (__instance == null) return true;
 
-                // 🚨 HEARTBEAT: Verify dual utility slot routing is powered on
+                // HEARTBEAT: Verify dual utility slot routing is powered on
                 if (!heartbeatLogged)
                 {
                     heartbeatLogged = true;
@@ -622,7 +622,7 @@ namespace DungeonSizeLimiter.Patches
 
                 if (__instance.currentlyHeldObjectServer == null) return;
 
-                // 🚨 HEARTBEAT: Log drop discard under mask (executed only once)
+                // HEARTBEAT: Log drop discard under mask (executed only once)
                 if (!discardHeartbeatLogged)
                 {
                     discardHeartbeatLogged = true;

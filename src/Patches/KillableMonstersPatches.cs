@@ -30,7 +30,7 @@ namespace DungeonSizeLimiter.Patches
         private static int hitEnemyDepth = 0;
         private static bool hitEnemyOverridesPatched = false;
 
-        // Track catched EnemyTypes to avoid repeated processing
+        // Track caught EnemyTypes to avoid repeated processing
         private static readonly HashSet<int> processedEnemyTypeIds = new HashSet<int>();
 
         /// <summary>
@@ -661,10 +661,10 @@ namespace DungeonSizeLimiter.Patches
                 {
                     // Reads these audio fields by name through reflection, for the same reason as
                     // above. The try block makes missing fields non-fatal.
-                    AudioSource audSrc_sfx = Traverse.Create(enemy).Field("audSrc_sfx").GetValue<AudioSource>();
-                    if (audSrc_sfx != null) audSrc_sfx.Stop();
-                    AudioSource audSrc_voice = Traverse.Create(enemy).Field("audSrc_voice").GetValue<AudioSource>();
-                    if (audSrc_voice != null) audSrc_voice.Stop();
+                    AudioSource sfxSource = Traverse.Create(enemy).Field("audSrc_sfx").GetValue<AudioSource>();
+                    if (sfxSource != null) sfxSource.Stop();
+                    AudioSource voiceSource = Traverse.Create(enemy).Field("audSrc_voice").GetValue<AudioSource>();
+                    if (voiceSource != null) voiceSource.Stop();
                 }
                 catch { }
                 Collider[] cols = enemy.GetComponentsInChildren<Collider>();

@@ -43,7 +43,7 @@ namespace DungeonSizeLimiter.Patches {
         private static bool loggedMoonsHeartbeat = false;
         private static bool loggedAllStoreHeartbeat = false;
 
-        // 📜 Authentic vanilla moon buy prices fallback catalogue
+        // Authentic vanilla moon buy prices fallback catalogue
         private static readonly Dictionary<string, int> naturalMoonPriceFallbacks = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { "85 Rend", 550 },
@@ -85,7 +85,7 @@ namespace DungeonSizeLimiter.Patches {
             { "359 Cosmocos", 2100 },
             { "476 Taldor", 450 }
         };
-        // 📦 Global Item & Enemy Pool System! Dynamically captures every floor scrap item and monster across all moons
+        // Global Item & Enemy Pool System! Dynamically captures every floor scrap item and monster across all moons
         private static readonly Dictionary<Item, int> globalScrapWeights = new Dictionary<Item, int>();
         /// <summary>
         /// Filled by BuildGlobalPools. Weights only ever rise and keys are never removed.
@@ -115,7 +115,7 @@ namespace DungeonSizeLimiter.Patches {
             "SCP4666", "SCP-4666", "4666", "Yule", "YuleMan", "The Yule Man"       // SCP-4666 The Yule Man
         };
 
-        // 🛡️ Level IDs of moons locked by campaign progression
+        // Level IDs of moons locked by campaign progression
         private static readonly HashSet<int> cachedLockedMoonLevelIDs = new HashSet<int>();
         /// <summary>
         /// Starts at -10 so the first refresh is never throttled.
@@ -142,10 +142,10 @@ namespace DungeonSizeLimiter.Patches {
             // retried on the next call.
             if (harmony == null) return;
 
-            // 🥶 Wider ship compatibility patches
+            // Wider ship compatibility patches
             WiderShipCompatPatches.TryApplyPatches(harmony);
 
-            // --- 0a. UNPATCH LCR2 ---
+            // --- UNPATCH LCR2 ---
             if (!unpatchedLcr2)
             {
                 try
@@ -164,7 +164,7 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while unpatching polic72.LCR2: {ex.Message}"); }
             }
 
-            // --- 0a2. UNPATCH FreeMoons ---
+            // --- UNPATCH FreeMoons ---
             if (!unpatchedFreeMoons && Configuration.RestoreNaturalMoonPrices.Value)
             {
                 try
@@ -183,7 +183,7 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while unpatching FreeMoons: {ex.Message}"); }
             }
 
-            // --- 0b. SUPPRESS SCP4666 CRASHES ---
+            // --- SUPPRESS SCP4666 CRASHES ---
             if (!unpatchedScp4666)
             {
                 try
@@ -216,19 +216,19 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while suppressing SCP4666 KillPlayer: {ex.Message}"); }
             }
 
-            // --- 0c. SUPPRESS SNOWYLIB CRASHES ---
+            // --- SUPPRESS SNOWYLIB CRASHES ---
             if (!unpatchedSnowyLib)
             {
                 try
                 {
-                    MethodInfo RoundManager_FinishGeneratingLevel_original = AccessTools.Method(typeof(RoundManager), "FinishGeneratingLevel");
-                    MethodInfo SnowyLib_RoundManager_FinishGeneratingLevel_Postfix = AccessTools.Method("SnowyLib.OnFinishGeneratingLevelAttributePatch:RoundManager_FinishGeneratingLevel_Postfix");
+                    MethodInfo finishGeneratingLevelMethod = AccessTools.Method(typeof(RoundManager), "FinishGeneratingLevel");
+                    MethodInfo snowyLibPostfix = AccessTools.Method("SnowyLib.OnFinishGeneratingLevelAttributePatch:RoundManager_FinishGeneratingLevel_Postfix");
                     
-                    if (RoundManager_FinishGeneratingLevel_original != null && SnowyLib_RoundManager_FinishGeneratingLevel_Postfix != null)
+                    if (finishGeneratingLevelMethod != null && snowyLibPostfix != null)
                     {
                         // Removes only that one patch method from FinishGeneratingLevel, whoever
                         // registered it.
-                        harmony.Unpatch(RoundManager_FinishGeneratingLevel_original, SnowyLib_RoundManager_FinishGeneratingLevel_Postfix);
+                        harmony.Unpatch(finishGeneratingLevelMethod, snowyLibPostfix);
                         unpatchedSnowyLib = true;
                         Plugin.Log?.LogInfo("[ModpackFixes] Unpatched SnowyLib.OnFinishGeneratingLevelAttributePatch.RoundManager_FinishGeneratingLevel_Postfix to eliminate LazyLanding ArgumentException.");
                     }
@@ -236,7 +236,7 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while unpatching SnowyLib: {ex.Message}"); }
             }
 
-            // --- 1. DAWNLIB ---
+            // --- DAWNLIB ---
             if (!appliedDawnPatches)
             {
                 try
@@ -251,17 +251,17 @@ namespace DungeonSizeLimiter.Patches {
                         if (freezeMethod != null)
                             harmony.Patch(freezeMethod, prefix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_FreezeItemContent_Prefix)));
 
-                        MethodInfo updateItOnLevelMethod = AccessTools.Method(dawnItemReg, "UpdateItemWeightsOnLevel", new Type[] { typeof(SelectableLevel) });
-                        if (updateItOnLevelMethod != null)
-                            harmony.Patch(updateItOnLevelMethod, postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_UpdateItemWeightsOnLevel_Postfix)));
+                        MethodInfo updateItemWeightsMethod = AccessTools.Method(dawnItemReg, "UpdateItemWeightsOnLevel", new Type[] { typeof(SelectableLevel) });
+                        if (updateItemWeightsMethod != null)
+                            harmony.Patch(updateItemWeightsMethod, postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_UpdateItemWeightsOnLevel_Postfix)));
 
                         MethodInfo registerMethod = AccessTools.Method(dawnEnemyReg, "RegisterEnemies");
                         if (registerMethod != null)
                             harmony.Patch(registerMethod, prefix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_RegisterEnemies_Prefix)));
 
-                        MethodInfo updateRegOnLevelMethod = AccessTools.Method(dawnEnemyReg, "UpdateEnemyWeightsOnLevel", new Type[] { typeof(SelectableLevel) });
-                        if (updateRegOnLevelMethod != null)
-                            harmony.Patch(updateRegOnLevelMethod, postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_UpdateEnemyWeightsOnLevel_Postfix)));
+                        MethodInfo updateEnemyWeightsMethod = AccessTools.Method(dawnEnemyReg, "UpdateEnemyWeightsOnLevel", new Type[] { typeof(SelectableLevel) });
+                        if (updateEnemyWeightsMethod != null)
+                            harmony.Patch(updateEnemyWeightsMethod, postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(Dawn_UpdateEnemyWeightsOnLevel_Postfix)));
 
                         appliedDawnPatches = true;
                         Plugin.Log?.LogInfo("[ModpackFixes] Hooked DawnLib ItemRegistrationHandler & EnemyRegistrationHandler successfully!");
@@ -270,7 +270,7 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while hooking DawnLib: {ex.Message}"); }
             }
 
-            // --- 2. CRACKED TERMINAL ---
+            // --- CRACKED TERMINAL ---
             if (!appliedCrackedTerminalPatch)
             {
                 try
@@ -289,10 +289,10 @@ namespace DungeonSizeLimiter.Patches {
                             harmony.Patch(targetMethod, postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(CrackedTerminal_Ship_Confirmed_Postfix)));
                         }
 
-                        MethodInfo movesMethod = AccessTools.Method(terminalShipType, "Moons");
-                        if (movesMethod != null)
+                        MethodInfo moonsMethod = AccessTools.Method(terminalShipType, "Moons");
+                        if (moonsMethod != null)
                         {
-                            harmony.Patch(movesMethod, 
+                            harmony.Patch(moonsMethod, 
                                 prefix: new HarmonyMethod(typeof(ModpackFixes), nameof(CrackedTerminal_Ship_Moons_Prefix)),
                                 postfix: new HarmonyMethod(typeof(ModpackFixes), nameof(CrackedTerminal_Ship_Moons_Postfix)));
                         }
@@ -346,7 +346,7 @@ namespace DungeonSizeLimiter.Patches {
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[ModpackFixes] Notice while hooking CrackedTerminal: {ex.Message}"); }
             }
 
-            // --- 7. RANDOM INTERIORS ---
+            // --- RANDOM INTERIORS ---
             if (!appliedRandomInteriorsPatch && Configuration.RandomInteriorChancePercentage.Value < 100f)
             {
                 // The hook is installed only if the cap is below 100 at the time of this call.
@@ -619,15 +619,15 @@ namespace DungeonSizeLimiter.Patches {
                 catch { }
 
                 // Holds the level IDs already listed, so each level is added at most once.
-                HashSet<int> villageIDs = new HashSet<int>();
+                HashSet<int> listedLevelIDs = new HashSet<int>();
                 for (int i = 0; i < results.Count; i++)
                 {
-                    object mObj = results[i];
-                    if (mObj == null) continue;
-                    SelectableLevel lvl = fLevel.GetValue(mObj) as SelectableLevel;
+                    object listedMoon = results[i];
+                    if (listedMoon == null) continue;
+                    SelectableLevel lvl = fLevel.GetValue(listedMoon) as SelectableLevel;
                     if (lvl != null) 
                     {
-                        villageIDs.Add(lvl.levelID);
+                        listedLevelIDs.Add(lvl.levelID);
                         bool isLocked = IsMoonLocked(lvl);
                         // lockedForDemo mirrors the cache on every listing, so an unlocked moon is
                         // cleared again here.
@@ -637,7 +637,7 @@ namespace DungeonSizeLimiter.Patches {
                         if (Configuration.RestoreNaturalMoonPrices.Value)
                         {
                             int currentPrice = 0;
-                            try { currentPrice = (int)fCost.GetValue(mObj); } catch { }
+                            try { currentPrice = (int)fCost.GetValue(listedMoon); } catch { }
 
                             int restoredPrice = ResolveNaturalMoonPrice(lvl, currentPrice, lllDict, pRoutePrice);
                             // Only a positive resolved price that differs is written, to both the
@@ -646,8 +646,8 @@ namespace DungeonSizeLimiter.Patches {
                             // price gets 550.
                             if (restoredPrice > 0 && currentPrice != restoredPrice)
                             {
-                                fCost.SetValue(mObj, restoredPrice);
-                                TerminalNode routeNode = fRoute.GetValue(mObj) as TerminalNode;
+                                fCost.SetValue(listedMoon, restoredPrice);
+                                TerminalNode routeNode = fRoute.GetValue(listedMoon) as TerminalNode;
                                 if (routeNode != null)
                                 {
                                     routeNode.itemCost = restoredPrice;
@@ -657,14 +657,14 @@ namespace DungeonSizeLimiter.Patches {
                     }
                     
                     // Campaign-locked moons are not hidden in CrackedTerminal; they are marked in the MoonsPage:Build postfix!
-                    fHidden.SetValue(mObj, false); 
+                    fHidden.SetValue(listedMoon, false); 
                 }
 
                 // SCAN for missing terminal-registered moons and synthesize clean route nodes for them!
                 int injectedCount = 0;
                 foreach (SelectableLevel lvl in StartOfRound.Instance.levels)
                 {
-                    if (lvl == null || villageIDs.Contains(lvl.levelID)) continue;
+                    if (lvl == null || listedLevelIDs.Contains(lvl.levelID)) continue;
 
                     // Avoid injecting test/dev levels like Liquidation
                     if (string.IsNullOrEmpty(lvl.PlanetName) || lvl.PlanetName.IndexOf("Liquidation", StringComparison.OrdinalIgnoreCase) >= 0) continue;
@@ -672,12 +672,12 @@ namespace DungeonSizeLimiter.Patches {
                     TerminalNode realRouteNode = null;
                     int lllPrice = 0;
 
-                    if (lllDict != null && lllDict.TryGetValue(lvl, out object extraLevel) && extraLevel != null)
+                    if (lllDict != null && lllDict.TryGetValue(lvl, out object extendedLevel) && extendedLevel != null)
                     {
                         try
                         {
-                            realRouteNode = pRouteNode?.GetValue(extraLevel) as TerminalNode;
-                            var priceObj = pRoutePrice?.GetValue(extraLevel);
+                            realRouteNode = pRouteNode?.GetValue(extendedLevel) as TerminalNode;
+                            var priceObj = pRoutePrice?.GetValue(extendedLevel);
                             if (priceObj is int p)
                             {
                                 lllPrice = Mathf.Max(0, p);
@@ -727,7 +727,7 @@ namespace DungeonSizeLimiter.Patches {
                     fCompany.SetValue(moonEntry, !lvl.planetHasTime);
 
                     results.Add(moonEntry);
-                    villageIDs.Add(lvl.levelID);
+                    listedLevelIDs.Add(lvl.levelID);
                     injectedCount++;
                 }
 
@@ -1202,11 +1202,11 @@ namespace DungeonSizeLimiter.Patches {
             // 1. Read real route price from LethalLevelLoader
             if (currentPrice <= 0 && lllDict != null && pRoutePrice != null)
             {
-                if (lllDict.TryGetValue(lvl, out object extraLevel) && extraLevel != null)
+                if (lllDict.TryGetValue(lvl, out object extendedLevel) && extendedLevel != null)
                 {
                     try
                     {
-                        var priceObj = pRoutePrice.GetValue(extraLevel);
+                        var priceObj = pRoutePrice.GetValue(extendedLevel);
                         if (priceObj is int p && p > 0)
                         {
                             currentPrice = p;
@@ -1342,10 +1342,10 @@ namespace DungeonSizeLimiter.Patches {
                                     // kept and only a zero cost falls back to the catalogue. Both
                                     // the moon node and its reroute node receive the price.
                                     if (naturalPrice > 0)
-                                {
-                                    correctRerouteNode.itemCost = naturalPrice;
-                                    moonNode.itemCost = naturalPrice;
-                                }
+                                    {
+                                        correctRerouteNode.itemCost = naturalPrice;
+                                        moonNode.itemCost = naturalPrice;
+                                    }
                                 }
 
                                 // Dynamically inject into Terminal.moonsCatalogueList so it appears on the Moons page and in the store!
@@ -1940,7 +1940,7 @@ namespace DungeonSizeLimiter.Patches {
         }
 
         // ==========================================
-        // 🔒 SHIP STORAGE CLOSET (IN-SHIP LOCKER) TRACKING PROTECTION!
+        // SHIP STORAGE CLOSET (IN-SHIP LOCKER) TRACKING PROTECTION!
         // ==========================================
         private static bool IsItemInsideShipStorageLocker(GrabbableObject item)
         {
@@ -1984,16 +1984,16 @@ namespace DungeonSizeLimiter.Patches {
 
                     // A spot counts as the locker by its own ID, by its name, or by a child
                     // PlaceableShipObject with ID 7.
-                    bool isStoreCloset = (spot.unlockableID == 7) || 
+                    bool isStorageCloset = (spot.unlockableID == 7) || 
                                          (spot.name != null && spot.name.IndexOf("StorageCloset", StringComparison.OrdinalIgnoreCase) >= 0);
                     
-                    if (!isStoreCloset)
+                    if (!isStorageCloset)
                     {
                         var child = spot.GetComponentInChildren<PlaceableShipObject>();
-                        if (child != null && child.unlockableID == 7) isStoreCloset = true;
+                        if (child != null && child.unlockableID == 7) isStorageCloset = true;
                     }
 
-                    if (isStoreCloset)
+                    if (isStorageCloset)
                     {
                         Renderer[] rends = spot.GetComponentsInChildren<Renderer>();
                         if (rends != null && rends.Length > 0)
@@ -2185,7 +2185,7 @@ namespace DungeonSizeLimiter.Patches {
             // Trigger immediately on server and clients when ship prepares to land
             RestoreAllPlayersFullHealthInOrbit();
 
-            // 🎯 Trigger a Random Interiors registry scan here so locally-provided
+            // Trigger a Random Interiors registry scan here so locally-provided
             // interiors are registered before level generation occurs!
             try
             {
@@ -2202,7 +2202,7 @@ namespace DungeonSizeLimiter.Patches {
         }
 
         // ==========================================
-        // 🎯 RANDOM INTERIORS CHANCE CAPPER!
+        // RANDOM INTERIORS CHANCE CAPPER!
         // ==========================================
         public static bool RandomInteriors_TryComputeAndStoreHostSelection_Prefix(
             RoundManager roundManager, 

@@ -83,7 +83,7 @@ namespace DungeonSizeLimiter.Patches
                     // As in the fallback, a body behind a wall or floor is not a target.
                     if (Physics.Linecast(eyePos, dbInfo.transform.position + Vector3.up * 0.25f, mask)) continue;
 
-                    // MOD IS NOW PERMISSIVE: Accept any target where isPlayerDead is true, even if consumed/decapitated!
+                    // Permissive: accept any target where isPlayerDead is true, even if consumed/decapitated!
                     if (deadPlayer != null && deadPlayer != localPlayer && deadPlayer.isPlayerDead)
                     {
                         target.Player = deadPlayer;

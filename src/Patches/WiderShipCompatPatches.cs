@@ -118,13 +118,13 @@ namespace DungeonSizeLimiter.Patches
                 if (melSwPatchType != null)
                 {
                     string[] swMethods = { "PostShipWindowsAwake", "PostCreateFloor", "PostCreateWindow", "PostCreateRight" };
-                    foreach (string mName in swMethods)
+                    foreach (string methodName in swMethods)
                     {
-                        MethodInfo m = AccessTools.Method(melSwPatchType, mName);
-                        if (m != null)
+                        MethodInfo method = AccessTools.Method(melSwPatchType, methodName);
+                        if (method != null)
                         {
                             harmony.Patch(
-                                original: m,
+                                original: method,
                                 prefix: new HarmonyMethod(typeof(WiderShipCompatPatches), nameof(MelShipWindowPatch_Prefix)),
                                 finalizer: new HarmonyMethod(typeof(WiderShipCompatPatches), nameof(SuppressCompatException))
                             );
@@ -171,13 +171,13 @@ namespace DungeonSizeLimiter.Patches
                 if (widerPatchesType != null)
                 {
                     string[] widerPatchMethods = { "FinishGeneratingLevelPrefix", "FinishGeneratingLevelPost" };
-                    foreach (string wmName in widerPatchMethods)
+                    foreach (string methodName in widerPatchMethods)
                     {
-                        MethodInfo wm = AccessTools.Method(widerPatchesType, wmName);
-                        if (wm != null)
+                        MethodInfo method = AccessTools.Method(widerPatchesType, methodName);
+                        if (method != null)
                         {
                             harmony.Patch(
-                                original: wm,
+                                original: method,
                                 finalizer: new HarmonyMethod(typeof(WiderShipCompatPatches), nameof(SuppressCompatException))
                             );
                             patchCount++;
